@@ -1,0 +1,41 @@
+namespace QuariVan
+{
+    /// <summary>
+    /// Frame layout constants for the C32 protocol.
+    /// </summary>
+    public class C32Constants
+    {
+        // general offsets
+        public const int OFFSET_PROTOCOL = 3;
+
+        // protocol specification
+        public const int PROTOCOL_LOGIN_MESSAGE = 0x01;
+        public const int PROTOCOL_LOCATION_DATA = 0x12;
+        public const int PROTOCOL_STATUS_INFORMATION = 0x13;
+        public const int PROTOCOL_STRING_INFORMATION = 0x15;
+        public const int PROTOCOL_ALARM_DATA = 0x16;
+        public const int PROTOCOL_GPS = 0x1A;
+        public const int PROTOCOL_COMMAND = 0x80;
+
+        // common packet structure
+        public const int LENGTH_HEADER_BYTES = 4;
+        /// <summary>
+        /// Tail is serial number, CRC and stop bytes, two each.
+        /// </summary>
+        public const int LENGTH_TAIL_BYTES = 6;
+        public const int LENGTH_HEADER_TAIL_BYTES = LENGTH_HEADER_BYTES + LENGTH_TAIL_BYTES;
+
+        // common information byte lengths
+        public const int LENGTH_GPS_INFORMATION = 18;
+        public const int LENGTH_LBS_INFORMATION = 8;
+        public const int LENGTH_INFOMATION_SERIAL_NUMBER = 2;
+        public const int LENGTH_ERROR_CHECK = 2;
+
+        public static byte[] START_BYTES = new byte[] { 0x78, 0x78 };
+        public static byte[] STOP_BYTES = new byte[] { 0x0D, 0x0A };
+        /// <summary>
+        /// Content length of every acknowledgement: protocol, serial and CRC, 1 + 2 + 2.
+        /// </summary>
+        public static byte ACK_LENGTH_BYTE = 0x05;
+    }
+}

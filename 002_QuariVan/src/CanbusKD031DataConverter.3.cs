@@ -1,0 +1,9 @@
+using TMShared;
+using TMSharedDLL;
+
+namespace QuariVan
+{
+    public partial class CanbusKD031DataConverter
+    {
+    }
+}

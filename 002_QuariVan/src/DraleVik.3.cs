@@ -1,0 +1,13 @@
+namespace QuariVan
+{
+    /// <summary>
+    /// Base for processor results; Device is set only by subclasses.
+    /// </summary>
+    public class DraleVik
+    {
+        protected EF.Device _device;
+
+        public EF.Device Device => _device;
+
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Net.Sockets;
+using System.ComponentModel.DataAnnotations.Schema;
+using NLog;
+using Newtonsoft.Json;
+using tm_gateway.RabbitMQ;
+using NodaTime.Text;
+using tm_gateway.Datasources;
+using tm_shared;
+using System.Security.Cryptography;
+using RabbitMQ.Client.Events;
+using RabbitMQ.Client;
+using NodaTime;
+using GeoCoordinate.NetCore;
+
+namespace QuariVan
+{
+    public class ElraTraProcessedData : DraleVik
+    {
+        public ElraTraProcessedData()
+        {
+        }
+
+        public byte Start;
+        public byte[] DeviceId;
+        public byte[] CommandWord;
+        public byte[] Length;
+        public byte[] Content;
+        public byte CheckSum;
+        public byte End;
+        public string GetDeviceIdString()
+        {
+            return BitConverter.ToString(this.DeviceId).Replace("-", "");
+        }
+        public string GetCommandWordString()
+        {
+            return Helper.BytesToHex(CommandWord);
+        }
+        /// <summary>
+        /// Both arguments are hex text, turned into bytes before framing.
+        /// </summary>
+        public byte[] CreateResponse(string commandWord, string content)
+        {
+            var commWordBytes = Helper.HexToBytes(commandWord);
+            var contentbytes = Helper.HexToBytes(content);
+            return this.CreateResponse(commWordBytes, contentbytes);
+        }
+        /// <summary>
+        /// Frame layout: 0x28, device id, command word, two-byte length, escaped content, checksum,
+        /// 0x29.
+        /// </summary>
+        public byte[] CreateResponse(byte[] commandWordBytes, byte[] contentByte)
+        {
+
+
+            List<byte> responseDatList = new List<byte>();
+            // device id
+            responseDatList.AddRange(this.DeviceId);
+            responseDatList.AddRange(commandWordBytes);
+            // length
+            var lengthbytes = Helper.HexToBytes(Convert.ToString(contentByte.Length, 16).PadLeft(4, '0'));
+            responseDatList.AddRange(lengthbytes);
+            // content
+            var escapeContentBytes = ElraTraProcessor.EscapeData(contentByte);
+
+            responseDatList.AddRange(escapeContentBytes);
+
+            // Checksum covers device id through escaped content, taken before the end byte and the
+            // start byte are added.
+            var checksum = ElraTraProcessor.CreateChecksum(responseDatList.ToArray());
+            responseDatList.Add(checksum);
+            // end ')'
+            responseDatList.Add(0x29);
+
+            // begin
+            responseDatList.Insert(0, 0x28);
+            return responseDatList.ToArray();
+        }
+    }
+}

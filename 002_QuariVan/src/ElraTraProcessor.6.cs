@@ -1,0 +1,6 @@
+namespace QuariVan
+{
+    public partial class ElraTraProcessor : TMProcessor
+    {
+    }
+}

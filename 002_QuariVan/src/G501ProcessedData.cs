@@ -1,0 +1,13 @@
+namespace QuariVan
+{
+    /// <summary>
+    /// Carries no fields of its own beyond the base result.
+    /// </summary>
+    public class G501ProcessedData : DraleVik
+    {
+        public G501ProcessedData()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuariVan
+{
+    public interface ISpecialServerDataCommands
+    {
+        bool Check(TMClientReceivedData tmClient);
+    }
+}

@@ -1,0 +1,11 @@
+namespace QuariVan;
+
+/// <summary>
+/// Header fields taken from a TK Star frame as text, as the payload pattern captures them.
+/// </summary>
+public class TKStarProcessedData:DraleVik
+{
+    public string? FW;
+    public string? DeviceId;
+    public string? Length;
+}

@@ -1,0 +1,20 @@
+using QuariVan.EF;
+
+
+namespace QuariVan
+{
+    public class TKStarProcessedData : DraleVik
+    {
+        /// <summary>
+        /// Named after the FW, DeviceID and Length groups of TKStarProcessor.PAYLOAD_PATTERN.
+        /// </summary>
+        public string FW;
+        public string DeviceId;
+        public string Length;
+
+        public TKStarProcessedData()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace QuariVan
+{
+    /// <summary>
+    /// Turns one received chunk into processed data; one subclass per device protocol.
+    /// </summary>
+    public abstract class TMProcessor
+    {
+        public abstract DraleVik Process(TMClientReceivedData data);
+    }
+
+
+
+}

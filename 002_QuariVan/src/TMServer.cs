@@ -1,0 +1,271 @@
+using NLog;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace QuariVan
+{
+    /// <summary>
+    /// One listener per configured address and port, with a dedicated thread for each accepted
+    /// connection.
+    /// </summary>
+    public class TMServer : ITMServer
+    {
+        private static NLog.ILogger logger = LogManager.GetCurrentClassLogger();
+        // how long to wait for outstanding per-message handler tasks before closing a connection
+        internal static TimeSpan PendingHandlersWait = TimeSpan.FromSeconds(30);
+        private ITcpListenerAdapter server;
+        private string _ip;
+        private int _port;
+        // set when the server is being shut down deliberately, so the listener exiting on the
+        // resulting exception is not logged as a fault
+        private volatile bool _stopping;
+
+        public event OnGprsClientConnectionAccepted _gprsClientConnectionAccepted;
+        public event OnGprsStarted _gprsStarted;
+        public event OnGprsClientReceivedData _gprsClientReceivedData;
+        public event OnGprsClientDisconnected _gprsClientDisconnected;
+
+        public TMServer(string ip, int port)
+            : this(ip, port, new TcpConnectionOptions())
+        {
+        }
+
+        public TMServer(string ip, int port, TcpConnectionOptions options)
+        {
+            _ip = ip;
+            _port = port;
+            // A malformed or missing address throws here, at construction, before Start is ever
+            // called.
+            IPAddress localAddr = IPAddress.Parse(_ip);
+            server = new TcpListenerAdapter(localAddr, _port, options);
+        }
+
+        public void Start()
+        {
+            // start new server thread
+            var serverThread = new System.Threading.Thread(() =>
+            {
+                server.Start();
+
+                // start listener thread
+                StartListener();
+                return;
+            });
+
+            serverThread.Start();
+
+            // Raised as soon as the thread is started, which can be before server.Start has bound
+            // the port.
+            if (_gprsStarted != null) {
+                _gprsStarted(this);
+            }
+        }
+
+        event OnGprsClientConnectionAccepted ITMServer.GprsClientConnectionAccepted
+        {
+            add
+            {
+                _gprsClientConnectionAccepted += value;
+            }
+
+            remove
+            {
+                _gprsClientConnectionAccepted -= value;
+            }
+        }
+        event OnGprsStarted ITMServer.GprsStarted
+        {
+            add
+            {
+                _gprsStarted += value;
+            }
+
+            remove
+            {
+                _gprsStarted -= value;
+            }
+        }
+
+        event OnGprsClientReceivedData ITMServer.GprsClientReceivedData
+        {
+            add
+            {
+                _gprsClientReceivedData += value;
+            }
+
+            remove
+            {
+                _gprsClientReceivedData -= value;
+            }
+        }
+
+        event OnGprsClientDisconnected ITMServer.GprsClientDisconnected
+        {
+            add
+            {
+                _gprsClientDisconnected += value;
+            }
+
+            remove
+            {
+                _gprsClientDisconnected -= value;
+            }
+        }
+
+        public void Stop()
+        {
+            // Set before stopping, so the SocketException that the blocked AcceptTcpClient throws
+            // is seen as shutdown.
+            _stopping = true;
+            server.Stop();
+        }
+	    public void StartListener()
+        {
+            try
+            {
+                while (true)
+                {
+                    // blocking call to retrieve a new client
+                    var tcpClient = server.AcceptTcpClient();
+                    // Virtual so derived servers can supply their own client type, which must
+                    // still be a TMClient because HandleClient casts to it.
+                    ITMClient tmClient = initializeTmClient(tcpClient);
+
+                    if (_gprsClientConnectionAccepted != null)
+                    {
+                        _gprsClientConnectionAccepted(this, tmClient);
+                    }
+
+                    // create thread to handle incoming connection
+                    var thread = new Thread(HandleClient);
+                    thread.Start(tmClient);
+                }
+            }
+            catch (SocketException ex)
+            {
+                // Any accept failure ends the loop; after an unplanned one the listener is stopped
+                // and not restarted.
+                if (!_stopping)
+                {
+                    logger.Error($"{_ip}:{_port} listener SocketException: {ex.Message}");
+                    server.Stop();
+                }
+            }
+        }
+
+        public void HandleClient(object args)
+        {
+            var client = (TMClient)args;
+            var bytes = new byte[1024]; // 1k buffer
+            int bytesRead;
+
+            // Running handlers inline would hold up reading while they work, so hand
+            // each message off to a task and keep reading.
+            var pending = new System.Collections.Generic.List<Task>();
+
+            try
+            {
+                // Read returns 0 when the device closes its side, which ends the loop normally.
+                while ((bytesRead = client.Stream.Read(bytes, 0, bytes.Length)) != 0)
+                {
+                    // Copied because the next Read reuses bytes while this chunk's task may still
+                    // be running.
+                    var data = new byte[bytesRead];
+                    Buffer.BlockCopy(bytes, 0, data, 0, bytesRead);
+
+                    if (_gprsClientReceivedData != null)
+                    {
+                        // drop completed handlers so the list stays bounded
+                        pending.RemoveAll(t => t.IsCompleted);
+
+                        pending.Add(Task.Run(() =>
+                        {
+                            try
+                            {
+                                // Each chunk is whatever one Read returned, so a device message
+                                // may arrive split or merged, and chunks from one connection can
+                                // be handled concurrently and out of order.
+                                var tmdata = new TMClientReceivedData(client, data);
+                                _gprsClientReceivedData(this, tmdata);
+                            }
+                            catch (Exception ex)
+                            {
+                                logger.Error($"Exception: {ex.ToString()}");
+                            }
+                        }));
+                    }
+                }
+            }
+            catch (System.IO.IOException ex)
+            {
+                // An idle device may keep the socket connected while sending nothing:
+                // the read times out (SocketError.TimedOut). That is an idle-timeout
+                // close, not a connection fault.
+                if (ex.InnerException is SocketException socketEx &&
+                    socketEx.SocketErrorCode == SocketError.TimedOut)
+                {
+                    logger.Info($"{client.RemoteEndPoint} closing silent connection: {ex.Message}");
+                }
+                else
+                {
+                    logger.Warn($"Exception: {ex.Message}");
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Error($"Exception: {e.ToString()}");
+            }
+            finally
+            {
+                // Raised before waiting for pending handlers, so some may still be running when
+                // subscribers see the disconnect.
+                if (_gprsClientDisconnected != null)
+                {
+                    try
+                    {
+                        _gprsClientDisconnected(this, client);
+                    }
+                    catch (Exception handlerEx)
+                    {
+                        logger.Error($"Disconnect handler exception: {handlerEx.ToString()}");
+                    }
+                }
+
+                closeWhenHandlersDone(client, pending);
+            }
+        }
+
+        // Waits for the handlers still in flight for this connection before closing the stream.
+        private static void closeWhenHandlersDone(ITMClient client, System.Collections.Generic.List<Task> pending)
+        {
+            try
+            {
+                // After PendingHandlersWait (30 s) the close goes ahead even if handlers are still
+                // running; the false result is ignored.
+                Task.WaitAll(pending.ToArray(), PendingHandlersWait);
+            }
+            catch (Exception)
+            {
+                // a failed handler does not stop the close; it surfaces in its own log entry
+            }
+
+            try
+            {
+                // Connection may be null, hence the conditional call.
+                client.Connection?.Close();
+            }
+            catch (Exception ex)
+            {
+                logger.Warn($"Close failed: {ex.Message}");
+            }
+        }
+
+        protected virtual ITMClient initializeTmClient(ITcpClientAdapter tcpClient)
+        {
+            return new TMClient(tcpClient);
+        }
+    }
+}
