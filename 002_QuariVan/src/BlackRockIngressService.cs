@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using NLog;
 using QuariVan.EF;
-using TMShared;
 using ILogger = NLog.ILogger;
 
 namespace QuariVan

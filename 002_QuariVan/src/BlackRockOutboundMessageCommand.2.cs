@@ -1,6 +1,5 @@
 using System;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

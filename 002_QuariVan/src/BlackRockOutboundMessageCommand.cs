@@ -1,5 +1,4 @@
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan;
 

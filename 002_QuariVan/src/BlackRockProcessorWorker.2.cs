@@ -2,7 +2,6 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 
 namespace QuariVan

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using NLog;
 using QuariVan.EFCache;
-using TMShared;
 
 
 namespace QuariVan

@@ -4,7 +4,6 @@ using QuariVan.EF;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using QuariVan;
-using TMShared;
 
 namespace QuariVan
 {

@@ -1,6 +1,5 @@
 using NLog;
 using System.Dynamic;
-using TMShared.Data;
 
 namespace QuariVan;
 

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Configuration;
 using QuariVan.EF;
 using QuariVan.EFCache;
 
-using TMShared;
 using LocationReport = QuariVan.EF.LocationReport;
 
 namespace QuariVan

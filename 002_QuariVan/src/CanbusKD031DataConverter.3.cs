@@ -1,5 +1,3 @@
-using TMShared;
-using TMSharedDLL;
 
 namespace QuariVan
 {

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using QuariVan.EF;
-using TMShared;
 using Microsoft.EntityFrameworkCore;
 
 namespace QuariVan

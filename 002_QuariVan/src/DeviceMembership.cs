@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using NLog;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 using Microsoft.Extensions.Configuration;
 using NLog;
 

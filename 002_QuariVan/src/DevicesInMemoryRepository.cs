@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using NLog;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

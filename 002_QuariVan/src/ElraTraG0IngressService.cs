@@ -10,7 +10,6 @@ using NLog;
 using QuariVan.EF;
 using QuariVan.EFCache;
 
-using TMShared;
 
 namespace QuariVan
 {

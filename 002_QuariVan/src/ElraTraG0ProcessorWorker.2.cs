@@ -5,8 +5,6 @@ using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
-using static TMShared.Extensions;
 using Device = QuariVan.EF.Device;
 
 namespace QuariVan

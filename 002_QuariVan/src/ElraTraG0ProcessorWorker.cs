@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
 
-using TMShared;
 
 using LocationReport = QuariVan.EF.LocationReport;
 

@@ -4,16 +4,10 @@ using System.Linq.Expressions;
 using System.ComponentModel.DataAnnotations.Schema;
 using NLog;
 using Newtonsoft.Json;
-using tm_gateway.RabbitMQ;
 using NodaTime.Text;
-using tm_gateway.Datasources;
-using tm_shared;
 using System.Net.Sockets;
-using tm_shared.Commands;
-using tm_gateway;
 using RabbitMQ.Client.Events;
 using RabbitMQ.Client;
-using GeoCoordinate.NetCore;
 
 namespace QuariVan
 {

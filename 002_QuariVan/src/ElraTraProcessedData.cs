@@ -6,15 +6,11 @@ using System.Net.Sockets;
 using System.ComponentModel.DataAnnotations.Schema;
 using NLog;
 using Newtonsoft.Json;
-using tm_gateway.RabbitMQ;
 using NodaTime.Text;
-using tm_gateway.Datasources;
-using tm_shared;
 using System.Security.Cryptography;
 using RabbitMQ.Client.Events;
 using RabbitMQ.Client;
 using NodaTime;
-using GeoCoordinate.NetCore;
 
 namespace QuariVan
 {

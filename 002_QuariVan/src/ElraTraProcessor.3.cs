@@ -1,4 +1,3 @@
-using DataCommon;
 using System.Dynamic;
 using System.Linq.Expressions;
 using System.Text.Json;

@@ -7,11 +7,7 @@ using Microsoft.Extensions.Hosting;
 using NLog;
 using Newtonsoft.Json;
 using QuariVan.EF;
-using QuariVan.Xml;
 using Microsoft.Extensions.Configuration;
-using TMShared;
-using QuariVan.Adapter;
-using QuariVan.EF.Migrations;
 using QuariVan.EFCache;
 
 namespace QuariVan

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
-using TMShared;
 
 namespace QuariVan
 {

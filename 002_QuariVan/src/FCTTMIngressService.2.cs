@@ -1,6 +1,4 @@
 using QuariVan.EF;
-using TMShared.Protocols.FCTTM;
-using TMShared.Queues;
 
 namespace QuariVan;
 

@@ -1,8 +1,6 @@
 using System.Net.Sockets;
 using QuariVan.EF;
-using TMShared;
 using QuariVan.EFCache;
-using QuariVan.Logger;
 using Microsoft.Extensions.Configuration;
 
 namespace QuariVan;

@@ -1,4 +1,3 @@
-using TMShared;
 using NLog;
 using System.Security.Cryptography;
 using System.Numerics;

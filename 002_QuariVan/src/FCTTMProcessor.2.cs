@@ -1,13 +1,10 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using NLog;
-using TMShared;
 using System.Collections.Concurrent;
 using static System.Net.Mime.MediaTypeNames;
-using TMServer.TelematicDecoders;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using TMShared.Database;
 using System.Xml.Linq;
 
 namespace QuariVan 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using tm_shared;
 using NodaTime;
 using System.Dynamic;
 using NLog;

@@ -1,5 +1,4 @@
 using System;
-using TMShared;
 using NodaTime;
 
 namespace QuariVan

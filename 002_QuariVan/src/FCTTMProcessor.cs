@@ -5,7 +5,6 @@ using System.Dynamic;
 
 using NLog;
 
-using TMShared.Models;
 
 namespace QuariVan
 {

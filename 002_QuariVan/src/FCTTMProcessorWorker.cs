@@ -17,12 +17,6 @@ using System.Web;
 using System.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using QuariVan.Tramigo.Processor.TFT711;
-using QuariVan.Tramigo.Processor.TFT711.Message;
-using TMShared;
-using TMShared.Dtos;
-using TMShared.Utils;
-using TMShared.Extensions;
 
 namespace QuariVan
 {

@@ -5,11 +5,9 @@ using System.Net.Sockets;
 using NLog;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using GeoCoordinatePortable;
 using RabbitMQ.Client;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using TMShared;
 namespace QuariVan
 {
     public class FCTTMReceivedData : TMClientReceivedData

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuariVan.EFCache;
 using QuariVan.EF;
-using TMShared;
 using NLog;
 
 namespace QuariVan

@@ -1,6 +1,5 @@
 using NLog;
 using System.Numerics;
-using TMShared;
 namespace QuariVan
 {
     /// <summary>

@@ -7,7 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-using TMShared;
 
 using QuariVan.EFCache;
 using QuariVan.EF;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using TMShared;
 using QuariVan.EF;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Configuration;

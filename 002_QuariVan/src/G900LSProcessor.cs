@@ -1,7 +1,6 @@
 using System;
 using System.Dynamic;
 using NLog;
-using TMShared;
 
 namespace QuariVan {
   /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using TMShared;
 using QuariVan.EF;
 using QuariVan.EFCache;
 using Microsoft.Extensions.Hosting;

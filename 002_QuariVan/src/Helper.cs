@@ -1,4 +1,3 @@
-using GeoCoordinatePortable;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NodaTime;

@@ -5,7 +5,6 @@ using NLog;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TMShared;
 
 namespace QuariVan
 {

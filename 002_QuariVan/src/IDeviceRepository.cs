@@ -1,5 +1,4 @@
 using QuariVan;
-using TMShared;
 
 namespace QuariVan
 {

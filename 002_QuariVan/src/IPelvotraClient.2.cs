@@ -1,4 +1,3 @@
-using TMShared;
 namespace QuariVan {
     /// <summary>
     /// IsBinaryMode is settable, and IncompleteData holds data that has not yet been fully

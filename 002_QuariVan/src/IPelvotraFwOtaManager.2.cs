@@ -1,4 +1,3 @@
-using TMShared;
 
 namespace QuariVan {
     /// <summary>

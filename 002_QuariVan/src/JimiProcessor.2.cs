@@ -4,8 +4,6 @@ using System;
 using System.Dynamic;
 using System.Text;
 
-using QuariVan.DraleVik;
-using QuariVan.TMReceivedData;
 
 namespace QuariVan {
     public class JimiProcessor : TMProcessor {

@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using QuariVan;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using QuariVan;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

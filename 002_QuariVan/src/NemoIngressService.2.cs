@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

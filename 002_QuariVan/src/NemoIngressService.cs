@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

@@ -2,7 +2,6 @@ namespace QuariVan
 {
     using System;
     using QuariVan.EF;
-    using IxneRel;
 
     /// <summary>
     /// Sends outbound commands to a Nemo. <c>ATIM</c> and <c>TIME</c> commands are

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Configuration;
 using System.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

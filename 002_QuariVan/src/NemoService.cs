@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

@@ -4,7 +4,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan
 {

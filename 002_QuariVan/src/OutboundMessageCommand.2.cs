@@ -1,5 +1,4 @@
 using System;
-using EFCoreHelper;
 using NLog;
 using QuariVan.EF;
 

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using EFCoreHelper;
 using NLog;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

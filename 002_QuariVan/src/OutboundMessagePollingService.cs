@@ -7,7 +7,6 @@ namespace QuariVan
     using System.Threading;
     using QuariVan.EF;
     using QuariVan.EFCache;
-    using IxneRel;
 
 
     /// <summary>

@@ -4,7 +4,6 @@ namespace QuariVan
     using System;
     using QuariVan.EF;
     using QuariVan.EFCache;
-    using IxneRel;
 
 
     public class OutboundMessageService : IOutboundMessageService

@@ -1,8 +1,6 @@
 using System;
-using EFCoreHelper;
 using NLog;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

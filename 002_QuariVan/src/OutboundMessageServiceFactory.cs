@@ -4,7 +4,6 @@ namespace QuariVan
     using System;
     using QuariVan.EF;
     using QuariVan.EFCache;
-    using IxneRel;
     /// <summary>
     /// Picks the outbound message service for a caller, from its capabilities and its class name.
     /// </summary>

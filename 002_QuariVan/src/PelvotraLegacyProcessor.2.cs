@@ -1,7 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using GeoCoordinateLib;
-using TMShared;
 using System.Dynamic;
 
 namespace QuariVan

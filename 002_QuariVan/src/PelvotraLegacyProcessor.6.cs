@@ -5,8 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
 
-using PelvotraGateway;
-using PelvotraGateway.Data;
 
 namespace QuariVan
 {

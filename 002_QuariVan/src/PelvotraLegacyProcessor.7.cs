@@ -12,12 +12,9 @@ using NLog;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using StackExchange.Redis;
-using GeoCoordinatePortable;
 using NodaTime;
 using NodaTime.Extensions;
 using System.Web;
-using System.Runtime.Intrinsics.Arm;
-using Elnero.Equipment.Main;
 
 namespace QuariVan;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using NLog;
-using ProtocolTools;
-using TMShared;
 using static System.BitConverter;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using NLog;
-using TMShared;
 
 namespace QuariVan
 {

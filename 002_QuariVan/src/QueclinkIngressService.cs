@@ -8,9 +8,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using QuariVan.Models;
-using QuariVan.Repositories;
-using TMShared;
 
 
 namespace QuariVan

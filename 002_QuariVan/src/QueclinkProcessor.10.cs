@@ -1,5 +1,3 @@
-using GeoCoordinatePortable;
-using BaseIntegrations.shared;
 using System.Dynamic;
 using System.Linq.Expressions;
 using System.Numerics;

@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using NLog;
 using System.Dynamic;
 using System.Text.RegularExpressions;
-using TMShared.Protocols.Queclink;
-using EventDispatcher = TMShared.EventDispatcher;
 
 namespace QuariVan
 {

@@ -2,10 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using System.Dynamic;
 using System.Text.RegularExpressions;
-using TeltonikaModbus;
-using TeltonikaModbus.Device.Modbus;
-using TMShared;
-using TMShared.Config;
 
 namespace QuariVan
 {

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Configuration;
 using System.Text.RegularExpressions;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using TMShared;
 
 namespace QuariVan
 {

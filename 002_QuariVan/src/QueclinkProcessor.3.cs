@@ -1,7 +1,5 @@
 using System;
 using NLog;
-using TMShared;
-using TMShared.Server;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using System.Collections.Concurrent;

@@ -1,8 +1,6 @@
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Dynamic;
-using Telredor.Unwired.IoT.Shared.Telematic;
-using GeoCoordinatePortable;
 
 namespace QuariVan;
 

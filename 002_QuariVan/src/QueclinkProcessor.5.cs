@@ -1,6 +1,5 @@
 namespace QuariVan
 {
-    using TMShared;
     using System;
     using System.Dynamic;
     using System.Text.RegularExpressions;

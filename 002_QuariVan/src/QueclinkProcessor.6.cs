@@ -6,8 +6,6 @@ using System.Timers;
 using System.Data.SqlTypes;
 using System.Text.RegularExpressions;
 
-using Queclink;
-using Queclink.Decoder;
 
 namespace QuariVan
 {

@@ -2,21 +2,9 @@ using System.Dynamic;
 using System.Net.Sockets;
 using System.Timers;
 using System.Text.RegularExpressions;
-using GeoCoordinateLib;
 using NodaTime;
-using TMLib;
-using TMLib.Client;
-using TMLib.StorageProcessors;
-using TMShared;
-using TMShared.Entities;
-using TMShared.Models;
-using TMShared.RabbitMq;
-using TMShared.RealtimeData;
 using NLog;
 using static QuariVan.QueclinkProcessedData;
-using static TMShared.RealtimeData.TmRealtimeData;
-using static TMShared.Utils;
-using static TMShared.RealtimeData.CanOnline.Base;
 
 namespace QuariVan
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using TMShared;
 
 namespace QuariVan {
     public class QueclinkService : TMService, Microsoft.Extensions.Hosting.IHostedService, IDisposable {

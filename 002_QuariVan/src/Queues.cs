@@ -6,7 +6,6 @@ using Npgsql;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

@@ -1,7 +1,6 @@
 using QuariVan.EF;
 using NLog;
 
-using TMShared;
 
 namespace QuariVan
 {

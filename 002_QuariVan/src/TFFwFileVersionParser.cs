@@ -4,7 +4,6 @@ using System.Linq;
 
 using System.Text.RegularExpressions;
 
-using TMShared;
 
 namespace QuariVan
 {

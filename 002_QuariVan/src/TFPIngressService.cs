@@ -6,7 +6,6 @@ using Microsoft.Extensions.Hosting;
 using NLog;
 using QuariVan.EFCache;
 using QuariVan.EF;
-using TMShared;
 
 namespace QuariVan
 {

@@ -1,4 +1,3 @@
-using TMShared;
 using QuariVan.EF;
 
 namespace QuariVan

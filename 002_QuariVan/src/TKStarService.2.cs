@@ -7,9 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuariVan.EFCache;
 using Newtonsoft.Json;
-using TMShared.Helpers;
-using TMShared.Model.EF;
-using TMShared.Model.RawLogTK;
 
 namespace QuariVan
 {

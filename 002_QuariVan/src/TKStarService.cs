@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using QuariVan.EFCache;
-using TMShared;
 using NLog;
 
 namespace QuariVan

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using QuariVan.EF;
 using QuariVan.EFCache;
-using GeoCoordinatePortable;
 using System.Net.Mail;
 using System.Net.Mime;
 using static QuariVan.EF.TripReport;

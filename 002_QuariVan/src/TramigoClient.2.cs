@@ -1,4 +1,3 @@
-using QuariVan.Data;
 using NLog;
 using System.Linq;
 using System.Net.Sockets;

@@ -2,7 +2,6 @@ using System;
 using System.Dynamic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using TMShared;
 using static QuariVan.TramigoProcessor;
 
 namespace QuariVan

@@ -1,4 +1,3 @@
-using Multivac.Classes;
 using NLog;
 
 using System;

@@ -3,7 +3,6 @@ using System.Linq;
 
 
 using System.Text.RegularExpressions;
-using TMDataAccess;
 
 using NLog;
 

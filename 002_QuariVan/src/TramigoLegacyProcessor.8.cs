@@ -1,7 +1,6 @@
 using System;
 using System.Dynamic;
 using System.Text.RegularExpressions;
-using TramigoNet;
 
 namespace QuariVan
 {

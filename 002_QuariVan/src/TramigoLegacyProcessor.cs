@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Web;
-using GeoCoordinate.NetCore;
 using NLog;
 
 namespace QuariVan {

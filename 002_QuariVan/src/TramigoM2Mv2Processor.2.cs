@@ -6,7 +6,6 @@ using NLog;
 using Newtonsoft.Json;
 using System.Dynamic;
 using ExpandoObject = System.Dynamic.ExpandoObject;
-using tm_shared;
 
 namespace QuariVan
 {

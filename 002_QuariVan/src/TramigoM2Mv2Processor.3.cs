@@ -4,13 +4,6 @@ using NodaTime;
 using NLog;
 using NLog.Config;
 using NLog.LayoutRenderers;
-using GeoCoordinates;
-using tracker = Tracker.Retranslator;
-using proto = Tracker.Retranslator.Protocol;
-using Tracker.Retranslator.Models;
-using Tracker.Retranslator.Protocol;
-using Tracker.Retranslator.Utils;
-using MeiTrack;
 
 namespace QuariVan
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Dynamic;
 using System.Text;
-using NetTrackServer;
-using TMShared.Helper;
 
 namespace QuariVan;
 

@@ -1,14 +1,6 @@
 using Newtonsoft.Json;
 using NLog;
 using RabbitMQ.Client;
-using Ralnovo.Common;
-using Ralnovo.Common.Extensions;
-using Ralnovo.Common.Interfaces;
-using Ralnovo.Common.Messages.Data;
-using Ralnovo.Common.Model;
-using Ralnovo.Common.Services;
-using Ralnovo.Common.Tramigo;
-using QuariVan.Shared;
 
 namespace QuariVan;
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NLog;
-using GeoCoordinateNet;
 using System.Dynamic;
-using WATMDataModel;
 
 namespace QuariVan
 {

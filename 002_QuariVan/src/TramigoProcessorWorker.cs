@@ -6,8 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using QuariVan.EF;
 using System.Threading.Tasks;
-using TMShared;
-using QuariVan.EF.EFAlert;
 
 namespace QuariVan
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using NLog;
 using QuariVan.EF;
-using TMShared;
 using System.Net.Sockets;
 using System.Threading;
 using System.Security.Cryptography;

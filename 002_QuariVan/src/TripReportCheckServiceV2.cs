@@ -1,4 +1,3 @@
-using GeoCoordinatePortable;
 using Microsoft.Extensions.Configuration;
 using NLog;
 using System;

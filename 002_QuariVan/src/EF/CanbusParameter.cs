@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
-using TMShared.Config;
 
 namespace QuariVan.EF
 {

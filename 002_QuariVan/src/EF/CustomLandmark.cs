@@ -1,4 +1,3 @@
-using GeoCoordinatePortable;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Common;
