@@ -463,7 +463,7 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         byte[] result = new byte[] { 0x78, 0x78, 0x05, protocol, (byte)(serial >> 8), (byte)(serial & 0xFF), 0, 0, 0, 0 };
 
         // CRC is computed over bytes[2..6): length, protocol and serial, not the header "78 78" bytes
-        ushort crc = TMShared.CRCHelper.C32GetCRC16(result, 2, 4);
+        ushort crc = CRCHelper.C32GetCRC16(result, 2, 4);
         // High CRC byte first.
         result[6] = (byte)(crc >> 8);
         result[7] = (byte)(crc & 0xFF);

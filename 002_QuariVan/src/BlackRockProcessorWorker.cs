@@ -69,7 +69,7 @@ namespace QuariVan
 
         private void process(BlackRockIngressMessage item)
         {
-            var device = _deviceRepository.getOrAddDeviceIfAutoAdd(item.Imei, TMShared.EDeviceType.BlackRockIot);
+            var device = _deviceRepository.getOrAddDeviceIfAutoAdd(item.Imei, EDeviceType.BlackRock);
             // An unknown device that is not auto-added drops the message before it is parsed.
             if (device == null)
             {

@@ -103,7 +103,8 @@ namespace QuariVan
             // Only the header is parsed here; the protocol number decides queueing and acking.
             var processed = C32Processor.ProcessHeader(receivedData);
 
-            // Modem time requests (0x01) are processed inline, before the device lookup.
+            // Login messages (0x01) are processed inline, before the device lookup, to set the
+            // client's IMEI.
             if (processed.ProtocolNumber == 0x01)
             {
                 // Runs even if the device lookup below fails. The reply itself is sent by ack.
@@ -155,7 +156,7 @@ namespace QuariVan
 
         private void ack(C32ReceivedData args, C32ProcessedData processed)
         {
-            // Only time requests and 0x13 status packets get a reply.
+            // Only login (0x01) and 0x13 status packets get a reply.
             if (processed.ProtocolNumber != 0x01
                 && processed.ProtocolNumber != 0x13)
             {

@@ -43,7 +43,18 @@ public class C32Processor : TMProcessor
     }
 
 
-    private void processHeaderTail(C32ReceivedData data, C32ProcessedData processed)
+    /// <summary>
+    /// Reads only the header and tail (protocol, length, serial, CRC), so ingress can decide on
+    /// queueing and acking without decoding the content.
+    /// </summary>
+    public static C32ProcessedData ProcessHeader(C32ReceivedData data)
+    {
+        var processed = new C32ProcessedData();
+        processHeaderTail(data, processed);
+        return processed;
+    }
+
+    private static void processHeaderTail(C32ReceivedData data, C32ProcessedData processed)
     {
         processed.PacketLength = data.Data[2];
         processed.ProtocolNumber = data.Data[3];
@@ -204,7 +215,18 @@ public class C32Processor : TMProcessor
         processGpsInformation(data, processed);
         processLbsInformation(data, processed);
 
-        var terminalInformationContent = data.Data[31];
+        processTerminalStatus(data, processed, 31);
+    }
+
+    /// <summary>
+    /// Terminal information, voltage level, GSM signal and alarm/language, starting at idx: after
+    /// the GPS and LBS blocks in alarm data, right after the protocol byte in status information.
+    /// </summary>
+    private void processTerminalStatus(C32ReceivedData data, C32ProcessedData processed, int idx)
+    {
+        dynamic contentObject = processed.ContentObject;
+
+        var terminalInformationContent = data.Data[idx];
         contentObject.TerminalInfomationContent = terminalInformationContent;
 
         contentObject.IsOilAndElectricityDisconnected = (terminalInformationContent & 0b1000_0000) > 0;
@@ -218,14 +240,14 @@ public class C32Processor : TMProcessor
         contentObject.IsAccHigh = (terminalInformationContent & 0b0000_0010) > 0;
         contentObject.IsActivated = (terminalInformationContent & 0b0000_0001) > 0;
 
-        var voltageLevel = data.Data[32];
+        var voltageLevel = data.Data[idx + 1];
         contentObject.VoltageLevel = voltageLevel;
 
-        var gsmSignalStrength = data.Data[33];
+        var gsmSignalStrength = data.Data[idx + 2];
         contentObject.GsmSignalStrength = gsmSignalStrength;
 
         var alarmLanguageBytes = new byte[2];
-        Buffer.BlockCopy(data.Data, 34, alarmLanguageBytes, 0, 2);
+        Buffer.BlockCopy(data.Data, idx + 3, alarmLanguageBytes, 0, 2);
         Array.Reverse(alarmLanguageBytes);
         var alarmLanguage = BitConverter.ToUInt16(alarmLanguageBytes);
         contentObject.AlarmLanguage = alarmLanguage;
@@ -236,5 +258,6 @@ public class C32Processor : TMProcessor
         dynamic contentObject = new ExpandoObject();
         processed.ContentObject = contentObject;
 
+        processTerminalStatus(data, processed, 4);
     }
 }

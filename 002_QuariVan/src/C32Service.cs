@@ -150,9 +150,9 @@ namespace QuariVan
         private void processData(C32ReceivedData args, C32ProcessedData processed, Device device)
         {
             List<LocationReport> lrs = null;
-            // Only runtime information frames produce location reports; all other protocol numbers
+            // Only location data frames produce location reports; all other protocol numbers
             // go straight to outbound message handling.
-            if (processed.ProtocolNumber == C32ProtocolNumber.RUNTIME_INFORMATION)
+            if (processed.ProtocolNumber == C32Constants.PROTOCOL_LOCATION_DATA)
             {
                 lrs = processLocationData(args, processed, device);
             }
@@ -202,7 +202,7 @@ namespace QuariVan
             if (mr.Speed != null && mr.Speed > MIN_SPEED_FOR_MOVING)
             {
                 Console.WriteLine("Type Moving");
-                lr.Type = LocationReportType.Moving;
+                lr.Type = (int)LocationReportEnumType.Moving;
             }
             else
             {
@@ -211,12 +211,12 @@ namespace QuariVan
                 if (hasStartLocation(device.ID))
                 {
                     Console.WriteLine("Type Stopped");
-                    lr.Type = LocationReportType.Stopped;
+                    lr.Type = (int)LocationReportEnumType.Stopped;
                 }
                 else
                 {
                     Console.WriteLine("Type Parked");
-                    lr.Type = LocationReportType.Parked;
+                    lr.Type = (int)LocationReportEnumType.Parked;
                 }
             }
 
@@ -264,10 +264,10 @@ namespace QuariVan
         private void ack(C32ReceivedData args, C32ProcessedData processed, Device device)
         {
         
-            // Only login and time calibration frames get a reply; every other protocol is left
+            // Only login and status information frames get a reply; every other protocol is left
             // unacknowledged.
-            if (processed.ProtocolNumber != C32ProtocolNumber.Login
-                && processed.ProtocolNumber != C32ProtocolNumber.TIME_CALIBRATION)
+            if (processed.ProtocolNumber != C32Constants.PROTOCOL_LOGIN_MESSAGE
+                && processed.ProtocolNumber != C32Constants.PROTOCOL_STATUS_INFORMATION)
             {
                 return;
             }

@@ -7,12 +7,12 @@ namespace QuariVan
 {
     public class CanbusKD031Processor
     {
-        public DraleVik Process(byte[] data, PelvotraProcessedData processed)
+        public DraleVik Process(byte[] data, TramigoProcessedData processed)
         {
             return ProcessData(data, processed);
         }
 
-        public static PelvotraProcessedData ProcessData(byte[] data, PelvotraProcessedData processed)
+        public static TramigoProcessedData ProcessData(byte[] data, TramigoProcessedData processed)
         {
             byte[] bytes = data;
             int length = bytes.Length;
@@ -46,7 +46,7 @@ namespace QuariVan
             return processed;
         }
 
-        public static void processMessageHeader(byte[] bytes, PelvotraProcessedData processedData)
+        public static void processMessageHeader(byte[] bytes, TramigoProcessedData processedData)
         {
             // Multi-byte fields are big-endian on the wire. Swapping the two bytes before
             // BitConverter gives the right value on a little-endian host, e.g. bytes 0x00 0x10
@@ -68,7 +68,7 @@ namespace QuariVan
             processedData.ContentObject.MsgEncapsulation = MsgEncapsulation;
         }
 
-        public static void processMessage(byte[] bytes, PelvotraProcessedData processedData)
+        public static void processMessage(byte[] bytes, TramigoProcessedData processedData)
         {
             // Only ids 2, 16 and 22 get a body. Any other id keeps the header fields alone and has
             // no MsgClassID.
@@ -91,7 +91,7 @@ namespace QuariVan
             }
         }
 
-        public static void processUplinkVehicleCompatibilityData(byte[] bytes, PelvotraProcessedData processedData)
+        public static void processUplinkVehicleCompatibilityData(byte[] bytes, TramigoProcessedData processedData)
         {
             // Bytes 9 to 11 hold the vehicle type, sub-type and count. The vehicle fields start at
             // 12.
@@ -136,7 +136,7 @@ namespace QuariVan
             }
         }
 
-        public static void processUplinkHeartbeat(byte[] bytes, PelvotraProcessedData processedData)
+        public static void processUplinkHeartbeat(byte[] bytes, TramigoProcessedData processedData)
         {
             // The heartbeat body fixes bytes 9 to 13 before the data entries, which start at 14.
             if (bytes.Length < 14)
@@ -154,7 +154,7 @@ namespace QuariVan
             CanbusKD031Processor.processData(bytes, processedData);
         }
 
-        public static void processUplinkTransparentPassthrough(byte[] bytes, PelvotraProcessedData processedData)
+        public static void processUplinkTransparentPassthrough(byte[] bytes, TramigoProcessedData processedData)
         {
             if (bytes.Length < 12)
             {
@@ -242,7 +242,7 @@ namespace QuariVan
             }
         }
 
-        public static void processData(byte[] bytes, PelvotraProcessedData processedData)
+        public static void processData(byte[] bytes, TramigoProcessedData processedData)
         {
             int dataCount = processedData.ContentObject.DataCount;
             // DataCount comes from a single byte, so it ranges from 0 to 255. Zero adds no
@@ -350,7 +350,7 @@ namespace QuariVan
             processedData.ContentObject.CanbusData = canbusData;
         }
 
-        public static void processUnusedData(byte[] bytes, int offset, short dataId, int dataLength, PelvotraProcessedData processedData)
+        public static void processUnusedData(byte[] bytes, int offset, short dataId, int dataLength, TramigoProcessedData processedData)
         {
             //definition purpose
             if (!processedData.HasProperty<List<ExpandoObject>>("UnusedCanbusData"))

@@ -7,4 +7,5 @@ namespace QuariVan
     public delegate void OnGprsClientConnectionAccepted(object sender,object args);    
     public delegate void OnGprsClientReceivedData(object sender,TMClientReceivedData args);
     public delegate void OnGprsStarted(object sender);
+    public delegate void OnGprsClientDisconnected(object sender,object args);
 }

@@ -3,7 +3,7 @@ namespace QuariVan
     /// <summary>
     /// Base for processor results; Device is set only by subclasses.
     /// </summary>
-    public class DraleVik
+    public partial class DraleVik
     {
         protected EF.Device _device;
 

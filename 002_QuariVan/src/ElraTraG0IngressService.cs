@@ -14,22 +14,6 @@ using QuariVan.EFCache;
 namespace QuariVan
 {
     /// <summary>
-    /// Carries the raw bytes, remote endpoint and text of one message from the listener to the
-    /// worker.
-    /// </summary>
-    public sealed class ElraTraG0IngressMessage : IngressMessage
-    {
-        public ElraTraG0IngressMessage()
-        {
-        }
-
-        public ElraTraG0IngressMessage(byte[] data, string remoteEndPoint, string dataString)
-            : base(data, remoteEndPoint, dataString)
-        {
-        }
-    }
-
-    /// <summary>
     /// Listener that parses only headers. It acknowledges messages, auto-registers devices,
     /// publishes connection status, sends pending outbound commands and enqueues each message for
     /// full decoding in the worker.
@@ -137,7 +121,7 @@ namespace QuariVan
                     ack(receivedData, processed);
 
                     // Auto register device
-                    var device = _deviceRepository.getOrAddDeviceIfAutoAdd(processed.IMEI, EDeviceType.DTFC1);
+                    var device = _deviceRepository.getOrAddDeviceIfAutoAdd(processed.IMEI, EDeviceType.ElraTraG0);
                     if (device != null)
                     {
                         publishConnected(receivedData.Client, device);

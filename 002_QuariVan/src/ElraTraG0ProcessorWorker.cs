@@ -81,7 +81,7 @@ namespace QuariVan
 
             // Uses the same device type as the ingress listener's auto-registration, so both
             // resolve the same device.
-            var device = _deviceRepository.getOrAddDeviceIfAutoAdd(processed.IMEI, EDeviceType.DTFC1);
+            var device = _deviceRepository.getOrAddDeviceIfAutoAdd(processed.IMEI, EDeviceType.ElraTraG0);
             if (device == null)
             {
                 return;

@@ -93,7 +93,7 @@ namespace QuariVan
             _logger.Info($"{remoteEndPtStr} Received: {args.DataString} ");
 
             ElraTraG0ProcessedData processed = ElraTraG0Processor.ProcessData(args);
-            EF.Device device = _deviceRepository.getOrAddDeviceIfAutoAdd(processed.IMEI, TMShared.EDeviceType.CTKG0);
+            EF.Device device = _deviceRepository.getOrAddDeviceIfAutoAdd(processed.IMEI, EDeviceType.ElraTraG0);
 
             // The heartbeat is acknowledged before the device lookup, so a device that is unknown
             // and not auto-added still gets its reply.

@@ -30,9 +30,10 @@ namespace QuariVan
 
         private const string MODEM_IMEI = "#OBDConnector#";
 
-        public ElraTraService(IConfiguration config, ITripReportCheckService tripReportCheckService, IDeviceRepository deviceRepository, IPublishConnectionStatus publishConnectionStatus) : base(config)
+        public ElraTraService(IConfiguration config, ITripReportCheckService tripReportCheckService, IDeviceRepository deviceRepository, IPublishConnectionStatus publishConnectionStatus, ICache cache) : base(config)
         {
             _deviceRepository = deviceRepository;
+            _localCache = cache;
             _config = config;
             _mq = new MQ(config);
             _tripReportCheckService = tripReportCheckService;

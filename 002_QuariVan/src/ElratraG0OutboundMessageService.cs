@@ -8,10 +8,12 @@ public class ElratraG0OutboundMessageService : OutboundMessagePollingService
     const string KEY_FCT_FORCE_DEFAULT_SETTINGS = "FCT_FORCE_DEFAULT_SETTINGS_{0}"; //device id
     const int FCT_FORCE_DEFAULT_SETTINGS_TIMEOUT_MIN = -60; //force settings every hour
     ICache _cache;
+    bool _forceDefaultSettings;
 
-    public ElratraG0OutboundMessageService(ICache cache, IMQ mq, NLog.ILogger logger, IOutboundMessageRepository outboundMessageRepository) : base(mq, logger, outboundMessageRepository, null)
+    public ElratraG0OutboundMessageService(ICache cache, IMQ mq, NLog.ILogger logger, IOutboundMessageRepository outboundMessageRepository, bool forceDefaultSettings) : base(mq, logger, outboundMessageRepository, null)
     {
         _cache = cache;
+        _forceDefaultSettings = forceDefaultSettings;
     }
 
     /// <summary>
@@ -25,7 +27,10 @@ public class ElratraG0OutboundMessageService : OutboundMessagePollingService
         base.process( cancmd );
 
         //SFCT settings command doesn't need to be queued, will be processed on the fly
-        sendForceDefaultSettings( cancmd );
+        if (_forceDefaultSettings)
+        {
+            sendForceDefaultSettings( cancmd );
+        }
     }
 
     /// <summary>

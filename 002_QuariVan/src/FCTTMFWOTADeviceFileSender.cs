@@ -14,14 +14,14 @@ namespace QuariVan
         private ITMClient _tmClient;
         private string _deviceIdentifier;
         private int _index;
-        private IPelvotraFwFile _pelvotraFwFile;
+        private ITramigoFwFile _pelvotraFwFile;
         private int _nextIndex;
         private DeviceFwOtaStatus _status;
         private NLog.ILogger _logger;
         private object _indexLock = new object();
         private DateTime _lastActivityTimestamp;
 
-        public FCTTMFWOTADeviceFileSender(ITMClient tmClient, IPelvotraFwFile pelvotraFwFile, ILoggerFactory _loggerFactory, string deviceIdentifier)
+        public FCTTMFWOTADeviceFileSender(ITMClient tmClient, ITramigoFwFile pelvotraFwFile, ILoggerFactory _loggerFactory, string deviceIdentifier)
         {
             _tmClient = tmClient;
             _deviceIdentifier = deviceIdentifier;

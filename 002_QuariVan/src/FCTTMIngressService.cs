@@ -50,7 +50,7 @@ public class FCTTMIngressService : TfpIngressService
         IControlCenterRepository controlCenterRepository,
         IOutboundMessageServiceFactory outboundMessageServiceFactory,
         IModemRepository modemRepository,
-        IPelvotraFwOtaManager pelvotraFwOtaManager,
+        ITramigoFwOtaManager pelvotraFwOtaManager,
         IPublishConnectionStatus publishConnectionStatus,
         INemoPortSwitchService nemoPortSwitchService,
         IIngressQueueFactory ingressQueueFactory,
@@ -75,7 +75,7 @@ public class FCTTMIngressService : TfpIngressService
     internal override FCTTMProcessorWorker CreateProcessorWorker(IConfiguration config)
     {
         return new FCTTMProcessorWorker(config, _locationReportRepository, _localCache,
-            _deviceRepository, null!, _controlCenterRepository, _pelvotraFwOtaManager, _mq, _logger);
+            _deviceRepository, null!, _controlCenterRepository, _tramigoFwOtaManager, _mq, _logger);
     }
 
 

@@ -93,6 +93,27 @@ namespace QuariVan
         /// </summary>
         public bool IsPoweredOnEvent(TMClientReceivedData data)
         {
+            return anyMessage(data, "Powered-on", (type, message) => type == 4 && isInput1On(message));
+        }
+
+        /// <summary>
+        /// True when the packet holds an extended message that the extended parser reads as a
+        /// firmware OTA report (a 5-byte payload starting with 0). Never throws, like
+        /// IsPoweredOnEvent.
+        /// </summary>
+        public bool IsFwOtaEvent(TMClientReceivedData data)
+        {
+            return anyMessage(data, "FW-OTA", (type, message) =>
+            {
+                if (type != 7) return false;
+                FCTDraleVik extended = new FCTDraleVik();
+                processExtendedMessage(message, extended);
+                return extended.HasProperty<bool>("IsFwOta");
+            });
+        }
+
+        private bool anyMessage(TMClientReceivedData data, string probeName, Func<byte, byte[], bool> match)
+        {
             try
             {
                 byte[] body = new FCTTMReceivedData(data).Body;
@@ -104,13 +125,13 @@ namespace QuariVan
                     if (message == null)
                         break;
                     pos += message.Length;
-                    if (type == 4 && isInput1On(message))
+                    if (match(type, message))
                         return true;
                 }
             }
             catch (Exception ex)
             {
-                _logger.Warn($"Powered-on probe failed, ignoring: {ex.Message}");
+                _logger.Warn($"{probeName} probe failed, ignoring: {ex.Message}");
             }
             return false;
         }

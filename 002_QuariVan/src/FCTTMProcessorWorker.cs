@@ -170,7 +170,7 @@ namespace QuariVan
         /// status, analog, accessory, extended and console builders do not set MainReportCore
         /// themselves.
         /// </summary>
-        private List<LocationReport> saveMessages(QuariVan.EF.Device device, FCTDraleVik[] messages, FCTTMReceivedData received)
+        internal List<LocationReport> saveMessages(QuariVan.EF.Device device, FCTDraleVik[] messages, FCTTMReceivedData received)
         {
             var savedReports = new List<LocationReport>();
             foreach (var message in messages)

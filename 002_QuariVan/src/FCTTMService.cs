@@ -50,7 +50,7 @@ namespace QuariVan
         protected virtual string ListenPortConfigKey => "ListenPortFCTTM";
         protected virtual string ServiceDisplayName => "FCTTM";
         protected virtual string ModemImei => MODEM_IMEI;
-        protected virtual TMShared.EDeviceType DeviceType => TMShared.EDeviceType.FCT;
+        protected virtual EDeviceType DeviceType => EDeviceType.FCT;
         protected virtual ITMServer CreateServer() => _tmServerFactory.getServer(_config, this);
         protected virtual string OutboundQueueConfigKey => "mq_outbound_queue_fcttm";
 
@@ -62,6 +62,7 @@ namespace QuariVan
             INemoPortSwitchService nemoPortSwitchService, IDeviceConnectionRegistry connectionRegistry = null, IDeviceRepositoryFactory deviceRepositoryFactory = null) : base(config)
         {
             _connectionRegistry = connectionRegistry;
+            _logger = loggerFactory.getLogger(this);
             _processor = new FCTTMProcessor(_logger);
             _publishConnectionStatus = publishConnectionStatus;
             // A repository factory, when supplied, takes precedence over the directly injected
@@ -100,7 +101,7 @@ namespace QuariVan
         // Device is repository-resolved; the connection is registered by IMEI.
         // Send closes over the received packet so a queued command goes out
         // over the live socket.
-        private void registerConnection(EF.Device device, TMShared.ITMClient client, FCTTMReceivedData received)
+        private void registerConnection(EF.Device device, ITMClient client, FCTTMReceivedData received)
         {
             // Without a registry, an identified device or a client there is nothing to route to,
             // so registration is skipped.
@@ -170,7 +171,7 @@ namespace QuariVan
             _defaultDeviceTimezone = _config["DefaultDeviceTimezone"] ?? "Etc/UTC";
 
             var port = _config[ListenPortConfigKey];
-            _modemRepository.checkModemExists(ModemImei, port, isWhiteListConnectorModem: false);
+            _modemRepository.checkModemExists(ModemImei, port, false);
 
             // The logger is replaced here with one from the factory; the processor and worker keep
             // the logger they received in the constructor.

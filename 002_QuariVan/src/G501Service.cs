@@ -44,6 +44,7 @@ namespace QuariVan
         public Task StartAsync(CancellationToken cancellationToken)
         {
             _logger = _loggerFactory.getLogger(this);
+            _processor.setLogger(_logger);
             _server = _tmServerFactory.getServer(_config, this);
             _server.GprsStarted += GprsStarted;
             _server.GprsClientConnectionAccepted += GprsClientConnectionAccepted;

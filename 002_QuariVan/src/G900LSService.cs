@@ -120,7 +120,7 @@ namespace QuariVan
             {
                 string imei = processed.Get<string>("TerminalId");
                 received.Client.IMEI = imei;
-                var device = _deviceRepository.getOrAddDeviceIfAutoAdd(imei, TMShared.EDeviceType.G900LS);
+                var device = _deviceRepository.getOrAddDeviceIfAutoAdd(imei, EDeviceType.G900LS);
                 if (device != null)
                 {
                     received.Client.Device = device;

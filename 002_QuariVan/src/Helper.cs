@@ -592,7 +592,7 @@ namespace QuariVan
             return text.Count(s => s == ',');
         }
 
-        public static string getFormattedImei(string imei, TMShared.EDeviceType deviceType)
+        public static string getFormattedImei(string imei, EDeviceType deviceType)
         {
             // Tramigo IMEIs keep only the last 8 digits, and all short IMEIs are left-padded to 8
             // with zeros.
@@ -604,15 +604,15 @@ namespace QuariVan
             return retStr;
         }
 
-        public static bool isTramigoDevice(TMShared.EDeviceType deviceType)
+        public static bool isTramigoDevice(EDeviceType deviceType)
         {
-            return deviceType == TMShared.EDeviceType.TRAMIGO_TK05 ||
-                    deviceType == TMShared.EDeviceType.TRAMIGO_T37 ||
-                    deviceType == TMShared.EDeviceType.TRAMIGO_T22_T55 ||
-                    deviceType == TMShared.EDeviceType.TRAMIGO_OBD_OLD ||
-                    deviceType == TMShared.EDeviceType.TRAMIGO_T22_T55_CANBUS ||
-                    deviceType == TMShared.EDeviceType.TRAMIGO_TK233_CANBUS ||
-                    deviceType == TMShared.EDeviceType.TRAMIGO_TK05_CANBUS;
+            return deviceType == EDeviceType.TRAMIGO_TK05 ||
+                    deviceType == EDeviceType.TRAMIGO_T37 ||
+                    deviceType == EDeviceType.TRAMIGO_T22_T55 ||
+                    deviceType == EDeviceType.TRAMIGO_OBD_OLD ||
+                    deviceType == EDeviceType.TRAMIGO_T22_T55_CANBUS ||
+                    deviceType == EDeviceType.TRAMIGO_TK233_CANBUS ||
+                    deviceType == EDeviceType.TRAMIGO_TK05_CANBUS;
         }
 
         public static bool HasNulBytes(byte[] input)

@@ -17,5 +17,11 @@ namespace QuariVan
         void Delete(string filePath);
 
         string Combine(string path1, string path2);
+
+        bool ZipEntryExists(string zipPath, string entryName);
+
+        byte[] ReadZipEntry(string zipPath, string entryName);
+
+        Dictionary<string, string> ZipEntryInfo(string zipPath, string entryName);
     }
 }

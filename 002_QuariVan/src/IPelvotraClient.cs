@@ -1,9 +1,9 @@
 namespace QuariVan
 {
     /// <summary>
-    /// Interface for PelvotraClient to enable testing with mocks
+    /// Interface for TramigoClient to enable testing with mocks
     /// </summary>
-    public interface IPelvotraClient
+    public interface ITramigoClient
     {
         /// <summary>
         /// IsBinaryMode can be set from outside; IncompleteData is read-only.

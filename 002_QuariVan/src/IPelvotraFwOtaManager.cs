@@ -1,6 +1,6 @@
 namespace QuariVan
 {
-    public interface IPelvotraFwOtaManager
+    public interface ITramigoFwOtaManager
     {
         /// <summary>
         /// Mode is checked either by remote endpoint or by device identifier; SetIndex uses the

@@ -161,7 +161,7 @@ namespace QuariVan
                 {
                     string imei = processed.Get<string>("TerminalId");
                     received.Client.IMEI = imei;
-                    var device = _deviceRepository.getOrAddDeviceIfAutoAdd(imei, EDeviceType.LC7xxS);
+                    var device = _deviceRepository.getOrAddDeviceIfAutoAdd(imei, EDeviceType.Jimi);
                     received.Client.Device = device;
                     publishConnected(received.Client, device);
                 }

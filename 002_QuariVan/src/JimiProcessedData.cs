@@ -1,10 +1,20 @@
 namespace QuariVan
 {
     /// <summary>
-    /// Carries no fields of its own; only its DraleVik base is used.
+    /// Typed views of the content fields the Jimi processors set; callers read them by name
+    /// through the DraleVik base.
     /// </summary>
     public class JimiProcessedData : DraleVik
     {
+        public byte Alarm => Get<byte>(nameof(Alarm));
+        public DateTime LocalDateTime => Get<DateTime>(nameof(LocalDateTime));
+        public bool GpsHasPositioned => Get<bool>(nameof(GpsHasPositioned));
+        public double Latitude => Get<double>(nameof(Latitude));
+        public double Longitude => Get<double>(nameof(Longitude));
+        public byte Speed => Get<byte>(nameof(Speed));
+        public int Course => Get<int>(nameof(Course));
+        public byte VoltageLevel => Get<byte>(nameof(VoltageLevel));
+        public bool AccOn => Get<bool>(nameof(AccOn));
 
 
         public JimiProcessedData()

@@ -96,12 +96,12 @@ namespace QuariVan
             if (item.IsG900LS)
             {
                 received = new G900LSReceivedData(null, item.Data);
-                processed = _g900lsProcessor.Process((G900LSReceivedData)received);
+                processed = (JimiProcessedData)_g900lsProcessor.Process((G900LSReceivedData)received);
             }
             else
             {
                 received = new JimiReceivedData(null, item.Data);
-                processed = _processor.Process(received);
+                processed = (JimiProcessedData)_processor.Process(received);
             }
 
             // The device is registered with the trip service on every message, including ones that

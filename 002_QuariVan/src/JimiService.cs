@@ -21,7 +21,7 @@ namespace QuariVan
         private readonly ICache _cache;
         private ITMServer _server;
         private readonly ITMServerFactory _tmServerFactory;
-        private readonly TMShared.ILoggerFactory _loggerFactory;
+        private readonly ILoggerFactory _loggerFactory;
         private readonly IModemRepository _modemRepository;
         private readonly IDeviceRepository _deviceRepository;
         private readonly IOutboundMessageService _outboundMessageService;
@@ -41,7 +41,7 @@ namespace QuariVan
         public JimiService(Microsoft.Extensions.Configuration.IConfiguration config,
                             ICache cache,
             ITMServerFactory tmServerFactory,
-                            TMShared.ILoggerFactory loggerFactory,
+                            ILoggerFactory loggerFactory,
                             IModemRepository modemRepository,
                             IDeviceRepository deviceRepository,
                             IOutboundMessageServiceFactory outboundMessageServiceFactory,

@@ -41,7 +41,7 @@ namespace QuariVan
             IControlCenterRepository controlCenterRepository,
             IOutboundMessageServiceFactory outboundMessageServiceFactory,
             IModemRepository modemRepository,
-            IPelvotraFwOtaManager pelvotraFwOtaManager,
+            ITramigoFwOtaManager pelvotraFwOtaManager,
             IPublishConnectionStatus publishConnectionStatus,
             INemoAidService aidService,
             IIngressQueueFactory ingressQueueFactory,
@@ -61,7 +61,7 @@ namespace QuariVan
         internal override FCTTMProcessorWorker CreateProcessorWorker(IConfiguration config)
             => new NemoProcessorWorker(config, _locationReportRepository, _localCache, _deviceRepository,
                                         tripReportCheckService: null, _controlCenterRepository,
-                                        _pelvotraFwOtaManager, _mq, _logger, _publishConnectionStatus);
+                                        _tramigoFwOtaManager, _mq, _logger, _publishConnectionStatus);
 
         /// <summary>
         /// Called for every received packet, and only a powered-on event triggers the startup aid.

@@ -25,7 +25,7 @@ namespace QuariVan
                                     ICache localCache, IDeviceRepository deviceRepository,
                                     ITripReportCheckService? tripReportCheckService,
                                     IControlCenterRepository controlCenterRepository,
-                                    IPelvotraFwOtaManager pelvotraFwOtaManager,
+                                    ITramigoFwOtaManager pelvotraFwOtaManager,
                                     IMQ? mq, NLog.ILogger logger,
                                     IPublishConnectionStatus? publishConnectionStatus = null)
             : base(config, locationReportRepository, localCache, deviceRepository,

@@ -15,7 +15,7 @@ namespace QuariVan
         private readonly INemoAidService _aidService;
 
         public NemoService(Microsoft.Extensions.Configuration.IConfiguration config,
-            TMShared.ILoggerFactory loggerFactory,
+            ILoggerFactory loggerFactory,
             ITMServerFactory tmServerFactory,
             QuariVan.EFCache.ICache cache,
             IDeviceRepository deviceRepository,
@@ -26,7 +26,7 @@ namespace QuariVan
             IModemRepository modemRepository,
             IIgnitionPeriodService ignitionPeriodService,
             IControlCenterRepository controlCenterRepository,
-            IPelvotraFwOtaManager pelvotraFwOtaManager,
+            ITramigoFwOtaManager pelvotraFwOtaManager,
             IPublishConnectionStatus publishConnectionStatus,
             INemoPortSwitchService nemoPortSwitchService,
             INemoAidService aidService,
@@ -98,7 +98,7 @@ namespace QuariVan
             // service publishes in onReportsProcessed instead, so each power-on is published once.
             return new NemoProcessorWorker(config, _locationReportRepository, _localCache,
                 _deviceRepository, _tripReportCheckService, _controlCenterRepository,
-                _pelvotraFwOtaManager, _mq, _logger, null);
+                _tramigoFwOtaManager, _mq, _logger, null);
         }
 
         protected override FCTTMOutboundMessageCommand createOutboundMessageCommand(Device device, FCTTMReceivedData args)

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
 
 using QuariVan;
 using QuariVan.EF;
@@ -20,7 +21,7 @@ namespace QuariVan
         private readonly NemoProcessorWorker _worker;
         private NLog.ILogger _logger = null!;
 
-        public NemoWorkerService(IConfiguration config, ILoggerFactory loggerFactory, IDeviceRepositoryFactory deviceRepositoryFactory, ILocationReportRepository locationReportRepository, ICache cache, IMQ? mq, IControlCenterRepository controlCenterRepository, IPelvotraFwOtaManager pelvotraFwOtaManager, ITripReportCheckServiceFactory tripReportCheckServiceFactory, IPublishConnectionStatus publishConnectionStatus, IIngressQueueFactory ingressQueueFactory)
+        public NemoWorkerService(IConfiguration config, ILoggerFactory loggerFactory, IDeviceRepositoryFactory deviceRepositoryFactory, ILocationReportRepository locationReportRepository, ICache cache, IMQ? mq, IControlCenterRepository controlCenterRepository, ITramigoFwOtaManager pelvotraFwOtaManager, ITripReportCheckServiceFactory tripReportCheckServiceFactory, IPublishConnectionStatus publishConnectionStatus, IIngressQueueFactory ingressQueueFactory)
         {
             _loggerFactory = loggerFactory;
             // The logger is fetched here because the worker needs one at construction. StartAsync

@@ -7,7 +7,7 @@ using NLog;
 
 namespace QuariVan
 {
-    class PelvotraFwFile
+    class TramigoFwFile : ITramigoFwFile
     {
         private const int SIZE_DATA_SOH = 128;
         private const int SIZE_DATA_STX = 1024;
@@ -33,7 +33,7 @@ namespace QuariVan
 
         public readonly byte[] EOT_PACKET = new byte[] { EOT };
         #endregion  class constants
-        public PelvotraFwFile(string filePath)
+        public TramigoFwFile(string filePath)
         {
             _filePath = filePath;
             _fileInfo = FileHelper.GetFirstFileInfo(filePath, "*.fw");
@@ -48,6 +48,17 @@ namespace QuariVan
         {
             return _sendList[index];
         }
+
+        public byte[] GetPacketAtIndex(int index)
+        {
+            return GetPacket(index);
+        }
+
+        /// <summary>
+        /// Through the interface the size counts every packet to send: the file details packet,
+        /// the data packets and the EOT packet.
+        /// </summary>
+        int ITramigoFwFile.PacketSize { get { return _sendList.Count; } }
 
         private void initPacketList()
         {

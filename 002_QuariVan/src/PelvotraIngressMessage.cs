@@ -5,10 +5,10 @@ namespace QuariVan
     /// <summary>
     /// Adds nothing to IngressMessage; both constructors just hand off to it.
     /// </summary>
-    public sealed class PelvotraIngressMessage : IngressMessage
+    public sealed class TramigoIngressMessage : IngressMessage
     {
-        public PelvotraIngressMessage() { }
+        public TramigoIngressMessage() { }
 
-        public PelvotraIngressMessage(byte[] data, string remoteEndPoint, string dataString) : base(data, remoteEndPoint, dataString) { }
+        public TramigoIngressMessage(byte[] data, string remoteEndPoint, string dataString) : base(data, remoteEndPoint, dataString) { }
     }
 }

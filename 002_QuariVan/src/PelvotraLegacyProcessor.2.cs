@@ -4,14 +4,14 @@ using System.Dynamic;
 
 namespace QuariVan
 {
-    public partial class PelvotraLegacyProcessor : PelvotraProcessor
+    public partial class TramigoLegacyProcessor : TramigoProcessor
     {
         /// <summary>
         /// Parses an ignition-off report, trying the ignition-off pattern, then the generic analog
         /// pattern, then the no-coordinate pattern; the body and Type are set on dest even when all
         /// three fail.
         /// </summary>
-        static bool processLegacyIgnitionOff(byte[] bytes, PelvotraProcessedData dest)
+        static bool processLegacyIgnitionOff(byte[] bytes, TramigoProcessedData dest)
         {
             dynamic legacyBody = new ExpandoObject();
             bool success = false;
@@ -54,7 +54,7 @@ namespace QuariVan
             return success;
         }
 
-        private static void processLegacyIgnitionOn(byte[] bytes, PelvotraProcessedData dest, EReportType type)
+        private static void processLegacyIgnitionOn(byte[] bytes, TramigoProcessedData dest, EReportType type)
         {
             processLegacyMainReport(bytes, dest, type);
             processDriverInfo(bytes, dest);

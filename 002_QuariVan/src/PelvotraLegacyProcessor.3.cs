@@ -10,7 +10,7 @@ using NLog;
 namespace QuariVan
 {
     /// <summary>
-    /// Pelvotra legacy processing
+    /// Tramigo legacy processing
     /// 
     /// Current known Legacy report types:
     /// 
@@ -27,14 +27,14 @@ namespace QuariVan
     ///     Time changed
     ///     Geozone
     /// </summary>
-    public partial class PelvotraLegacyProcessor : PelvotraProcessor
+    public partial class TramigoLegacyProcessor : TramigoProcessor
     {
         /// <summary>
         /// Tries the generic report pattern first, then the analog pattern, then the no-coordinate
         /// fallback; the first that matches fills the content. Type is set even when nothing
         /// matched.
         /// </summary>
-        private static bool processLegacyAccelDecelReport(byte[] bytes, PelvotraProcessedData dest, EReportType type)
+        private static bool processLegacyAccelDecelReport(byte[] bytes, TramigoProcessedData dest, EReportType type)
         {
             dynamic content = new ExpandoObject();
             bool success = false;
@@ -81,7 +81,7 @@ namespace QuariVan
         /// Zone reports only try the generic pattern and the no-coordinate fallback, not the analog
         /// pattern.
         /// </summary>
-        private static bool processZoneReport(byte[] bytes, PelvotraProcessedData dest)
+        private static bool processZoneReport(byte[] bytes, TramigoProcessedData dest)
         {
             dynamic content = new ExpandoObject();
             bool success = false;

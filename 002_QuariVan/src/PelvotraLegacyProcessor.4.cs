@@ -6,16 +6,16 @@ using System.Text.RegularExpressions;
 
 namespace QuariVan
 {
-    public partial class PelvotraLegacyProcessor: PelvotraProcessor {
+    public partial class TramigoLegacyProcessor: TramigoProcessor {
         
-        private static void processLegacyIdleEndReport(byte[] bytes, PelvotraProcessedData dest)
+        private static void processLegacyIdleEndReport(byte[] bytes, TramigoProcessedData dest)
         {
             dynamic _destContent = new ExpandoObject();
             // Success is not checked, so a failed match still fills every field from empty group
             // values.
             var m = _rgxIdleEndReport.Match(dest.PayloadString);
             getMainReportCommonFields(_destContent, m);
-            _destContent.Type = (int) PelvotraProcessedReportType.DurationOsSummaryReport;
+            _destContent.Type = (int) TramigoProcessedReportType.DurationOsSummaryReport;
             
             var idleOrStopEnd = "";
             // The space added here is removed again by the Trim on the combined string, so a
@@ -38,7 +38,7 @@ namespace QuariVan
             dest.ContentObject = _destContent;
         }
         
-        private static void processLegacyTripStartReport(byte[] bytes, PelvotraProcessedData dest)
+        private static void processLegacyTripStartReport(byte[] bytes, TramigoProcessedData dest)
         {
             dynamic _destContent = new ExpandoObject();
             var m = _rgxTripStartReport.Match(dest.PayloadString);
@@ -54,11 +54,11 @@ namespace QuariVan
                 doMatchNoCoord(bytes, dest, _destContent);
             }
             // Type is set whichever pattern matched, or if none did.
-            _destContent.Type = (int) PelvotraProcessedReportType.LegacyTripStartOrWithAnalog;
+            _destContent.Type = (int) TramigoProcessedReportType.LegacyTripStartOrWithAnalog;
             dest.ContentObject = _destContent;
         }
         
-        private static bool doMatchNoCoord(byte[] bytes, PelvotraProcessedData dest, dynamic c)
+        private static bool doMatchNoCoord(byte[] bytes, TramigoProcessedData dest, dynamic c)
         {
             var m = _rgxNoCoordReport.Match(dest.PayloadString);
             if (m.Success)
@@ -69,7 +69,7 @@ namespace QuariVan
             return false;
         }
         
-        private static bool doMatchGenericAnalog(byte[] bytes, PelvotraProcessedData dest, dynamic c, out Match? m)
+        private static bool doMatchGenericAnalog(byte[] bytes, TramigoProcessedData dest, dynamic c, out Match? m)
         {
             // On failure m still holds the failed Match, not null.
             m = _rgxGenericReportWithAnalog.Match(dest.PayloadString);

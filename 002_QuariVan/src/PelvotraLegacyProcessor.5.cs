@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace QuariVan
 {
-    public partial class PelvotraLegacyProcessor : PelvotraProcessor
+    public partial class TramigoLegacyProcessor : TramigoProcessor
     {
         /// <summary>
         /// Fills c from a parsed report match; a field whose groups are empty keeps its prior
@@ -19,7 +19,7 @@ namespace QuariVan
             if (!String.IsNullOrEmpty(m.Groups["TStmp"].Value))
             {
                 c.TimestampStr = m.Groups["TStmp"].ToString();
-                c.Timestamp = Helper.GetPelvotraTimestampFix(c.TimestampStr);
+                c.Timestamp = Helper.GetTramigoTimestampFix(c.TimestampStr);
             }
 
             if ((!string.IsNullOrEmpty(m.Groups["Dist"].Value)) && (!string.IsNullOrEmpty(m.Groups["DistUnit"].Value)) && (!string.IsNullOrEmpty(m.Groups["Bearing"].Value)))

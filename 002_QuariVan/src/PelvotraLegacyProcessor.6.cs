@@ -8,9 +8,9 @@ using System.Globalization;
 
 namespace QuariVan
 {
-    public partial class PelvotraLegacyProcessor : PelvotraProcessor
+    public partial class TramigoLegacyProcessor : TramigoProcessor
     {
-        private static void getInfoCoordinates(byte[] bytes, PelvotraProcessedData dest, dynamic c)
+        private static void getInfoCoordinates(byte[] bytes, TramigoProcessedData dest, dynamic c)
         {
             string[] tokens = dest.PayloadString.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -47,7 +47,7 @@ namespace QuariVan
         }
 
 
-        private static void getInfoDriverDetails(byte[] bytes, PelvotraProcessedData dest, dynamic c, Match m)
+        private static void getInfoDriverDetails(byte[] bytes, TramigoProcessedData dest, dynamic c, Match m)
         {
             // Groups[name] never returns null for a missing name; it returns an unsuccessful group
             // with an empty Value. This check therefore never exits, and a missing group gives
@@ -73,7 +73,7 @@ namespace QuariVan
             }
         }
 
-        private static void getTripDriverDetails(byte[] bytes, PelvotraProcessedData dest, dynamic c, Match m)
+        private static void getTripDriverDetails(byte[] bytes, TramigoProcessedData dest, dynamic c, Match m)
         {
             if (m.Groups["DriverInfo"] != null)
             {
@@ -310,7 +310,7 @@ namespace QuariVan
         public static byte[] GetAck(byte[] data)
         {
             //take packet out
-            PelvotraProcessedData procData = new PelvotraProcessedData();
+            TramigoProcessedData procData = new TramigoProcessedData();
 
             // The header fills the sequence number and payload that the acknowledgement needs.
             ProcessHeader(data, procData);
@@ -336,12 +336,12 @@ namespace QuariVan
             return ack;
         }
 
-        public static byte[] GetAckSequence(PelvotraProcessedData processed)
+        public static byte[] GetAckSequence(TramigoProcessedData processed)
         {
             return Helper.StringToBytes("gprs,ack," + processed.SequenceNumber.ToString());
         }
 
-        public static byte[] GetAckPing(PelvotraProcessedData processed)
+        public static byte[] GetAckPing(TramigoProcessedData processed)
         {
             return Helper.StringToBytes("gprs,ack,ping");
         }

@@ -18,7 +18,7 @@ using System.Web;
 
 namespace QuariVan;
 
-public partial class PelvotraLegacyProcessor : PelvotraProcessor
+public partial class TramigoLegacyProcessor : TramigoProcessor
 {
     /// <summary>
     /// The DRIVER_NAME_LITERAL token is a placeholder. It is replaced with "driver" when

@@ -4,13 +4,13 @@ using System.Text.RegularExpressions;
 
 namespace QuariVan
 {
-	public partial class PelvotraLegacyProcessor : PelvotraProcessor 
+	public partial class TramigoLegacyProcessor : TramigoProcessor 
 	{
 		/// <summary>
 		/// Tries the layouts in a fixed order and stops at the first match; returns false when none
 		/// matched, but dest.ContentObject is still set with Type.
 		/// </summary>
-		static bool processDisableOnReport(byte[] bytes, PelvotraProcessedData dest, EReportType type)
+		static bool processDisableOnReport(byte[] bytes, TramigoProcessedData dest, EReportType type)
 		{
 			dynamic content = new ExpandoObject();
 			bool handled = false;

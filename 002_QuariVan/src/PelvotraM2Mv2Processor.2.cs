@@ -3,13 +3,13 @@ using NodaTime;
 
 namespace QuariVan
 {
-    public partial class PelvotraM2Mv2Processor : PelvotraProcessor
+    public partial class TramigoM2Mv2Processor : TramigoProcessor
     {
         /// <summary>
         /// Reads a fixed layout in host byte order: at least 41 bytes (offsets 0 to 40) must be
         /// present, or the reads throw.
         /// </summary>
-        public static void processBasicReport(byte[] payload, PelvotraProcessedData dest)
+        public static void processBasicReport(byte[] payload, TramigoProcessedData dest)
         {
             int msgId = payload[0];                                                                 // msg_id
 			dest.ContentObject.MsgId = msgId;

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace QuariVan
 {
-    public class PelvotraM2Mv2Processor : PelvotraProcessor
+    public partial class TramigoM2Mv2Processor : TramigoProcessor
     {
         /*
      * extended report format
@@ -33,7 +33,7 @@ namespace QuariVan
      * bit 4 - output 1 - on/off (1/0)
      * bit 5 - output 2 - on/off (1/0)
      */
-        public static void processExtendedReport(byte[] bytes, PelvotraProcessedData dest)
+        public static void processExtendedReport(byte[] bytes, TramigoProcessedData dest)
         {
             var hardwareType = bytes[0];
             // handle index 1,2 separately on 16bitInt

@@ -8,7 +8,7 @@ using static System.BitConverter;
 
 namespace QuariVan
 {
-    public partial class PelvotraM2Mv2Processor : PelvotraProcessor
+    public partial class TramigoM2Mv2Processor : TramigoProcessor
     {
         /// <summary>
         /// Header layout: each offset equals the previous offset plus its size, giving 1+2+2+2+4+4
@@ -176,7 +176,7 @@ namespace QuariVan
         /// <summary>
         /// Static, so it can be called without an instance.
         /// </summary>
-        public static PelvotraProcessedData ProcessData(TMClientReceivedData data)
+        public static TramigoProcessedData ProcessData(TMClientReceivedData data)
         {
             byte[] receivedBytes = data.Data;
             // Anything shorter than the 15-byte header gives no result, so processHeader can read
@@ -186,7 +186,7 @@ namespace QuariVan
                 return null;
             }
             dynamic newContentObj = new ExpandoObject();
-            PelvotraProcessedData pelvotraData = new PelvotraProcessedData();
+            TramigoProcessedData pelvotraData = new TramigoProcessedData();
             pelvotraData.ContentObject = (ExpandoObject)newContentObj;
             // The header is parsed before any report, so report handlers can rely on SenderID and
             // UtcTimestamp already being set.
@@ -232,7 +232,7 @@ namespace QuariVan
             return pelvotraData;
         }
 
-        public static void processHeader(byte[] bytes, PelvotraProcessedData dest)
+        public static void processHeader(byte[] bytes, TramigoProcessedData dest)
         {
             dest.HeaderBytes = new byte[HEADER_SIZE];
             Buffer.BlockCopy(bytes, 0, dest.HeaderBytes, 0, HEADER_SIZE);
@@ -274,7 +274,7 @@ namespace QuariVan
             dest.ContentObject.UtcTimestamp = utcDate;
         }
 
-        public static void processContent(byte[] bytes, PelvotraProcessedData dest)
+        public static void processContent(byte[] bytes, TramigoProcessedData dest)
         {
             // The first byte of every report is its type. An unknown type runs no handler, but the
             // HeaderString step still runs.
@@ -323,7 +323,7 @@ namespace QuariVan
                     {
                         // Such texts are parsed again by the legacy processor. Its Info_Details
                         // property is then removed so the console handler's output is kept.
-                        PelvotraLegacyProcessor.ProcessLegacyContent(bytes, dest);
+                        TramigoLegacyProcessor.ProcessLegacyContent(bytes, dest);
                         dest.RemoveProperty("Info_Details");
                     }
                 }

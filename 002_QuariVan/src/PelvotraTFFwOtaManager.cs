@@ -12,7 +12,7 @@ namespace QuariVan
 
     A WELDAZO FW OTA manager handles more than one XFWOTADeviceFileSender sessions [TAG:FWOTA_MANAGER_HANDLE_MORE_THAN_ONE]
     */
-    public class PelvotraTFFwOtaManager : IPelvotraFwOtaManager
+    public class TramigoTFFwOtaManager : ITramigoFwOtaManager
     {
         // _[X]RemoteEndpointFwFileSender keeps track of which of these X File Senders are in progress of FW OTA funtionality  per remote endpoint or deviceIdentifier
         private ConcurrentDictionary<string, IFWOTADeviceFileSender> _remoteEndpointFwFileSender = new ConcurrentDictionary<string, IFWOTADeviceFileSender>();
@@ -23,8 +23,8 @@ namespace QuariVan
         private ConcurrentDictionary<string, IFWOTADeviceFileSender> _deviceIdentifierFwFileSender = new ConcurrentDictionary<string, IFWOTADeviceFileSender>();
 
         private ILoggerFactory _loggerFactory;
-        private IPelvotraFwFile _pelvotraTfFwFile;
-        private IPelvotraFwFile _pelvotraT25FwFile;
+        private ITramigoFwFile _pelvotraTfFwFile;
+        private ITramigoFwFile _pelvotraT25FwFile;
         private IFileIoService _fileIoService;
         private IConfiguration _config;
         private NLog.ILogger _logger;
@@ -35,7 +35,7 @@ namespace QuariVan
         /// </summary>
         private const int MINUTES_SENDER_CONSIDER_INACTIVE = 120;
 
-        public PelvotraTFFwOtaManager(IConfiguration config, IFileIoService fileIoService, ILoggerFactory loggerFactory, IPelvotraFwFileFactory pelvotraFwFileFactory)
+        public TramigoTFFwOtaManager(IConfiguration config, IFileIoService fileIoService, ILoggerFactory loggerFactory, ITramigoFwFileFactory pelvotraFwFileFactory)
         {
             _config = config;
             _fileIoService = fileIoService;
@@ -48,12 +48,12 @@ namespace QuariVan
             string fwFileFCTTMPath = _config["FwFileFCTTM"];
             if (!string.IsNullOrEmpty(fwFileFCTTMPath) && _fileIoService.Exists(fwFileFCTTMPath))
             {
-                _pelvotraTfFwFile = pelvotraFwFileFactory.Make(fwFileFCTTMPath, EDeviceType.PelvotraFCTTM);
+                _pelvotraTfFwFile = pelvotraFwFileFactory.Make(fwFileFCTTMPath, EDeviceType.TramigoFCT);
             }
             string fwFileT25Path = _config["FwFileT25"];
             if (!string.IsNullOrEmpty(fwFileT25Path) && _fileIoService.Exists(fwFileT25Path))
             {
-                _pelvotraT25FwFile = pelvotraFwFileFactory.Make(fwFileT25Path, EDeviceType.PelvotraT25);
+                _pelvotraT25FwFile = pelvotraFwFileFactory.Make(fwFileT25Path, EDeviceType.TM710);
             }
         }
 
@@ -135,7 +135,7 @@ namespace QuariVan
 
         private IFWOTADeviceFileSender getOrMakeSenderForDeviceIdentifier(ITMClient tmClient, string deviceIdentifier, EDeviceType deviceType)
         {
-            IPelvotraFwFile pelvotraFwFile = getPelvotraFwFileForDeviceType(deviceType);
+            ITramigoFwFile pelvotraFwFile = getPelvotraFwFileForDeviceType(deviceType);
 
             if (pelvotraFwFile == null)
             {
@@ -214,13 +214,13 @@ namespace QuariVan
             return null;
         }
 
-        private IPelvotraFwFile getPelvotraFwFileForDeviceType(EDeviceType deviceType)
+        private ITramigoFwFile getPelvotraFwFileForDeviceType(EDeviceType deviceType)
         {
-            if (deviceType == EDeviceType.PelvotraFCTTM)
+            if (deviceType == EDeviceType.TramigoFCT)
             {
                 return _pelvotraTfFwFile;
             }
-            else if (deviceType == EDeviceType.PelvotraT25)
+            else if (deviceType == EDeviceType.TM710)
             {
                 return this._pelvotraT25FwFile;
             }

@@ -231,6 +231,20 @@ namespace QuariVan
         }
 
         /// <summary>
+        /// Reads only the header and tail fields, so the listener can acknowledge and queue a report
+        /// before the worker parses it in full. GL50B reports take that model's header rule, as in
+        /// ProcessData. Null when the header cannot be read.
+        /// </summary>
+        public static QueclinkProcessedData ProcessHeader(QueclinkReceivedData data)
+        {
+            QueclinkProcessedData dest = new QueclinkProcessedData();
+            bool hasHeader = QueclinkProcessorGL50B.IsGl50B(data)
+                ? QueclinkProcessorGL50B.Instance.processHeaderFields(data, dest)
+                : processHeaderFields(data, dest);
+            return hasHeader ? dest : null;
+        }
+
+        /// <summary>
         /// The header patterns are tried in a fixed order: the GTHBD pattern, then the
         /// acknowledgement pattern, then the common pattern. The first two return at once, leave
         /// VIN null and never read the tail, so SendTimeHex and CountNumberHex stay unset for those

@@ -159,4 +159,75 @@ public partial class QueclinkProcessor : TMProcessor
             dest.ContentObject = c;
         }
     }
+
+    /// <summary>
+    /// Information report. It has no position block, so the common fields are not read; the
+    /// report is stamped by its send time. The external power voltage is kept both as the text
+    /// sent, where empty means the device does not report it, and as a number, null when the
+    /// text does not parse.
+    /// </summary>
+    static void processGTINF(QueclinkReceivedData data, QueclinkProcessedData dest)
+    {
+        var m = _rgxGtInf.Match(data.ToASCII());
+        if (m.Success)
+        {
+            dynamic c = new ExpandoObject();
+            processReplyFields(m, c, "ICCID", "CSQRSSI", "CSQBER", "ExternalPowerSupply", "BackupBatteryVoltage", "Charging");
+            string voltage = m.Groups["ExternalPowerVoltage"].ToString();
+            c.ExternalPowerVoltageStr = voltage;
+            c.ExternalPowerVoltage = decimal.TryParse(voltage, out decimal voltageValue) ? voltageValue : (decimal?)null;
+            dest.ContentObject = c;
+        }
+    }
+
+    static void processGTGPS(QueclinkReceivedData data, QueclinkProcessedData dest)
+    {
+        var m = _rgxGtGps.Match(data.ToASCII());
+        if (m.Success)
+        {
+            dynamic c = new ExpandoObject();
+            processReplyFields(m, c, "ReportCompositionMask", "CurrentGNSSAntenna", "LastFixUTCTime");
+            dest.ContentObject = c;
+        }
+    }
+
+    static void processGTALM(QueclinkReceivedData data, QueclinkProcessedData dest)
+    {
+        var m = _rgxGtAlm.Match(data.ToASCII());
+        if (m.Success)
+        {
+            dynamic c = new ExpandoObject();
+            processReplyFields(m, c, "TotalPackets", "CurrentPacket", "Configurations");
+            dest.ContentObject = c;
+        }
+    }
+
+    static void processGTALS(QueclinkReceivedData data, QueclinkProcessedData dest)
+    {
+        var m = _rgxGtAls.Match(data.ToASCII());
+        if (m.Success)
+        {
+            dynamic c = new ExpandoObject();
+            processReplyFields(m, c, "SubATCommand", "Mode", "DiscardNoFix", "PeriodEnable", "StartTime", "EndTime", "SendInterval", "Distance", "Mileage", "CornerReport", "IGFReportInterval");
+            dest.ContentObject = c;
+        }
+    }
+
+    /// <summary>
+    /// Copies the named groups of a reply as text, leaving off a group that took no part in the
+    /// match, then the send time as the other reply handlers do: UtcSendTimeObject only when the
+    /// text is a valid time.
+    /// </summary>
+    static void processReplyFields(Match m, dynamic c, params string[] groupNames)
+    {
+        var fields = (IDictionary<string, object>)c;
+        foreach (string name in groupNames)
+        {
+            if (m.Groups[name].Success)
+                fields[name] = m.Groups[name].ToString();
+        }
+        c.UtcSendTimeStr = m.Groups["SendTime"].ToString();
+        if (!string.IsNullOrEmpty(c.UtcSendTimeStr) && Helper.IsValidYYYYMMDDHHmmssToDateTime(c.UtcSendTimeStr))
+            c.UtcSendTimeObject = Helper.YYYYMMDDHHmmssToDateTime(c.UtcSendTimeStr, DateTimeKind.Utc);
+    }
 }

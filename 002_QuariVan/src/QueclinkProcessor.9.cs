@@ -8,7 +8,7 @@ using static QuariVan.QueclinkProcessedData;
 
 namespace QuariVan
 {
-    public partial class QueclinkProcessor(ILogger _log, StorageRepositories _storageRepositories,  NotificationManager _notificationManager, HardwareLogManager _hardwareLogManager, QueclinkTestResponseManager _queclinkTestResponseManager, QueclinkConfigurator _queclinkConfiguratior, CurrentConfiguration _currentConfiguration, GeofenceManager _geofenceManager) : TMProcessor(_log, _storageRepositories, _notificationManager, _hardwareLogManager, _queclinkTestResponseManager, _queclinkConfiguratior, _currentConfiguration, _geofenceManager)
+    public partial class QueclinkProcessor : TMProcessor
     {
         /// <summary>
         /// Parses a status report and stores its common identity fields as the content object.

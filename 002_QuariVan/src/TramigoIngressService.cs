@@ -21,7 +21,7 @@ namespace QuariVan
         private const string DEVICE_PREFIX = "device_last_processed_";
         private const int WAIT_PACKET_PARTS_SECONDS = 160;
 
-        TMShared.TramigoFwFile _fwFile;
+        TramigoFwFile _fwFile;
         ITMServer _server;
 
         private readonly ITMServerFactory _tmServerFactory;
@@ -58,7 +58,7 @@ namespace QuariVan
 
             if (!string.IsNullOrEmpty(fwFilePath))
             {
-                _fwFile = new TMShared.TramigoFwFile(fwFilePath);
+                _fwFile = new TramigoFwFile(fwFilePath);
             }
 
             string listenPortTramigo = _config["ListenPortTramigo"];
@@ -375,7 +375,7 @@ namespace QuariVan
                     ((TramigoClient)args.Client).IsBinaryMode = false;
                 }
 
-                _logger.Info("Send: " + TMShared.Helper.BytesToHex(dataToSend));
+                _logger.Info("Send: " + Helper.BytesToHex(dataToSend));
                 args.Client.Send(dataToSend);
                 broadcastFwOtaProgress(sender, args, currentPacket, _fwFile.PacketSize);
             }

@@ -309,7 +309,7 @@ namespace QuariVan
             return null;
         }
 
-        private static bool isPing(string payloadString)
+        internal static bool isPing(string payloadString)
         {
             // Lowercasing here lets the ping pattern be written in lower case.
             var pay = payloadString.ToLower();

@@ -53,14 +53,14 @@ namespace QuariVan
 
             // The !processed guard keeps a generic match from being overwritten by the fallback
             // parsers.
-            if ( !processed && doMatchGenericAnalog(typeof(TramigoLegacyProcessor), bytes, dest, r, out match) )
+            if ( !processed && doMatchGenericAnalog(bytes, dest, r, out match) )
                 // Try to match GenericAnalog
             {
                 processed = true;
             }
             else
             {
-                if ( !processed && doMatchNoCoord(typeof(TramigoLegacyProcessor), bytes, dest, r) )
+                if ( !processed && doMatchNoCoord(bytes, dest, r) )
                     // try MatchNoCoord
                 {
                     processed = true;
@@ -92,14 +92,14 @@ namespace QuariVan
 
             Match match = null;
 
-            if ( !processed && doMatchGenericAnalog(typeof(TramigoLegacyProcessor), bytes, dest, r, out match) )
+            if ( !processed && doMatchGenericAnalog(bytes, dest, r, out match) )
                 // Try to match GenericAnalog
             {
                 processed = true;
             }
             else
             {
-                if ( !processed && doMatchNoCoord(typeof(TramigoLegacyProcessor), bytes, dest, r) )
+                if ( !processed && doMatchNoCoord(bytes, dest, r) )
                     // try MatchNoCoord
                 {
                     processed = true;

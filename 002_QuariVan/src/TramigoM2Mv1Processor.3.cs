@@ -4,10 +4,8 @@ using NLog;
 
 namespace QuariVan
 {
-    public class TramigoM2Mv1Processor : TramigoProcessor
+    public partial class TramigoM2Mv1Processor : TramigoProcessor
     {
-        public const int MSG_ID_255 = 0xFF;
-
         private static void processMsgId14(byte[] bytes, TramigoProcessedData dest)
         {
             dest.ContentObject.Type = MSG_ID_255;

@@ -90,7 +90,7 @@ namespace QuariVan
             return result;
         }
 
-        private static void processHeader(byte[] bytes, TramigoProcessedData dest)
+        internal static void processHeader(byte[] bytes, TramigoProcessedData dest)
         {
             // process header
             dest.HeaderBytes = new byte[HEADER_SIZE];

@@ -8,7 +8,7 @@ namespace QuariVan;
 /// Reads a fixed layout of at least 53 bytes (the last field ends at offset 53); a shorter array
 /// throws from BitConverter before later fields are set. Multi-byte fields use the host byte order.
 /// </summary>
-public class TramigoM2Mv2Processor : TramigoProcessor
+public partial class TramigoM2Mv2Processor : TramigoProcessor
 {
     // ReSharper disable once UnusedMember.Global
     public static void processTripReport(byte[] bytes, TramigoProcessedData dest)

@@ -1,7 +1,6 @@
 using System.Text;
 using NodaTime;
 using NodaTime.Extensions;
-using static QuariVan.GatewayProtocolHelpers;
 
 namespace QuariVan;
 

@@ -48,7 +48,7 @@ namespace QuariVan
             int parseIndex = HEADER_SIZE;
             UInt32 reportSize = 0;
 
-            reportBytes = getNextReportBytes(parseIndex, bytes, out reportSize);
+            reportBytes = getNextReportBytes(parseIndex, bytes, ref reportSize);
             if (reportBytes == null) return null;
 
             dest.PrimaryMsgId = reportBytes[0];
@@ -62,7 +62,7 @@ namespace QuariVan
                 msgIDs.Add(msgId);
 
                 parseIndex += (int)reportSize;
-                reportBytes = TramigoM2Mv2Processor.getNextReportBytes(parseIndex, bytes, out reportSize);
+                reportBytes = TramigoM2Mv2Processor.getNextReportBytes(parseIndex, bytes, ref reportSize);
             }
             dest.MsgIds = msgIDs;
 

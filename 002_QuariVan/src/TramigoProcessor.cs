@@ -75,6 +75,45 @@ namespace QuariVan
             return null;
         }
         
+        /// <summary>
+        /// Reads only the header of the packet, by the header layout of its protocol; null when
+        /// the data does not start with a complete header.
+        /// </summary>
+        public static TramigoProcessedData ProcessHeader(byte[] data)
+        {
+            if (!IsValidHeader(data))
+            {
+                return null;
+            }
+
+            var header = new TramigoProcessedData() { ContentObject = new System.Dynamic.ExpandoObject() };
+            if (data[0] == PROTOCOL_LEGACY)
+            {
+                TramigoLegacyProcessor.ProcessHeader(data, header);
+            }
+            else if (data[0] == PROTOCOL_M2MV1)
+            {
+                TramigoM2Mv1Processor.processHeader(data, header);
+            }
+            else if (data[0] == PROTOCOL_M2MV2)
+            {
+                TramigoM2Mv2Processor.processHeader(data, header);
+            }
+            else
+            {
+                TramigoM2Mv4Processor.processHeader(data, header);
+            }
+            return header;
+        }
+
+        /// <summary>
+        /// Only a legacy packet carries a ping, as its text payload.
+        /// </summary>
+        public static bool IsPing(TramigoProcessedData header)
+        {
+            return header.Protocol == PROTOCOL_LEGACY && TramigoLegacyProcessor.isPing(header.PayloadString);
+        }
+
         public static TramigoProcessedData ProcessData(TMClientReceivedData args)
         {
             if (args.Data.Length > 0)

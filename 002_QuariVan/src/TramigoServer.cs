@@ -7,6 +7,9 @@ namespace QuariVan
         public TramigoServer(string ip, int port) : base(ip, port) {
         }
 
+        public TramigoServer(string ip, int port, TcpConnectionOptions options) : base(ip, port, options) {
+        }
+
         /// <summary>
         /// Each accepted connection gets its own Tramigo-specific client handler.
         /// </summary>

@@ -15,6 +15,18 @@ namespace QuariVan.EF
         /// </summary>
         public static IConfiguration Config;
 
+        /// <summary>
+        /// When set, OnConfiguring connects with this string instead of the one built from Config.
+        /// </summary>
+        private readonly string _connectionString;
+
+        public CoreContext() { }
+
+        public CoreContext(string connectionString)
+        {
+            _connectionString = connectionString;
+        }
+
         public DbSet<Device> Devices { get; set; }
         public DbSet<LocationReport> LocationReports { get; set; }
         public DbSet<MainReport> MainReports { get; set; }
@@ -86,12 +98,24 @@ namespace QuariVan.EF
                 LD_ID = e.LD_ID
             });
 
+            // The other link tables are keyed the same way, by their pair of ids.
+            modelBuilder.Entity<RL_UserGroup_Permission>().HasKey(e => new { e.UserGroup_ID, e.Access_ID });
+            modelBuilder.Entity<RL_Zone_Device>().HasKey(e => new { e.ZoneID, e.DeviceID });
+
 
 
         }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
+            if (_connectionString != null)
+            {
+                if (DbConnectionString.IsNpgsql(Config))
+                    optionsBuilder.UseNpgsql(_connectionString);
+                else
+                    optionsBuilder.UseSqlServer(_connectionString);
+                return;
+            }
 
             var dbServerName = Config["DbServerName"];
             var dbName = Config["DbName"];

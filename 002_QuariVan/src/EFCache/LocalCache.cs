@@ -201,7 +201,7 @@ namespace QuariVan.EFCache
             List<string> ret = new List<string>();
             using (var cache = new CacheCoreContext())
             {
-                ret = cache.LocalCache.Where(c => EF.Functions.Like(c.key, "start_location_%")).Select(c => c.key).ToList();
+                ret = cache.LocalCache.Where(c => Microsoft.EntityFrameworkCore.EF.Functions.Like(c.key, "start_location_%")).Select(c => c.key).ToList();
             }
             return ret;
         }

@@ -1,0 +1,7 @@
+namespace QuariVan
+{
+    public interface IDeviceRepositoryFactory
+    {
+        IDeviceRepository make(object caller);
+    }
+}

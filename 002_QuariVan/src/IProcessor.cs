@@ -1,0 +1,7 @@
+namespace QuariVan
+{
+    public interface IProcessor<T>
+    {
+        T Process(TMClientReceivedData data);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuariVan
+{
+    public interface ITramigoFwFileFactory
+    {
+        ITramigoFwFile Make(string path, EDeviceType deviceType);
+    }
+}

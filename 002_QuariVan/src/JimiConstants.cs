@@ -1,0 +1,13 @@
+namespace QuariVan
+{
+    public class JimiConstants
+    {
+        /// <summary>
+        /// CRC-ITU of the bytes from the length byte to the serial, high byte first.
+        /// </summary>
+        public static byte[] GetCRCAsByteArray(byte[] bytes)
+        {
+            return CRCHelper.GetCRCAsByteArray(bytes);
+        }
+    }
+}
