@@ -500,7 +500,7 @@ namespace QuariVan
                 earlierLocationReport = c.LocationReports
                     .Where(l => l.Device_ID == device.ID 
                         && l.DateTime_Actual <= lr.DateTime_Actual 
-                        && l.Type == 12)
+                        && l.Type == 12 && l.ID != lr.ID)
                     .OrderByDescending(x => x.DateTime_Actual)
                     .FirstOrDefault();
                 if (earlierLocationReport != null)

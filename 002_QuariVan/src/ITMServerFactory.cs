@@ -20,11 +20,12 @@ namespace QuariVan
         ITMServer getServer(IConfiguration configuration, G900LSService caller);
         ITMServer getServer(IConfiguration configuration, BlackRockIngressService caller);
         ITMServer getServer(IConfiguration configuration, NemoIngressService caller);
-        ITMServer getServer(IConfiguration configuration, TramigoService caller);
         ITMServer getServer(IConfiguration configuration, QueclinkService caller);
         ITMServer getServer(IConfiguration configuration, C32Service caller);
         ITMServer getServer(IConfiguration configuration, FCTTMService caller);
         ITMServer getServer(IConfiguration configuration, JimiService caller);
+        ITMServer getServer(IConfiguration configuration, BlackRockService caller);
         ITMServer getServer(IConfiguration configuration, NemoService caller);
+        ITMServer getServer(IConfiguration configuration, ElraTraG0Service caller);
     }
 }

@@ -105,15 +105,13 @@ namespace QuariVan
         }
 
         // The older combined services listen on the same keys as their split ingress services.
-        public ITMServer getServer(IConfiguration configuration, TramigoService caller)
-        {
-            return new TramigoServer(configuration["ListenIPTramigo"], System.Convert.ToInt32(configuration["ListenPortTramigo"]), options(configuration, "Tramigo"));
-        }
         public ITMServer getServer(IConfiguration configuration, QueclinkService caller) => server(configuration, "ObdQLK");
         public ITMServer getServer(IConfiguration configuration, C32Service caller) => server(configuration, "C32");
         public ITMServer getServer(IConfiguration configuration, FCTTMService caller) => server(configuration, "FCTTM", FCTTM_IDLE_TIMEOUT_SECONDS);
         public ITMServer getServer(IConfiguration configuration, JimiService caller) => server(configuration, "Jimi");
+        public ITMServer getServer(IConfiguration configuration, BlackRockService caller) => server(configuration, "BlackRock");
         public ITMServer getServer(IConfiguration configuration, NemoService caller) => server(configuration, "Nemo");
+        public ITMServer getServer(IConfiguration configuration, ElraTraG0Service caller) => server(configuration, "ElraTraG0");
 
         private static ITMServer server(IConfiguration configuration, string name, int defaultIdleTimeoutSeconds = 0)
         {

@@ -186,6 +186,11 @@ namespace QuariVan {
         /// </summary>
         private const string PATTERN_VERSION_REPORT = "^(?:(?<Name>.*):\\s)(?:\\w*\\s\\w*:\\s(?<Firmware>\\w*(?:\\.\\w*)+?),\\s)(?:(LD|Landmarks)\\:\\s(?<LocationDirectory>(?<LocationDirectoryName>.*?),\\s?Version=(?<LocationDirectoryVersion>\\d{1,2}\\.\\d{1,2})\\,\\s*?))\\s*?(?:LF:\\s(?<LanguageFile>(?<LanguageFileName>.*?),Version=(?<LanguageFileVersion>\\d+?\\.\\d+?),))\\s*?(?:GSM:\\s(?<GSM>[^,]*)),\\s*?(?:IMEI:\\s(?<IMEI>\\d*)),\\s*?(?:IMSI:\\s(?<IMSI>\\d*)),\\s(?<Timestamp>[0-2]?\\d:[0-5]?\\d(:?([0-5]?\\d)) \\w{3} [1-3]?\\d).*(EOF)?$";
         /// <summary>
+        /// The LF part of PATTERN_VERSION_REPORT alone, for a reply that lists only the language file
+        /// before its timestamp.
+        /// </summary>
+        private const string PATTERN_LANGUAGE_FILE_ONLY = "^(?:(?<Name>.*):\\s)(?:LF:\\s(?<LanguageFile>(?<LanguageFileName>.*?),Version=(?<LanguageFileVersion>\\d+?\\.\\d+?),))\\s*?(?<Timestamp>[0-2]?\\d:[0-5]?\\d(:?([0-5]?\\d)) \\w{3} [1-3]?\\d).*(EOF)?$";
+        /// <summary>
         /// Like PATTERN_GENERIC_REPORT, but without Lat/Long. This is used for reports whose
         /// position is given only by landmark.
         /// </summary>
