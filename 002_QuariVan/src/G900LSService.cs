@@ -399,6 +399,7 @@ namespace QuariVan
         {
             publishDisconnectAll();
             _tripReportCheckService.stop();
+            _server?.Stop();
             return Task.CompletedTask;
         }
 

@@ -54,6 +54,8 @@ namespace QuariVan
             {
                 if (_targets != null)
                     return;
+                // Loading starts now, so that membership is known by the time devices connect.
+                _router.EnsureMembershipStarted();
                 var targets = new Dictionary<string, Target>();
                 foreach (IngressRouteTarget routeTarget in _router.Options.Targets)
                 {
@@ -85,7 +87,6 @@ namespace QuariVan
         public void PublishConnection(string connectionEvent, string connectionKey, string imei)
         {
             Start();
-            _router.EnsureMembershipStarted();
             foreach (string name in _router.Resolve(imei, IngressRouter.IsShortImei(imei)))
             {
                 Target target;

@@ -68,6 +68,7 @@ namespace QuariVan
         {
             // Publish all this pod's connections as disconnected.
             publishDisconnectAll();
+            _server.Stop();
             return Task.CompletedTask;
         }
 

@@ -475,5 +475,300 @@ namespace QuariVan {
             new Regex($"(?i).*({SENSOR_ON_NAMED_HEADER}).*"),
             new Regex($"(?i).*({SENSOR_OFF_NAMED_HEADER}).*"),
         };
+
+#if HEADER_MAPPER
+        // Left out of the build: HeaderMap, TRANSPORT_PRO_72_EVENTS and the Process* converters it names exist
+        // nowhere in this code, and nothing reads this table.
+        /// <summary>
+        /// Contains all the covered report patterns that we need to convert to
+        /// the Tramigo report scheme
+        /// </summary>
+        protected static List<HeaderMap> headerMapper = new List<HeaderMap>() {
+             new HeaderMap(
+                header_pattern: new Regex($"(?i).*({TRIP_REPORT_HEADER}).*"),
+                report_pattern: tripreport_pattern,
+                report_pattern_gmaps: tripreport_gmaps_pattern,
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_DIGINPUT_OFF,
+                convertFunction: TramigoLegacyProcessor.ProcessTripReport,
+                convertGMapsFunction: TramigoLegacyProcessor.ProcessTripReportGMaps,
+                analog_pattern: generic_analog_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ZONE_HEADER}).*"),
+                report_pattern: zone_pattern,
+                convertFunction: TramigoLegacyProcessor.ProcessZoneReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ZONE_ENTERED_HEADER}|{ZONE_EXITED_HEADER})"),
+                report_pattern: zone_pattern,
+                convertFunction: TramigoLegacyProcessor.ProcessZoneReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({IDLE_ALARM_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_GENERIC_REPORT_WITH_ANALOG),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessIdleReport,
+                analog_pattern: new Regex(PATTERN_GENERIC_REPORT_WITH_ANALOG)
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SPEED_PERIODIC_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_GENERIC_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessSpeedReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SENSOR_ON_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SENSOR_OFF_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({INPUT_ON_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({INPUT_OFF_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: analoglist_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({LOW_POWER_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessLowPowerReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({MOVING_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({STOPPED_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({PARKED_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({STATUS_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({MOTION_ALARM_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessMotionAlarm,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({HARSH_ACCELERATION_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({HARSH_BRAKING_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({HARSH_CORNERING_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SPEEDING_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessSpeedLimitReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({TRIP_STARTED_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: tripstart_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({IGNITION_ON_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({IGNITION_OFF_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_IGNITION_OFF),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_DIGINPUT_OFF,
+                convertFunction: TramigoLegacyProcessor.ProcessIgnitionOffReport,
+                analog_pattern: ignitionoff_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({TILT_ALARM_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_GENERIC_REPORT_WITH_ANALOG), // Example: Position changed: 17.085202 km E from Metro Manila, Philipppines, PH PH
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessTiltReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({DISABLE_ON_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_DISABLE_ON_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: disabled_on_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({DISABLE_OFF_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_DISABLE_ON_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
+                analog_pattern: disabled_on_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({IDLE_START_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_IDLE_START_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessIdleReport,
+                analog_pattern: idlestart_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({IDLE_PERIODIC_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_IDLE_PERIODIC_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessIdleReport,
+                analog_pattern: idleperiod_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({IDLE_END_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_IDLE_END_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessIdleReport,
+                analog_pattern: idleend_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SPEED_END_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_SPEED_END_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessSpeedReport,
+                analog_pattern: speedend_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_REPORT_HEADER}\\()(Voltage|Fueltheft|Temperature|Usage).*"),
+                report_pattern: new Regex(PATTERN_ANALOG_LIST_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessAnalogListReport,
+                analog_pattern: analoglist_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*(odometer|version|cell id|cell ident|statcnt|\\bping\\b|timezone|\\bstatus\\b|gprs).*"),
+                report_pattern: version_pattern,
+                convertFunction: TramigoLegacyProcessor.ProcessVersionReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*(\\beof\\b|language file|trackers configured).*"),
+                report_pattern: version_lf_pattern_only,
+                convertFunction: TramigoLegacyProcessor.ProcessVersionReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_MIN_RANGE_REPORT_HEADER}).*"),
+                report_pattern: analog_min_range,
+                convertFunction: TramigoLegacyProcessor.ProcessAnalogMinRangeReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_MAX_RANGE_REPORT_HEADER}).*"),
+                report_pattern: analog_max_range,
+                convertFunction: TramigoLegacyProcessor.ProcessAnalogMaxRangeReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_MIN_VOLTAGE_REPORT_HEADER}).*"),
+                report_pattern: analog_min_voltage,
+                convertFunction: TramigoLegacyProcessor.ProcessAnalogMinVoltageReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_MAX_VOLTAGE_REPORT_HEADER}).*"),
+                report_pattern: analog_max_voltage,
+                convertFunction: TramigoLegacyProcessor.ProcessAnalogMaxVoltageReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_UNIT_REPORT_HEADER}).*"),
+                report_pattern: analog_unit,
+                convertFunction: TramigoLegacyProcessor.ProcessAnalogUnitReport
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({POWERCUT_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessMainBaseAsMotionAlarm,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({ANALOG_FUEL_THEFT_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({GPS_JAMMING_DETECTED}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({GPS_JAMMING_OVER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessBaseMainReport,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SENSOR_ON_NAMED_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessMainBaseAsMotionAlarm,
+                analog_pattern: main_pattern
+                ),
+            new HeaderMap(
+                header_pattern: new Regex($"(?i).*({SENSOR_OFF_NAMED_HEADER}).*"),
+                report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
+                eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
+                convertFunction: TramigoLegacyProcessor.ProcessMainBaseAsMotionAlarm,
+                analog_pattern: main_pattern
+                ),
+        };
+#endif
     }
 }
