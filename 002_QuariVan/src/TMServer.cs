@@ -139,8 +139,9 @@ namespace QuariVan
                         _gprsClientConnectionAccepted(this, tmClient);
                     }
 
-                    // create thread to handle incoming connection
-                    var thread = new Thread(HandleClient);
+                    // create thread to handle incoming connection; a background one, so that a
+                    // device still connected does not keep the process alive once the host stops
+                    var thread = new Thread(HandleClient) { IsBackground = true };
                     thread.Start(tmClient);
                 }
             }
