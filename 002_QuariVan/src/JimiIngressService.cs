@@ -96,6 +96,7 @@ namespace QuariVan
         public Task StopAsync(CancellationToken cancellationToken)
         {
             publishDisconnectAll();
+            _server?.Stop();
             return Task.CompletedTask;
         }
 

@@ -125,6 +125,13 @@ public sealed class Gateway : IDisposable
         return port;
     }
 
+    /// <summary>Stops the program as a service manager does (SIGTERM), so its hosted services run StopAsync.</summary>
+    public void Stop()
+    {
+        Process.Start("kill", $"-TERM {_process.Id}")!.WaitForExit();
+        _process.WaitForExit(30000);
+    }
+
     public void Dispose()
     {
         try { if (!_process.HasExited) { _process.Kill(true); _process.WaitForExit(10000); } } catch { }
