@@ -21,8 +21,7 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
 
     /// <summary>
     /// Login packets are decoded and the IMEI is also stored on the client. Other packets fall back
-    /// to the IMEI already stored on the client. Twelve bytes are needed to reach index 11, and
-    /// only the standard-header protocol index is checked here.
+    /// to the IMEI already stored on the client. Twelve bytes are needed to reach index 11.
     /// </summary>
     public string GetImei(TMClientReceivedData data)
     {
@@ -33,8 +32,8 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         }
 
         // Login packet: start(2) + length(1) + protocol(1) + IMEI(8) + ...
-        // Protocol byte is at index 3 for standard headers
-        if (bytes[3] == BlackRockConstants.PROTOCOL_LOGIN && bytes.Length >= 12)
+        // Protocol byte is at index 3 for standard headers, 4 for extended ones
+        if (TryGetProtocolHeader(bytes, out byte protocolNumber, out _) && protocolNumber == BlackRockConstants.PROTOCOL_LOGIN && bytes.Length >= 12)
         {
             string imei = decodeLoginImei(bytes);
             if (data.Client != null) data.Client.IMEI = imei;
@@ -77,9 +76,11 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
 
     private static string decodeLoginImei(byte[] bytes)
     {
-        // IMEI bytes are at indices 4–11, 8 bytes, leading nibble dropped
+        // IMEI bytes are at indices 4–11 (5–12 after the two-byte length of 0x79 0x79), 8 bytes, leading nibble dropped
+        int offset = bytes[0] == BlackRockConstants.START_BIT_EXTENDED && bytes[1] == BlackRockConstants.START_BIT_EXTENDED
+            ? BlackRockConstants.OFFSET_LOGIN_TERMINAL_ID + 1 : BlackRockConstants.OFFSET_LOGIN_TERMINAL_ID;
         byte[] imeiBytes = new byte[BlackRockConstants.LOGIN_TERMINAL_ID_LENGTH];
-        Array.Copy(bytes, BlackRockConstants.OFFSET_LOGIN_TERMINAL_ID, imeiBytes, 0, BlackRockConstants.LOGIN_TERMINAL_ID_LENGTH);
+        Array.Copy(bytes, offset, imeiBytes, 0, BlackRockConstants.LOGIN_TERMINAL_ID_LENGTH);
         // BitConverter.ToString gives uppercase hex pairs, so the 8 bytes become 16 characters,
         // and dropping the first leaves 15. Nibbles above 9 are kept as letters, not rejected.
         return BitConverter.ToString(imeiBytes).Replace("-", "").Remove(0, 1);

@@ -24,15 +24,17 @@ namespace QuariVan
 
         System.Threading.Timer _scheduledTask;
         ITMServer _server;
+        IDeviceRepository _deviceRepository;
 
         private const string MODEM_IMEI = "#OBDTKSConnector#";
 
         /// <summary>
         /// Create the TKStar service
         /// </summary>
-        public TKStarService(IConfiguration config, IPublishConnectionStatus publishConnectionStatus) : base(config)
+        public TKStarService(IConfiguration config, IPublishConnectionStatus publishConnectionStatus, IDeviceRepository deviceRepository) : base(config)
         {
             _config = config;
+            _deviceRepository = deviceRepository;
             _publishConnectionStatus = publishConnectionStatus;
             _mq = new MQ(config);
 
@@ -90,6 +92,13 @@ namespace QuariVan
         {
             // Data is only logged. Nothing is acked or processed.
             logger.Info("Received: " + args.DataString);
+
+            // The device id of "[FW*DeviceID*Length*Content]" ties the connection and the device log to a device.
+            var m = System.Text.RegularExpressions.Regex.Match(System.Text.Encoding.ASCII.GetString(args.Data), TKStarProcessor.PAYLOAD_PATTERN);
+            var device = m.Success ? _deviceRepository.getOrAddDeviceIfAutoAdd(m.Groups["DeviceID"].Value, EDeviceType.OBD) : null;
+            if (device == null) return;
+            publishConnected(args.Client, device);
+            LogHelper.GetLoggerForDevice(device.ID.ToString()).Info(args.DataString);
         }
 
         private void ScheduledTask(object state)

@@ -453,6 +453,7 @@ namespace QuariVan
 
         public void Stop()
         {
+            _shouldExit = true;
             _listener.Stop();
         }
 
@@ -479,8 +480,8 @@ namespace QuariVan
             // so the loop wakes only when a request arrives.
             using (var manualResetEvent = new ManualResetEvent(_shouldExit))
             {
-                // _shouldExit is never set true in this class, so the loop ends only through the
-                // listener being stopped.
+                // Stop sets _shouldExit before stopping the listener, which wakes the pending
+                // accept, so the loop ends.
                 while (!_shouldExit)
                 {
                     IAsyncResult result = _listener.BeginGetContext(new AsyncCallback(listenerCallback), _listener);

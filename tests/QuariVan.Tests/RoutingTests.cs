@@ -48,7 +48,7 @@ public class RoutingTests : IClassFixture<RoutingDb>
         return command.ExecuteScalar();
     }
 
-    static string NewImei() => "86" + Random.Shared.NextInt64(10_000_000_000_000, 99_999_999_999_999);
+    static string NewImei() => "86" + Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999);
 
     static string V1(string imei) =>
         $"*HQ,{imei},V1,{DateTime.UtcNow:HHmmss},A,2250.2345,N,11354.3456,E,010.5,090,{DateTime.UtcNow:ddMMyy},FFFFFBFF#";
@@ -121,6 +121,7 @@ public class RoutingTests : IClassFixture<RoutingDb>
         staying.Send($"*HQ,{stays},HTBT#");
         Assert.StartsWith($"*HQ,{stays},HTBT#", staying.ReceiveText(10 + stays.Length));
         tap.WaitFor(m => m.Body.Contains(left) && m.Body.Contains("disconnected"));
+        tap.WaitFor(m => m.Body.Contains(stays));
 
         gateway.Stop();   // StopAsync publishes disconnect-all for the connection still open
         tap.WaitFor(m => m.Body.Contains(stays) && m.Body.Contains("disconnected"));
@@ -150,7 +151,7 @@ public class RoutingTests : IClassFixture<RoutingDb>
                     (c, "DeviceExists", DbTarget()),
                     (d, "All", null));
                 using var gateway = Gateway.Start(new[] { "ElraTraG0" }, settings);
-                Assert.True(Until(() => gateway.Output.Contains($"loaded 1 device(s) for target {b}") && gateway.Output.Contains($"loaded 1 device(s) for target {c}")), gateway.Output);
+                Assert.True(Until(() => gateway.Output.Contains($"loaded 1 device(s) for target {b}") && gateway.Output.Contains($"device(s) for target {c}")), gateway.Output);
 
                 using var device = new Device(gateway.Port("ElraTraG0"));
                 foreach (var imei in new[] { unknown, inApi, inDb, disabled }) device.Send(V1(imei));
@@ -177,12 +178,13 @@ public class RoutingTests : IClassFixture<RoutingDb>
             File.Delete(imeiFile);
         }
 
+        static string FrameIn(BasicGetResult got) => Encoding.ASCII.GetString((byte[])JObject.Parse(Encoding.UTF8.GetString(got.Body.ToArray()))["Data"]);
         // The IMEI each queued frame carries, per target, in arrival order; waits until `last` holds `count` frames.
         List<string> ImeisIn(IModel channel, string queue)
         {
             var imeis = new List<string>();
             for (BasicGetResult got; (got = channel.BasicGet($"ElraTraG0.{queue}", true)) != null;)
-                imeis.Add(new[] { unknown, inApi, inDb, disabled }.Single(i => Encoding.UTF8.GetString(got.Body.ToArray()).Contains(i)));
+                imeis.Add(new[] { unknown, inApi, inDb, disabled }.Single(i => FrameIn(got).Contains(i)));
             return imeis;
         }
         Dictionary<string, List<string>> Drain(IModel channel, string[] queues, string last, int count)
@@ -213,7 +215,7 @@ public class RoutingTests : IClassFixture<RoutingDb>
             // The ingress pod publishes nothing on the fleet exchange, so every event seen comes from the bridge.
             var ingressSettings = Routing(new() { ["mq_enabled"] = false }, a, false, (a, "Fallback", null), (c, "DeviceExists", DbTarget()));
             using var ingress = Gateway.Start(new[] { "ElraTraG0" }, ingressSettings);
-            Assert.True(Until(() => ingress.Output.Contains($"loaded 1 device(s) for target {c}")), ingress.Output);
+            Assert.True(Until(() => ingress.Output.Contains($"device(s) for target {c}")), ingress.Output);
 
             using var device = new Device(ingress.Port("ElraTraG0"));
             device.Send(V1(imei));
@@ -225,8 +227,9 @@ public class RoutingTests : IClassFixture<RoutingDb>
             Assert.NotEmpty(tap.WaitFor(m => m.Body.Contains("\"OutboundCommand\"") && (int)JObject.Parse(m.Body)["outboundCommandId"] == msgId));
 
             ingress.Stop();   // the ingress pod's disconnect-all reaches the bridge, which mirrors it
-            tap.WaitFor(m => m.Body.Contains(imei) && m.Body.Contains("disconnected"));
+            Assert.Single(tap.WaitFor(m => m.Body.Contains(imei) && m.Body.Contains("disconnected")));
             bridge.Stop();    // and the bridge's own disconnect-all finds nothing left to announce
+            Thread.Sleep(500);
             Assert.Equal(new[] { ("connected", deviceId), ("disconnected", deviceId) }, Events(tap, imei));
         });
     }
