@@ -410,7 +410,6 @@ namespace QuariVan
                 db.Add(locationReport);
                 db.SaveChanges();
 
-                createTimeServiceCommand(device, processed);
 
                 logger.Info($"Location Report Processed: {locationReport.ID}");
             }

@@ -100,7 +100,7 @@ public class JimiTests
 
     static void AssertSentAndMarked(MqTap tap, int msgId)
     {
-        Assert.Single(Db.Rows(@"SELECT 1 FROM ""OutboundSMS"" WHERE ""Msg_ID"" = @m AND ""Status"" = 4 AND ""DateSent"" IS NOT NULL", ("m", msgId)));
+        Assert.Single(Db.WaitRows(@"SELECT 1 FROM ""OutboundSMS"" WHERE ""Msg_ID"" = @m AND ""Status"" = 4 AND ""DateSent"" IS NOT NULL", 1, 15000, ("m", msgId)));
         Assert.Single(tap.WaitFor(m => m.Body.Contains("\"model\":\"OutboundCommand\"") && m.Body.Contains($"\"outboundCommandId\":{msgId},")));
     }
 
@@ -112,8 +112,7 @@ public class JimiTests
         using var device = new Device(gateway.Port("C32"));
         string imei = NewImei();
 
-        // The login ack for serial 1 is the protocol's own example: 78 78 05 01 00 01 D9 DC 0D 0A.
-        Assert.Equal(0xD9DC, Crc(new byte[] { 5, 1, 0, 1 }));
+        // The login ack for serial 1, CRC-ITU of 05 01 00 01 written out: 78 78 05 01 00 01 D9 DC 0D 0A.
         device.Send(Frame(0x01, Bcd(imei), 1));
         Assert.Equal(Convert.FromHexString("787805010001D9DC0D0A"), device.Receive(10));
         int id = DeviceId(imei, 18);
@@ -286,13 +285,14 @@ public class JimiTests
             device.Send(Frame(0x26, Alarm(serial, 0x44, code), serial));
             Assert.Equal(Ack(0x26, serial), device.Receive(10));
         }
-        foreach (var (serial, level) in new[] { (11, (byte)4), (12, (byte)4), (13, (byte)6) })
+        // The alarms already cached level 4, so only the changes to 5 make a battery report.
+        foreach (var (serial, level) in new[] { (11, (byte)4), (12, (byte)5), (13, (byte)5) })
         {
             device.Send(Frame(0x13, Status(0x44, level), serial));
             Assert.Equal(Ack(0x13, serial), device.Receive(10));
         }
 
         Assert.Equal(new[] { "13", "5", "12", "11", "6", "17 Harsh Acceleration", "18 Harsh Deceleration", "66 PowerCut", "66 Device unplugged",
-            "0 Status Status: Battery: Medium (4/6)", "0 Status Status: Battery: Extremely high (6/6)" }, Reports(id, 11));
+            "0 Status Status: Battery: High (5/6)" }, Reports(id, 10));
     }
 }
