@@ -254,7 +254,7 @@ namespace QuariVan
             var cachedState = _localCache.Get<bool>(cacheKey);
 
             // Don't store again if it is the same state
-            if (false) return null;
+            if (powerCut == cachedState) return null;
 
             // On clear (goes back to false)
             if (!powerCut)

@@ -410,6 +410,7 @@ namespace QuariVan
                 db.Add(locationReport);
                 db.SaveChanges();
 
+                createTimeServiceCommand(device, processed);
 
                 logger.Info($"Location Report Processed: {locationReport.ID}");
             }

@@ -241,7 +241,7 @@ namespace QuariVan
                     mr.Speed = speed * 1000;
 
                     var course = processed.Get<int>("Course");
-                    mr.Direction = null;
+                    mr.Direction = Helper.degreeToDirection(course);
                 }
             }
 

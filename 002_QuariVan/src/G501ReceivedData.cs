@@ -321,7 +321,7 @@ public class G501ReceivedData : TMClientReceivedData
         }
         else if (messageIdStr == Helper.BytesToHex(MESSAGE_ID_TIME_SYNC_REQUEST))
         {
-            return MESSAGE_ID_RESPONSE_UNIVERSAL;
+            return MESSAGE_ID_RESPONSE_TIME_SYNC;
         }
         else if (messageIdStr == Helper.BytesToHex(MESSAGE_ID_TEXT_MESSAGE_UP))
         {

@@ -436,7 +436,7 @@ namespace QuariVan
             if (!_cache.HasKey(key_status))
             {
                 _cache.Cache(key_status, ign_status);
-                return true;
+                return false;
             }
 
             JObject prev_ign_status = _cache.Get<JObject>(key_status);
