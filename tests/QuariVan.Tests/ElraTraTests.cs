@@ -255,6 +255,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         var frames = new[]
         {
             (V1(imei, "0", "FFFF6440"), new[] { 5 }),       // first ACC state: ignition on
+            (V1(imei, "0", "FFFF6440"), new[] { 13 }),      // parked, no trip yet
             (V1(imei, "10.0", "FFFF6440"), new[] { 12 }),   // moving
             (V1(imei, "10.0", "FFFF2440"), new[] { 17 }),   // harsh acceleration
             (V1(imei, "10.0", "FFFF4440"), new[] { 62 }),   // harsh cornering
