@@ -196,7 +196,7 @@ namespace QuariVan
 			JObject jObject = new JObject();
 			JsonSerializerSettings serializerSettings = new JsonSerializerSettings
 			{
-				ReferenceLoopHandling = ReferenceLoopHandling.Serialize
+				ReferenceLoopHandling = ReferenceLoopHandling.Ignore
 			};
 			JsonSerializer jsonSerializer = JsonSerializer.Create(serializerSettings);
 			jObject["version"] = "1.2";

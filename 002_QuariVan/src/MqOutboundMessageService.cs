@@ -79,6 +79,8 @@ namespace QuariVan
 					return false;
 				}
 				_outboundMessageRepository.update(message.Msg_ID, STATUS_SENT, DateTime.UtcNow);
+				// A copy an earlier reload put in the pool would otherwise go out again on the device's next packet.
+				lock (_messagePoolLock) { _messagePool.RemoveAll(o => o.Msg_ID == message.Msg_ID); }
 				_logger.Info(string.Format("Outbound Command Pushed: {0}, {1}, {2}", message.Msg_ID, message.Destination, message.MessageText));
 				try
 				{
