@@ -86,7 +86,7 @@ public class DataRuleTests : IClassFixture<DataRuleTests.Fixture>
             var d = new byte[48];
             Convert.FromHexString(start.AddMinutes(i).ToString("ddMMyyHHmmss")).CopyTo(d, 3);
             Convert.FromHexString(Minutes(positions[i].Item1)).CopyTo(d, 9);
-            Convert.FromHexString("0" + Minutes(positions[i].Item2) + "5").CopyTo(d, 13);
+            Convert.FromHexString(Minutes(positions[i].Item2) + "5").CopyTo(d, 13);
             d[18] = 40;
             device.Send(ElraTraTests.Ctk(id, "2084", d));
             Stored(deviceId, count += expected[i].Length);
@@ -99,9 +99,10 @@ public class DataRuleTests : IClassFixture<DataRuleTests.Fixture>
         Assert.InRange((double)rows[0]["Distance"], Metres(0.01) - 5, Metres(0.01) + 5);
         Assert.Equal("of Depot", rows[2]["Landmark"]);
         // Within 10 m: "at", no distance; over 10 km from every landmark: none.
-        Assert.Equal(("at Gate", null), ((string)rows[4]["Landmark"], rows[4]["Distance"]));
-        Assert.Null(rows[6]["Landmark"]);
-        Assert.Equal(new[] { "14.6", "14.7" }, new[] { rows[1], rows[5] }.Select(r => Number(r["Latitude"])));
+        Assert.Equal(("at Gate", null), ((string)rows[3]["Landmark"], rows[3]["Distance"]));
+        Assert.Null(rows[5]["Landmark"]);
+        // The zone rows carry the position of the report that crossed.
+        Assert.Equal(new[] { "14.6", "14.7" }, new[] { rows[1], rows[4] }.Select(r => Number(r["Latitude"])));
     }
 
     [Fact]
@@ -207,12 +208,18 @@ public class DataRuleTests : IClassFixture<DataRuleTests.Fixture>
         // M2Mv2 basic sub-report (TramigoTests layout) at a latitude in 1e-5 degrees; two degrees north is over 100 km.
         byte[] Basic(int lat) => Cat(new byte[] { 0x00 }, U16(1), I32(0), U16(0x100), I32(lat), I32(12098422), U16(42), U16(90),
             new byte[] { 20, 30, 90 }, U16(5), I32(0), U16(0), I32(0), I32(time += 10), new byte[] { 0 });
+        // One report a frame, each sent once the one before is published.
         List<bool> DeleteFlags(int sender, int stable)
         {
-            var body = Cat(Enumerable.Range(0, stable).Select(_ => Basic(1459951)).Append(Basic(1659951)).ToArray());
-            device.Send(Cat(new byte[] { 0x02 }, U16(15 + body.Length), U16(0), U16(1), I32(sender), I32(time), body));
-            var published = tap.WaitFor(m => m.Body.Contains($"\"IMEI\":\"{sender:D8}\""), stable + 1);
-            return published.Select(m => (bool?)JObject.Parse(m.Body)["data"]["DeleteFlag"] == true).ToList();
+            var lats = Enumerable.Repeat(1459951, stable).Append(1659951).ToArray();
+            for (int i = 0; i < lats.Length; i++)
+            {
+                var body = Basic(lats[i]);
+                device.Send(Cat(new byte[] { 0x02 }, U16(15 + body.Length), U16(0), U16(i + 1), I32(sender), I32(time), body));
+                tap.WaitFor(m => m.Body.Contains($"\"IMEI\":\"{sender:D8}\""), i + 1);
+            }
+            return tap.Messages.Where(m => m.Body.Contains($"\"IMEI\":\"{sender:D8}\""))
+                .Select(m => (bool?)JObject.Parse(m.Body)["data"]["DeleteFlag"] == true).ToList();
         }
 
         Assert.Equal(new[] { false, false, false, false, false, true }, DeleteFlags(_f.Stable, 5));

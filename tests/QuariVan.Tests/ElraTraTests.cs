@@ -33,7 +33,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
 
     // CTK frame: 28 | escaped(device id 6, command word 2, length 2 big-endian, content) | XOR of the unescaped bytes | 29.
     // A spare byte closes the content (every reader skips it) and is picked so that the checksum is neither 28 nor 29.
-    static byte[] Ctk(byte[] id, string command, byte[] content, bool badChecksum = false)
+    internal static byte[] Ctk(byte[] id, string command, byte[] content, bool badChecksum = false)
     {
         for (byte spare = 0; ; spare++)
         {
