@@ -340,6 +340,10 @@ public class FcttmTests : IClassFixture<FcttmTests.Fixture>
         string text = $"PORT,{_gw.Port("Nemo")}>SAVE";
         device.Send(Frame(1, s, Location()));
         Assert.Equal(Cat(Ack(1), Command(text)), device.Receive(6 + Command(text).Length));
+        // The switch is stamped in the cache only after the command was sent: wait for the stamp.
+        using (var redis = StackExchange.Redis.ConnectionMultiplexer.Connect("127.0.0.1:6379"))
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); !redis.GetDatabase().KeyExists("TIMESTAMP_nemo_port_switch:" + s.Imei) && DateTime.UtcNow < deadline;)
+                Thread.Sleep(50);
         device.Send(Frame(2, s, Location()));
         Assert.Equal(Ack(2), device.Receive(100, 1500));
         Assert.Equal($"#FCTTMConnector# {text} 4", Db.Rows(@"SELECT ""Sender"", ""MessageText"", ""Status"" FROM ""OutboundSMS"" WHERE ""Destination"" = @d", ("d", s.Imei))
