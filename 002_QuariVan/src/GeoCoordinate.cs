@@ -23,15 +23,7 @@ namespace QuariVan
         /// </summary>
         public double GetDistanceTo(GeoCoordinate other)
         {
-            double lat1 = Latitude * Math.PI / 180.0;
-            double lat2 = other.Latitude * Math.PI / 180.0;
-            double dLat = lat2 - lat1;
-            double dLon = (other.Longitude - Longitude) * Math.PI / 180.0;
-
-            double a = Math.Pow(Math.Sin(dLat / 2.0), 2.0) +
-                       Math.Cos(lat1) * Math.Cos(lat2) * Math.Pow(Math.Sin(dLon / 2.0), 2.0);
-
-            return EARTH_RADIUS_METRES * 2.0 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1.0 - a));
+            return ReportHelper.HaversineGreatCircleDistance(Latitude, Longitude, other.Latitude, other.Longitude, EARTH_RADIUS_METRES);
         }
     }
 }

@@ -182,33 +182,29 @@ public partial class QueclinkProcessor : TMProcessor
 
     static void processGTGPS(QueclinkReceivedData data, QueclinkProcessedData dest)
     {
-        var m = _rgxGtGps.Match(data.ToASCII());
-        if (m.Success)
-        {
-            dynamic c = new ExpandoObject();
-            processReplyFields(m, c, "ReportCompositionMask", "CurrentGNSSAntenna", "LastFixUTCTime");
-            dest.ContentObject = c;
-        }
+        processReply(_rgxGtGps, data, dest, "ReportCompositionMask", "CurrentGNSSAntenna", "LastFixUTCTime");
     }
 
     static void processGTALM(QueclinkReceivedData data, QueclinkProcessedData dest)
     {
-        var m = _rgxGtAlm.Match(data.ToASCII());
-        if (m.Success)
-        {
-            dynamic c = new ExpandoObject();
-            processReplyFields(m, c, "TotalPackets", "CurrentPacket", "Configurations");
-            dest.ContentObject = c;
-        }
+        processReply(_rgxGtAlm, data, dest, "TotalPackets", "CurrentPacket", "Configurations");
     }
 
     static void processGTALS(QueclinkReceivedData data, QueclinkProcessedData dest)
     {
-        var m = _rgxGtAls.Match(data.ToASCII());
+        processReply(_rgxGtAls, data, dest, "SubATCommand", "Mode", "DiscardNoFix", "PeriodEnable", "StartTime", "EndTime", "SendInterval", "Distance", "Mileage", "CornerReport", "IGFReportInterval");
+    }
+
+    /// <summary>
+    /// A reply whose fields are only kept as text: the content is set only when the line matches.
+    /// </summary>
+    static void processReply(Regex rgx, QueclinkReceivedData data, QueclinkProcessedData dest, params string[] groupNames)
+    {
+        var m = rgx.Match(data.ToASCII());
         if (m.Success)
         {
             dynamic c = new ExpandoObject();
-            processReplyFields(m, c, "SubATCommand", "Mode", "DiscardNoFix", "PeriodEnable", "StartTime", "EndTime", "SendInterval", "Distance", "Mileage", "CornerReport", "IGFReportInterval");
+            processReplyFields(m, c, groupNames);
             dest.ContentObject = c;
         }
     }
