@@ -165,17 +165,7 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
 
     // ---- G3 G900LS: 78 78 | length | protocol | body | serial | CRC-ITU of length..serial | 0D 0A ----
 
-    static byte[] Crc(byte[] data)
-    {
-        ushort crc = 0xFFFF;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (int i = 0; i < 8; i++) crc = (ushort)((crc & 1) != 0 ? (crc >> 1) ^ 0x8408 : crc >> 1);
-        }
-        crc = (ushort)~crc;
-        return U16(crc);
-    }
+    static byte[] Crc(byte[] data) => U16(Frames.CrcItu(data));
 
     static byte[] G900(byte protocol, int serial, byte[] body)
     {

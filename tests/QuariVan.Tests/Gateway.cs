@@ -140,6 +140,24 @@ public sealed class Gateway : IDisposable
     }
 }
 
+/// <summary>Pieces that tests of several families build frames with.</summary>
+public static class Frames
+{
+    public static string NewImei() => "86" + Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999);
+
+    /// <summary>CRC-ITU (X.25) of the GT06-style protocols: reflected 0x1021 (0x8408), start 0xFFFF, result inverted.</summary>
+    public static ushort CrcItu(IEnumerable<byte> data)
+    {
+        ushort crc = 0xFFFF;
+        foreach (var b in data)
+        {
+            crc ^= b;
+            for (int i = 0; i < 8; i++) crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0x8408) : (ushort)(crc >> 1);
+        }
+        return (ushort)~crc;
+    }
+}
+
 /// <summary>Plays a tracker: one TCP connection to a listener.</summary>
 public sealed class Device : IDisposable
 {

@@ -1,5 +1,6 @@
 using System.Text;
 using Xunit;
+using static QuariVan.Tests.Frames;
 
 namespace QuariVan.Tests;
 
@@ -11,25 +12,12 @@ public class JimiTests
 {
     static byte[] Cat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
     static byte[] BE32(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
-    static string NewImei() => "86" + Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999);
-
-    // CRC-ITU (X.25): reflected 0x1021 (0x8408), start 0xFFFF, result inverted.
-    static ushort Crc(IEnumerable<byte> data)
-    {
-        ushort crc = 0xFFFF;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (int i = 0; i < 8; i++) crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0x8408) : (ushort)(crc >> 1);
-        }
-        return (ushort)~crc;
-    }
 
     // 78 78 | length (protocol..CRC) | protocol | body | serial | CRC over length..serial | 0D 0A; an ack is the frame with no body.
     static byte[] Frame(int protocol, byte[] body, int serial)
     {
         var inner = Cat(new[] { (byte)(body.Length + 5), (byte)protocol }, body, new[] { (byte)(serial >> 8), (byte)serial });
-        ushort crc = Crc(inner);
+        ushort crc = Frames.CrcItu(inner);
         return Cat(new byte[] { 0x78, 0x78 }, inner, new[] { (byte)(crc >> 8), (byte)crc, (byte)0x0D, (byte)0x0A });
     }
 
@@ -268,7 +256,7 @@ public class JimiTests
 
         // 79 79 | two length bytes | protocol at byte 4: the login is read there and acked with the 78 78 ack.
         var inner = Cat(new byte[] { 0x00, 13, 0x01 }, Bcd(imei), new byte[] { 0x00, 0x01 });
-        ushort crc = Crc(inner);
+        ushort crc = Frames.CrcItu(inner);
         device.Send(Cat(new byte[] { 0x79, 0x79 }, inner, new[] { (byte)(crc >> 8), (byte)crc, (byte)0x0D, (byte)0x0A }));
         Assert.Equal(Ack(0x01, 1), device.Receive(10));
         int id = DeviceId(imei, 50);

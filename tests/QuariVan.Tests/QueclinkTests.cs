@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using RabbitMQ.Client;
 using Xunit;
+using static QuariVan.Tests.Frames;
 
 namespace QuariVan.Tests;
 
@@ -26,7 +27,6 @@ public class QueclinkTests : IClassFixture<QueclinkGateway>
 
     public QueclinkTests(QueclinkGateway fixture) => _gateway = fixture.Gateway;
 
-    static string NewImei() => "86" + Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999);
     static string Stamp(double minutes = -5) => DateTime.UtcNow.AddMinutes(minutes).ToString("yyyyMMddHHmmss");
     static DateTime Time(string stamp) => DateTime.ParseExact(stamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
     static string Sack(string count) => $"+SACK:{count}$";

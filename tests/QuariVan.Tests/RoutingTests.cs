@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Npgsql;
 using RabbitMQ.Client;
 using Xunit;
+using static QuariVan.Tests.Frames;
 
 namespace QuariVan.Tests;
 
@@ -48,7 +49,6 @@ public class RoutingTests : IClassFixture<RoutingDb>
         return command.ExecuteScalar();
     }
 
-    static string NewImei() => "86" + Random.Shared.NextInt64(1_000_000_000_000, 9_999_999_999_999);
 
     static string V1(string imei) =>
         $"*HQ,{imei},V1,{DateTime.UtcNow:HHmmss},A,2250.2345,N,11354.3456,E,010.5,090,{DateTime.UtcNow:ddMMyy},FFFFFBFF#";
