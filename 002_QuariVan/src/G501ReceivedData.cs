@@ -92,14 +92,16 @@ public class G501ReceivedData : TMClientReceivedData
     private const int END_LENGTH = 1;
     private const int BODY_START = START_LENGTH + HEADER_LENGTH;
 
+    // The frame with its escape pairs undone; the start and end bytes are never escaped, so the
+    // offsets below hold for header, body and checksum alike.
+    private byte[] Frame => UnescapePayload(_data);
+
     public byte[] Header
     {
         get
         {
             byte[] data = new byte[HEADER_LENGTH];
-            // Header bytes are read from the raw frame before unescaping, so an escaped byte
-            // inside the header shifts every field after it.
-            Buffer.BlockCopy(_data, START_LENGTH, data, 0, HEADER_LENGTH);
+            Buffer.BlockCopy(Frame, START_LENGTH, data, 0, HEADER_LENGTH);
             return data;
         }
     }
@@ -108,7 +110,7 @@ public class G501ReceivedData : TMClientReceivedData
     {
         get
         {
-            return UnescapePayload(Header);
+            return Header;
         }
     }
 
@@ -117,7 +119,8 @@ public class G501ReceivedData : TMClientReceivedData
         get
         {
             // The checksum is the byte just before the end byte, e.g. index 18 in a 20-byte frame.
-            return _data[_data.Length - CHECKSUM_LENGTH - END_LENGTH];
+            byte[] frame = Frame;
+            return frame[frame.Length - CHECKSUM_LENGTH - END_LENGTH];
         }
     }
 
@@ -127,9 +130,10 @@ public class G501ReceivedData : TMClientReceivedData
         {
             // The XOR covers everything between the start byte and the checksum: for a 20-byte
             // frame, 17 bytes from index 1.
-            int length = _data.Length - 1 - CHECKSUM_LENGTH - END_LENGTH;
+            byte[] frame = Frame;
+            int length = frame.Length - 1 - CHECKSUM_LENGTH - END_LENGTH;
             byte[] unescaped = new byte[length];
-            Buffer.BlockCopy(_data, 1, unescaped, 0, length);
+            Buffer.BlockCopy(frame, 1, unescaped, 0, length);
             return ComputeCheckSum(unescaped);
         }
     }
@@ -146,10 +150,9 @@ public class G501ReceivedData : TMClientReceivedData
     {
         get
         {
-            // Uses the declared length against the raw bytes, so a body containing escape pairs is
-            // cut short and a frame shorter than 13 + length throws.
+            // The declared length counts unescaped bytes; a frame shorter than 13 + length throws.
             byte[] data = new byte[PayloadLength];
-            Buffer.BlockCopy(_data, BODY_START, data, 0, PayloadLength);
+            Buffer.BlockCopy(Frame, BODY_START, data, 0, PayloadLength);
             return data;
         }
     }
@@ -158,7 +161,7 @@ public class G501ReceivedData : TMClientReceivedData
     {
         get
         {
-            return UnescapePayload(Body);
+            return Body;
         }
     }
 
@@ -262,7 +265,7 @@ public class G501ReceivedData : TMClientReceivedData
         // Start and end bytes are added after escaping so they are never themselves replaced.
         List<byte> output2 = new List<byte>() { START_BYTE };
         output2.AddRange(escapedOutput);
-        output2.Add(END_BYTE);
+        output2.Add(START_BYTE);
         return output2.ToArray();
     }
 
@@ -295,7 +298,7 @@ public class G501ReceivedData : TMClientReceivedData
         byte[] escapedOutput = EscapePayload(checksummingOutput.ToArray());
         List<byte> output2 = new List<byte>() { START_BYTE };
         output2.AddRange(escapedOutput);
-        output2.Add(END_BYTE);
+        output2.Add(START_BYTE);
         return output2.ToArray();
     }
 

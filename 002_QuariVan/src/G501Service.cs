@@ -170,7 +170,7 @@ namespace QuariVan
             lr.Device_ID = device.ID;
 
             lr.DateTime_Received = DateTime.UtcNow;
-            lr.IsOldPositionFlag = processed.Get<bool>("StatusFlagGpsFix");
+            lr.IsOldPositionFlag = !processed.Get<bool>("StatusFlagGpsFix");
             lr.Generated_Utc = DateTime.UtcNow;
 
             // The device date is used only when a speed is present; otherwise the actual time

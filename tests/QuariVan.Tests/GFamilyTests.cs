@@ -38,33 +38,27 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
         Convert.ToInt32(Db.Scalar(@"INSERT INTO ""OutboundSMS"" (""Destination"", ""MessageText"", ""Status"", ""RetryNo"", ""Priority"", ""DateCreated"")
             VALUES (@i, @t, 0, 0, 0, @c) RETURNING ""Msg_ID""", ("i", imei), ("t", text), ("c", DateTime.UtcNow)));
 
-    // ---- G1 G501: 7E | message id, body length, mobile number (6 BCD), serial | body | XOR | end ----
+    // ---- G1 G501: 7E | message id, body length, mobile number (6 BCD), serial | body | XOR | 7E ----
 
     static byte Xor(byte[] data) => data.Aggregate((byte)0, (x, b) => (byte)(x ^ b));
 
+    /// <summary>A frame either way: 7E | escaped(id, length, mobile, serial, body, XOR), 7E -> 7D 02, 7D -> 7D 01 | 7E.</summary>
     static byte[] G501(string messageId, byte[] mobile, int serial, byte[] body)
     {
         var inner = Cat(Hex(messageId), U16(body.Length), mobile, U16(serial), body);
-        return Cat(new byte[] { 0x7E }, inner, new[] { Xor(inner), (byte)0x7E });
-    }
-
-    /// <summary>The reply up to its end byte: 7E | escaped(id, length, mobile, serial, body, XOR), 7E -> 7D 02, 7D -> 7D 01.</summary>
-    static byte[] G501Reply(string replyId, byte[] mobile, int serial, byte[] body)
-    {
-        var inner = Cat(Hex(replyId), U16(body.Length), mobile, U16(serial), body);
         inner = inner.Append(Xor(inner)).ToArray();
-        return new byte[] { 0x7E }.Concat(inner.SelectMany(b => b switch { 0x7E => new byte[] { 0x7D, 0x02 }, 0x7D => new byte[] { 0x7D, 0x01 }, _ => new[] { b } })).ToArray();
+        return new byte[] { 0x7E }.Concat(inner.SelectMany(b => b switch { 0x7E => new byte[] { 0x7D, 0x02 }, 0x7D => new byte[] { 0x7D, 0x01 }, _ => new[] { b } })).Append((byte)0x7E).ToArray();
     }
 
-    static byte[] Universal(string replyId, byte[] mobile, int serial) => G501Reply(replyId, mobile, serial, Cat(U16(serial), new byte[] { 0, 0, 0 }));
+    static byte[] Universal(string replyId, byte[] mobile, int serial) => G501(replyId, mobile, serial, Cat(U16(serial), new byte[] { 0, 0, 0 }));
 
     static void AssertReply(Device device, byte[] expected) =>
-        Assert.Equal(Convert.ToHexString(expected), Convert.ToHexString(device.Receive(expected.Length + 1)[..expected.Length]));
+        Assert.Equal(Convert.ToHexString(expected), Convert.ToHexString(device.Receive(expected.Length)));
 
     // Position body (28): alarm, status (1 ACC, 2 fix, 4 south, 8 west), latitude / longitude in 1e-6 degrees, altitude,
     // speed (x 100 = stored speed), direction, time BCD ddMMyyHHmmss.
-    static byte[] Position(int status, int speed) =>
-        Cat(U32(0), U32(status), U32(14599512), U32(120984222), U16(16), U16(speed), U16(90), Hex(DateTime.UtcNow.ToString("ddMMyyHHmmss")));
+    static byte[] Position(int status, int speed, int latitude = 14599512) =>
+        Cat(U32(0), U32(status), U32(latitude), U32(120984222), U16(16), U16(speed), U16(90), Hex(DateTime.UtcNow.ToString("ddMMyyHHmmss")));
 
     [Fact]
     public void G501_LoginAndPosition_RepliedStoredAndPublished()
@@ -76,14 +70,15 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
 
         // Login body: country, city, factory id, device type (20), id (7), colour, car number (8).
         device.Send(G501("0100", mobile, 1, new byte[45]));
-        AssertReply(device, G501Reply("8100", mobile, 1, Cat(U16(1), new byte[] { 0 }, Encoding.ASCII.GetBytes("TR20171018090017"))));
-        device.Send(G501("0200", mobile, 2, Position(0x01, 50)));
+        AssertReply(device, G501("8100", mobile, 1, Cat(U16(1), new byte[] { 0 }, Encoding.ASCII.GetBytes("TR20171018090017"))));
+        // ACC and a GPS fix: a fresh position, moving with its speed.
+        device.Send(G501("0200", mobile, 2, Position(0x03, 50)));
         AssertReply(device, Universal("8001", mobile, 2));
 
         var rows = Db.WaitRows(Reports, 2, 15000, ("d", DeviceId(imei)));
         Assert.Equal((128, "Handshake requested"), ((int)rows[0]["Type"], (string)rows[0]["Info_Details"]));
-        Assert.Equal((12, "14.599512", "120.984222", 5000.0, "E"),
-            ((int)rows[1]["Type"], (string)rows[1]["Latitude"], (string)rows[1]["Longitude"], (double)rows[1]["Speed"], (string)rows[1]["Direction"]));
+        Assert.Equal((12, false, "14.599512", "120.984222", 5000.0, "E"), ((int)rows[1]["Type"], (bool)rows[1]["IsOldPositionFlag"],
+            (string)rows[1]["Latitude"], (string)rows[1]["Longitude"], (double)rows[1]["Speed"], (string)rows[1]["Direction"]));
         Assert.True(Published(mq, imei, 2));
     }
 
@@ -103,6 +98,19 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
 
         var row = Db.WaitRows(Reports, 1, 15000, ("d", DeviceId(imei))).Single();
         Assert.Equal((13, "-14.599512", "-120.984222", null), ((int)row["Type"], (string)row["Latitude"], (string)row["Longitude"], row["Speed"]));
+    }
+
+    [Fact]
+    public void G501_PositionWithAnEscapedByte_StoredAndAcked()
+    {
+        string imei = Digits(12);
+        var mobile = Hex(imei);
+        using var device = new Device(_gw.Port("G501"));
+
+        // Latitude 0x00DE7E58 goes on the wire as 00 DE 7D 02 58.
+        device.Send(G501("0200", mobile, 3, Position(0x02, 0, 0xDE7E58)));
+        AssertReply(device, Universal("8001", mobile, 3));
+        Assert.Equal("14.581336", (string)Db.WaitRows(Reports, 1, 15000, ("d", DeviceId(imei))).Single()["Latitude"]);
     }
 
     // ---- G2 G500M: start 78 78 | protocol | length | serial | body; acks echo start, protocol, 00 02, serial ----
