@@ -74,11 +74,18 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         return true;
     }
 
+    /// <summary>
+    /// 1 for a 0x79 0x79 packet, whose two-byte length moves every later byte one on; 0 for 0x78 0x78.
+    /// </summary>
+    private static int lengthShift(byte[] bytes)
+    {
+        return bytes[0] == BlackRockConstants.START_BIT_EXTENDED && bytes[1] == BlackRockConstants.START_BIT_EXTENDED ? 1 : 0;
+    }
+
     private static string decodeLoginImei(byte[] bytes)
     {
         // IMEI bytes are at indices 4–11 (5–12 after the two-byte length of 0x79 0x79), 8 bytes, leading nibble dropped
-        int offset = bytes[0] == BlackRockConstants.START_BIT_EXTENDED && bytes[1] == BlackRockConstants.START_BIT_EXTENDED
-            ? BlackRockConstants.OFFSET_LOGIN_TERMINAL_ID + 1 : BlackRockConstants.OFFSET_LOGIN_TERMINAL_ID;
+        int offset = BlackRockConstants.OFFSET_LOGIN_TERMINAL_ID + lengthShift(bytes);
         byte[] imeiBytes = new byte[BlackRockConstants.LOGIN_TERMINAL_ID_LENGTH];
         Array.Copy(bytes, offset, imeiBytes, 0, BlackRockConstants.LOGIN_TERMINAL_ID_LENGTH);
         // BitConverter.ToString gives uppercase hex pairs, so the 8 bytes become 16 characters,
@@ -156,16 +163,17 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
             return;
         }
 
-        byte terminalStatus = bytes[BlackRockConstants.OFFSET_HEARTBEAT_TERMINAL_INFO_CONTENT];
+        int shift = lengthShift(bytes);
+        byte terminalStatus = bytes[BlackRockConstants.OFFSET_HEARTBEAT_TERMINAL_INFO_CONTENT + shift];
         // Bit 0x40 of the status byte is the GPS flag and bit 0x04 the power flag. A heartbeat
         // carries no position, so IsOldPosition is always true.
         result.GpsStatus = ((terminalStatus & 0x40) != 0) ? (byte)1 : (byte)0;
-        result.GsmSignal = bytes[BlackRockConstants.OFFSET_HEARTBEAT_GSM];
+        result.GsmSignal = bytes[BlackRockConstants.OFFSET_HEARTBEAT_GSM + shift];
         bool pgSet = (0b100 & terminalStatus) > 0;
         result.IsPowerConnected = pgSet;
         result.IsOldPosition = true;
 
-        result.VoltageLevel = bytes[BlackRockConstants.OFFSET_HEARTBEAT_VOLTAGE_LEVEL];
+        result.VoltageLevel = bytes[BlackRockConstants.OFFSET_HEARTBEAT_VOLTAGE_LEVEL + shift];
     }
 
     public void ProcessGpsPacket(byte[] bytes, BlackRockProcessedData result)
@@ -177,7 +185,8 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         }
 
         // Date/time at OFFSET_GPS_TIMESTAMP (6 bytes: YY MM DD HH mm SS)
-        int offsetTime = BlackRockConstants.OFFSET_GPS_TIMESTAMP;
+        int shift = lengthShift(bytes);
+        int offsetTime = BlackRockConstants.OFFSET_GPS_TIMESTAMP + shift;
         try
         {
             int year = bytes[offsetTime];
@@ -247,16 +256,16 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         // Azimuth is 10 bits: the low two bits of index 20 and all of index 21. For 0x05 0x4C it
         // is (1 << 8) | 0x4C = 332.
         result.Azimuth = (ushort)(((bytes[offsetTime + 16] & 0b00000011) << 8) | bytes[offsetTime + 17]);
-        // ACC and reporting mode sit at absolute indices 30 and 31. Shorter packets leave them
-        // null.
-        if (bytes.Length > BlackRockConstants.OFFSET_GPS_ACC)
+        // ACC and reporting mode sit at absolute indices 30 and 31 (31 and 32 in a 0x79 0x79
+        // packet). Shorter packets leave them null.
+        if (bytes.Length > BlackRockConstants.OFFSET_GPS_ACC + shift)
         {
-            result.IsIgnitionOn = bytes[BlackRockConstants.OFFSET_GPS_ACC] > 0;
+            result.IsIgnitionOn = bytes[BlackRockConstants.OFFSET_GPS_ACC + shift] > 0;
         }
 
-        if (bytes.Length > BlackRockConstants.OFFSET_GPS_DATA_REPORTING_MODE)
+        if (bytes.Length > BlackRockConstants.OFFSET_GPS_DATA_REPORTING_MODE + shift)
         {
-            result.DataReportingMode = bytes[BlackRockConstants.OFFSET_GPS_DATA_REPORTING_MODE];
+            result.DataReportingMode = bytes[BlackRockConstants.OFFSET_GPS_DATA_REPORTING_MODE + shift];
         }
     }
 
@@ -272,7 +281,8 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
             return;
         }
 
-        int offsetTime = BlackRockConstants.OFFSET_GPS_TIMESTAMP;
+        int shift = lengthShift(bytes);
+        int offsetTime = BlackRockConstants.OFFSET_GPS_TIMESTAMP + shift;
         try
         {
             int year = bytes[offsetTime];
@@ -327,39 +337,40 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         result.Speed = bytes[offsetTime + 15];
         result.Azimuth = (ushort)(((bytes[offsetTime + 16] & 0b00000011) << 8) | bytes[offsetTime + 17]);
 
-        if (bytes.Length <= 34)
+        if (bytes.Length <= 34 + shift)
         {
             return;
         }
 
-        // Status byte at index 31:
+        // Status byte at index 31 (32 in a 0x79 0x79 packet):
         //   bit 2 = external power, bit 1 = ACC
-        byte status = bytes[31];
+        byte status = bytes[31 + shift];
         bool powerConnected = (0b100 & status) > 0;
         // Here ACC comes from this status byte. GPS packets use the separate ACC byte at index 30.
         bool accOn = (0b10 & status) > 0;
 
         result.IsPowerConnected = powerConnected;
         result.IsIgnitionOn = accOn;
-        result.VoltageLevel = bytes[32];
-        result.GsmSignal = bytes[33];
+        result.VoltageLevel = bytes[32 + shift];
+        result.GsmSignal = bytes[33 + shift];
 
         // Alarm code at index 34
-        setAlarm(bytes[34], result);
+        setAlarm(bytes[34 + shift], result);
     }
 
     private void ProcessAlarmLbsPacket(byte[] bytes, BlackRockProcessedData result)
     {
-        if (bytes.Length <= 6)
+        int shift = lengthShift(bytes);
+        if (bytes.Length <= 6 + shift)
         {
             return;
         }
 
         // The length field after the header takes 2 bytes when bit 0x80 of byte 6 is set, otherwise 1
-        byte lbsLengthBytes = (bytes[6] & 0x80) > 0 ? (byte)2 : (byte)1;
+        byte lbsLengthBytes = (bytes[6 + shift] & 0x80) > 0 ? (byte)2 : (byte)1;
         // Example: byte 6 = 0x85 gives a 2-byte length, data from index 8, and the alarm code at
         // index 16.
-        byte lbsDataOffset = (byte)(6 + lbsLengthBytes);
+        byte lbsDataOffset = (byte)(6 + shift + lbsLengthBytes);
         if (bytes.Length <= lbsDataOffset + 8)
         {
             return;

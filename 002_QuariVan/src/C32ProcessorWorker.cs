@@ -116,7 +116,7 @@ namespace QuariVan
             var direction = processed.Get<double>("AngleDirection");
             mr.Direction = Helper.degreeToDirection((int)direction);
 
-            lr.IsOldPositionFlag = processed.Get<bool>("HasGpsPosition");
+            lr.IsOldPositionFlag = !processed.Get<bool>("HasGpsPosition");
             lr.MainReportCore = mr;
 
             System.Console.WriteLine("Type");

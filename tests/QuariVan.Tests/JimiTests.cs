@@ -14,11 +14,12 @@ public class JimiTests
     static byte[] BE32(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
     // 78 78 | length (protocol..CRC) | protocol | body | serial | CRC over length..serial | 0D 0A; an ack is the frame with no body.
-    static byte[] Frame(int protocol, byte[] body, int serial)
+    // A 79 79 start takes a two-byte length.
+    static byte[] Frame(int protocol, byte[] body, int serial, byte start = 0x78)
     {
-        var inner = Cat(new[] { (byte)(body.Length + 5), (byte)protocol }, body, new[] { (byte)(serial >> 8), (byte)serial });
+        var inner = Cat(start == 0x79 ? new byte[] { 0 } : Array.Empty<byte>(), new[] { (byte)(body.Length + 5), (byte)protocol }, body, new[] { (byte)(serial >> 8), (byte)serial });
         ushort crc = Frames.CrcItu(inner);
-        return Cat(new byte[] { 0x78, 0x78 }, inner, new[] { (byte)(crc >> 8), (byte)crc, (byte)0x0D, (byte)0x0A });
+        return Cat(new byte[] { start, start }, inner, new[] { (byte)(crc >> 8), (byte)crc, (byte)0x0D, (byte)0x0A });
     }
 
     static byte[] Ack(int protocol, int serial) => Frame(protocol, Array.Empty<byte>(), serial);
@@ -111,6 +112,8 @@ public class JimiTests
         Assert.Equal(Ack(0x13, 3), device.Receive(11, 1500));
 
         Assert.Equal(new[] { "12", "0 Status Status: Voltage Level: 4/6" }, Reports(id, 2));
+        // The GPS has a fix (course word bit 0x1000): not an old position.
+        Assert.False((bool)Db.Rows(@"SELECT ""IsOldPositionFlag"" FROM ""LocationReport"" WHERE ""Device_ID"" = @d AND ""Type"" = 12", ("d", id)).Single()["IsOldPositionFlag"]);
         Assert.True(tap.WaitFor(m => m.RoutingKey == "fleet.location" && m.Body.Contains($"\"IMEI\":\"{imei}\""), 2).Count >= 2);
     }
 
@@ -255,9 +258,7 @@ public class JimiTests
         string imei = NewImei();
 
         // 79 79 | two length bytes | protocol at byte 4: the login is read there and acked with the 78 78 ack.
-        var inner = Cat(new byte[] { 0x00, 13, 0x01 }, Bcd(imei), new byte[] { 0x00, 0x01 });
-        ushort crc = Frames.CrcItu(inner);
-        device.Send(Cat(new byte[] { 0x79, 0x79 }, inner, new[] { (byte)(crc >> 8), (byte)crc, (byte)0x0D, (byte)0x0A }));
+        device.Send(Frame(0x01, Bcd(imei), 1, 0x79));
         Assert.Equal(Ack(0x01, 1), device.Receive(10));
         int id = DeviceId(imei, 50);
 
@@ -282,5 +283,20 @@ public class JimiTests
 
         Assert.Equal(new[] { "13", "5", "12", "11", "6", "17 Harsh Acceleration", "18 Harsh Deceleration", "66 PowerCut", "66 Device unplugged",
             "0 Status Status: Battery: High (5/6)" }, Reports(id, 10));
+    }
+
+    [Fact]
+    public void BlackRock_ExtendedHeaderGps_StoredAtItsCoordinates()
+    {
+        using var gateway = Gateway.Start(new[] { "BlackRock" });
+        using var device = new Device(gateway.Port("BlackRock"));
+        string imei = NewImei();
+        device.Send(Frame(0x01, Bcd(imei), 1));
+        Assert.Equal(Ack(0x01, 1), device.Receive(10));
+
+        device.Send(Frame(0x22, Position(0, 60, true), 2, 0x79));
+        var row = Db.WaitRows(@"SELECT m.""Latitude"", m.""Longitude"", m.""Speed"" FROM ""LocationReport"" l JOIN ""MainReport"" m ON m.""Report_ID"" = l.""ID""
+            WHERE l.""Device_ID"" = @d ORDER BY l.""ID""", 1, 15000, ("d", DeviceId(imei, 50))).First();
+        Assert.Equal(("14.600000", "121.000000", 60000.0), ((string)row["Latitude"], (string)row["Longitude"], (double)row["Speed"]));
     }
 }
