@@ -280,6 +280,11 @@ namespace QuariVan
         private List<LocationReport> saveGpsLocationPacketUtcMessage(Device device, G900LSProcessedData processed, G900LSReceivedData received)
         {
             var returnList = new List<LocationReport>();
+            // The processor sets no time on a packet it did not decode (too short, or an invalid date).
+            if (!processed.HasProperty<DateTime>("LocalDateTime"))
+            {
+                return returnList;
+            }
             var lr = new LocationReport();
             lr.Device_ID = device.ID;
             lr.DateTime_Received = DateTime.UtcNow;
