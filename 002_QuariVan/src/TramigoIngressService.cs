@@ -56,7 +56,7 @@ namespace QuariVan
         {
             string fwFilePath = _config["ServiceTramigoFW"];
 
-            if (!string.IsNullOrEmpty(fwFilePath))
+            if (!string.IsNullOrEmpty(fwFilePath) && FileHelper.GetFirstFileInfo(fwFilePath, "*.fw") != null)
             {
                 _fwFile = new TramigoFwFile(fwFilePath);
             }
@@ -272,6 +272,12 @@ namespace QuariVan
             {
                 if (TramigoYModemProcessor.IsYModemData(args))
                 {
+                    if (_fwFile == null)
+                    {
+                        _logger.Warn("{0} No firmware file to send; the client stays in text mode", args.Client.RemoteEndPoint);
+                        return;
+                    }
+
                     TramigoProcessor.ProcessData(args);
 
                     // ProcessData can switch the client into binary mode. From then on, the reply

@@ -31,6 +31,7 @@ namespace QuariVan
             fields.satelliteTrack = BitConverter.ToUInt16(bytes, 16);
             fields.gpsAntennaState = BitConverter.ToUInt16(bytes, 18);
             fields.speed = BitConverter.ToUInt16(bytes, 20);
+            fields.speedMetersPerHours = Math.Round(fields.speed * 0.1 * 3600, 2);
             fields.direction = BitConverter.ToUInt16(bytes, 22);
             fields.distance = BitConverter.ToUInt32(bytes, 24);
             fields.batteryVoltage = BitConverter.ToUInt16(bytes, 28);

@@ -1322,7 +1322,7 @@ namespace QuariVan
             trip.Start_Distance = processed.Get<float>("Start_Distance");
             trip.Start_Bearing = processed.Get<string>("Start_Bearing");
             var temp = processed.Get<string>("Start_Landmark");
-            if (temp.Contains(NO_LANDMARK))
+            if (temp != null && temp.Contains(NO_LANDMARK))
                 temp = null;
             trip.Start_Landmark = temp;
             trip.Start_Latitude = processed.Get<string>("Start_Latitude");
@@ -1342,7 +1342,7 @@ namespace QuariVan
             trip.End_Bearing = processed.Get<string>("End_Bearing");
             trip.End_Landmark = processed.Get<string>("End_Landmark");
             var temp2 = processed.Get<string>("End_Landmark");
-            if (temp2.Contains(NO_LANDMARK))
+            if (temp2 != null && temp2.Contains(NO_LANDMARK))
                 temp2 = null;
             trip.End_Landmark = temp2;
             trip.End_Latitude = processed.Get<string>("End_Latitude");
@@ -1460,8 +1460,8 @@ namespace QuariVan
                 main.Latitude = processed.Get<float>("latitude").ToString();
             if (processed.HasProperty<double>("longitude"))
                 main.Longitude = processed.Get<float>("longitude").ToString();
-            if (processed.HasProperty<ushort>("speedMetersPerHours"))
-                main.Speed = (double)processed.Get<ushort>("speedMetersPerHours");
+            if (processed.HasProperty<double>("speedMetersPerHours"))
+                main.Speed = processed.Get<double>("speedMetersPerHours");
             if (processed.HasProperty<ushort>("direction"))
             {
                 var newDirection = Helper.degreeToDirection(processed.Get<ushort>("direction"));
