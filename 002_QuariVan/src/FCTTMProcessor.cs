@@ -98,8 +98,8 @@ namespace QuariVan
 
         /// <summary>
         /// True when the packet holds an extended message that the extended parser reads as a
-        /// firmware OTA report (a 5-byte payload starting with 0). Never throws, like
-        /// IsPoweredOnEvent.
+        /// firmware OTA request to begin downloading (a 5-byte payload starting with 0, message
+        /// type 0). Never throws, like IsPoweredOnEvent.
         /// </summary>
         public bool IsFwOtaEvent(TMClientReceivedData data)
         {
@@ -108,7 +108,7 @@ namespace QuariVan
                 if (type != 7) return false;
                 FCTDraleVik extended = new FCTDraleVik();
                 processExtendedMessage(message, extended);
-                return extended.HasProperty<bool>("IsFwOta");
+                return extended.HasProperty<bool>("IsFwOta") && extended.Get<byte>("MsgType") == 0;
             });
         }
 

@@ -799,15 +799,18 @@ namespace QuariVan
 
         private LocationReport saveExtendedMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
         {
-            // On the OTA path the report is saved first and the session is started afterwards.
-            // TM710 is passed only when the device record's DeviceType is TM710, and TramigoFCT
-            // otherwise.
+            // On the OTA path the report is saved first and, for a request to begin downloading
+            // (message type 0), the session is started afterwards. TM710 is passed only when the
+            // device record's DeviceType is TM710, and TramigoFCT otherwise.
             if (message.HasProperty<bool>("IsFwOta"))
             {
                 var lr = saveExtendedMessageFwOta(device, message, received);
-                var deviceType = (device.DeviceType.HasValue && device.DeviceType.Value == (int)EDeviceType.TM710) ?
-                        EDeviceType.TM710 : EDeviceType.TramigoFCT;
-                startFwOta(received, device, deviceType);
+                if (message.Get<byte>("MsgType") == 0)
+                {
+                    var deviceType = (device.DeviceType.HasValue && device.DeviceType.Value == (int)EDeviceType.TM710) ?
+                            EDeviceType.TM710 : EDeviceType.TramigoFCT;
+                    startFwOta(received, device, deviceType);
+                }
                 return lr;
             }
 

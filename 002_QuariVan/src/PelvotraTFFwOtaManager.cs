@@ -176,10 +176,9 @@ namespace QuariVan
 
             if (_remoteEndpointFwFileSender.TryGetValue(remoteEndpoint, out currentSender))
             {
-                // Only a sender for a different device replaces the endpoint entry. A new sender
-                // for the same device on the same endpoint leaves the old sender mapped, so
-                // SetIndex and the endpoint check keep using the old one.
-                if (currentSender.DeviceIdentifier != sender.DeviceIdentifier)
+                // A different sender replaces the endpoint entry, whether for another device or a
+                // new sender for the same device, so SetIndex and the endpoint check use the new one.
+                if (currentSender != sender)
                 {   // This happens if making new sender
                     _remoteEndpointFwFileSender[remoteEndpoint] = sender;
                 }

@@ -1121,7 +1121,7 @@ namespace QuariVan {
             EF.ExtendedReport er = new EF.ExtendedReport();
 
             if (processed.HasValue("GNSSAccuracy")) {
-                er.AddData("GNSSAccuracy", processed.Get<String>("GNSSAccuracy"));
+                er.AddData("GNSSAccuracy", processed.Get<int>("GNSSAccuracy").ToString());
             }
             if (processed.HasValue("MCC")) {
                 er.AddData("MCC", processed.Get<String>("MCC"));
@@ -1155,7 +1155,7 @@ namespace QuariVan {
                 er.AddData("Temperature", processed.Get<String>("Temperature"));
             }
             if (processed.HasValue("NonMovementType")) {
-                er.AddData("NonMovementType", processed.Get<String>("NonMovementType"));
+                er.AddData("NonMovementType", processed.Get<int>("NonMovementType").ToString());
             }
 
             if (er.HasData()) {

@@ -258,8 +258,9 @@ public class FcttmTests : IClassFixture<FcttmTests.Fixture>
         using var devB = new Device(_gw.Port("FCTTM"));
         // FW-OTA report: extended, 5 bytes starting with 0, message type 0 (request to begin downloading).
         var request = Extended(0, 0, 0x05, 0x21, 0);
+        var detailsA = Block(0, Encoding.ASCII.GetBytes($"FCT.fw\0{Image.Length}"));
         devA.Send(Frame(1, a, request));
-        AssertAckAndBlock(Ack(1), Block(0, Encoding.ASCII.GetBytes($"FCT.fw\0{Image.Length}")), devA.Receive(6 + 133));
+        AssertAckAndBlock(Ack(1), detailsA, devA.Receive(6 + 133));
         devB.Send(Frame(1, b, request));
         AssertAckAndBlock(Ack(1), Block(0, Encoding.ASCII.GetBytes($"T25.fw\0{Image.Length}")), devB.Receive(6 + 133));
 
@@ -278,6 +279,23 @@ public class FcttmTests : IClassFixture<FcttmTests.Fixture>
         Assert.Equal(Ack(3), devA.Receive(200, 1500));
         foreach (var sender in new[] { a, b })
             Assert.Equal(new[] { "0 Extended Message Fw Ota", "13" }, Reports(DeviceId(sender.Imei), 2));
+
+        // A second request on the same connection: its index steers the new transfer, 3 ends it, and A is acked again.
+        devA.Send(Frame(4, a, request));
+        AssertAckAndBlock(Ack(4), detailsA, devA.Receive(6 + 133));
+        devA.Send(new byte[] { 3 });
+        Thread.Sleep(4500);
+        devA.Send(Frame(5, a, Location()));
+        Assert.Equal(Ack(5), devA.Receive(200, 1500));
+    }
+
+    [Fact]
+    public void FwOta_DownloadFinishedReport_IsAcked_NoFirmwareSent()
+    {
+        using var device = new Device(_gw.Port("FCTTM"));
+        // FW-OTA report of message type 1, "Download of firmware finished with success".
+        device.Send(Frame(1, NewSender(), Extended(0, 1, 0x05, 0x21, 0)));
+        Assert.Equal(Ack(1), device.Receive(200, 1500));
     }
 
     // Sends the frame and reads through its ack; returns the text of each command packet before the ack, each checked to be its command frame.

@@ -139,7 +139,7 @@ public class QueclinkTests : IClassFixture<QueclinkGateway>
         Assert.Equal(42000d, (double)fri["Speed"]);
         Assert.Equal("Temperature: 25 °C", fri["main"]);
         var extended = JObject.Parse((string)fri["data"]);
-        Assert.Equal(("0302", "80", "25"), ((string)extended["MCC"], (string)extended["Battery"], (string)extended["Temperature"]));
+        Assert.Equal(("0302", "80", "25", "1"), ((string)extended["MCC"], (string)extended["Battery"], (string)extended["Temperature"], (string)extended["GNSSAccuracy"]));
         Assert.StartsWith("Status: Battery: 80%", (string)Reports(imei, "i.\"Info_Details\" LIKE 'Status: Battery:%'").Single()["info"]);
 
         var ign = JObject.Parse((string)Reports(imei, "l.\"Type\" = 5").Single()["data"]);
