@@ -87,7 +87,11 @@ namespace QuariVan
 
             if(device != null)
             {
+                // The cached copy is read back as a found device, not a first registration.
+                bool isNew = device.IsNew;
+                device.IsNew = false;
                 _cache.CacheTimestamped(key, device);
+                device.IsNew = isNew;
             }
 
             return device;

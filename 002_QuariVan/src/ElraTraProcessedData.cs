@@ -45,8 +45,8 @@ namespace QuariVan
             return this.CreateResponse(commWordBytes, contentbytes);
         }
         /// <summary>
-        /// Frame layout: 0x28, device id, command word, two-byte length, escaped content, checksum,
-        /// 0x29.
+        /// Frame layout: 0x28, escaped device id, command word, two-byte length and content,
+        /// checksum, 0x29.
         /// </summary>
         public byte[] CreateResponse(byte[] commandWordBytes, byte[] contentByte)
         {
@@ -60,12 +60,14 @@ namespace QuariVan
             var lengthbytes = Helper.HexToBytes(Convert.ToString(contentByte.Length, 16).PadLeft(4, '0'));
             responseDatList.AddRange(lengthbytes);
             // content
-            var escapeContentBytes = ElraTraProcessor.EscapeData(contentByte);
+            responseDatList.AddRange(contentByte);
 
-            responseDatList.AddRange(escapeContentBytes);
+            // The whole body between the start byte and the checksum is escaped, as the receiver
+            // unescapes it all.
+            responseDatList = new List<byte>(ElraTraProcessor.EscapeData(responseDatList.ToArray()));
 
-            // Checksum covers device id through escaped content, taken before the end byte and the
-            // start byte are added.
+            // Checksum covers the escaped body, taken before the end byte and the start byte are
+            // added.
             var checksum = ElraTraProcessor.CreateChecksum(responseDatList.ToArray());
             responseDatList.Add(checksum);
             // end ')'

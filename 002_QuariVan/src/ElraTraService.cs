@@ -35,6 +35,7 @@ namespace QuariVan
             _deviceRepository = deviceRepository;
             _localCache = cache;
             _config = config;
+            _logger = logger;
             _mq = new MQ(config);
             _tripReportCheckService = tripReportCheckService;
 
@@ -357,8 +358,8 @@ namespace QuariVan
                 tripReport.End_Time = ignitionOffLocal.ToString("HH:mm");
 
                
-                TimeSpan ts = ignitionOnUtc - ignitionOffUtc;
-                if (ts.TotalDays >= 0)
+                TimeSpan ts = ignitionOffUtc - ignitionOnUtc;
+                if (ts.TotalDays >= 1)
                 {
                     tripReport.Trip_Time = ts.ToString(@"dd\:hh\:mm");
                 } else
@@ -538,7 +539,7 @@ namespace QuariVan
                 conn.Client.Send(bytes);
                 
                 logger.Info("Message Sent: " + text);
-                DbHelper.updateOutboundSMS(pendingSMS.Msg_ID, 4);
+                DbHelper.updateOutboundSMS(pendingSMS.Msg_ID, 4, DateTime.UtcNow);
             }
         }
     }

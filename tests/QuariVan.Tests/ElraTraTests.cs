@@ -1,17 +1,19 @@
 using System.Globalization;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace QuariVan.Tests;
 
 /// <summary>
-/// E1 ElraTra OBD (CTK), E2 ElraTra G0 and E3 TKStar through the running program, one gateway for the class.
+/// E1 ElraTra OBD (CTK), E2 ElraTra G0 and E3 TKStar through the running program, one gateway for the class; its L1 cache
+/// is off so a test can age a cached report in Redis.
 /// </summary>
 public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
 {
     public sealed class Fixture : IDisposable
     {
-        public Gateway Gateway { get; } = Gateway.Start(new[] { "ObdCTK", "ElraTraG0", "ObdTKS" }, new() { ["OutboundPollIntervalSeconds"] = 1 });
+        public Gateway Gateway { get; } = Gateway.Start(new[] { "ObdCTK", "ElraTraG0", "ObdTKS" }, new() { ["OutboundPollIntervalSeconds"] = 1, ["L1CacheEnabled"] = false });
         public void Dispose() => Gateway.Dispose();
     }
 
@@ -59,7 +61,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         return result.ToArray();
     }
 
-    /// <summary>Reads one reply frame and checks it is the time sync for the device: 000C, length 7, 01 + China time.</summary>
+    /// <summary>Reads one reply frame and checks it is the time sync for the device, its whole body escaped: 000C, length 7, 01 + China time.</summary>
     static void AssertTimeSync(Device device, byte[] id)
     {
         var got = new List<byte>();
@@ -71,6 +73,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         }
         var inner = Unescape(got.Skip(1).SkipLast(2).ToArray());
         Assert.Equal(0x28, got[0]);
+        Assert.DoesNotContain(got.Skip(1).SkipLast(2), b => b is 0x28 or 0x29);
         Assert.Equal(Convert.ToHexString(id) + "000C000701", Convert.ToHexString(inner[..11]));
         Assert.Equal(Xor(inner), got[^2]);
         var sent = DateTime.ParseExact(Convert.ToHexString(inner[11..17]), "ddMMyyHHmmss", CultureInfo.InvariantCulture);
@@ -79,10 +82,10 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
 
     // 2084 content (48 bytes): type, journey, China time (BCD ddMMyyHHmmss), latitude BCD DDMMMMMM, longitude BCD DDDMMMMMM + bearing nibble,
     // speed, direction / 2, satellites, GSM, mileage, status, load, coolant + 40, engine speed x 4, OBD speed, ... ; 28 and 3D inside exercise escaping.
-    static byte[] GpsMixed(byte speed, string lat = "14359707", string lon = "1205906805")
+    static byte[] GpsMixed(byte speed, string lat = "14359707", string lon = "1205906805", int minutes = 0)
     {
         var d = new byte[48];
-        Hex(ChinaBcd(ChinaNow)).CopyTo(d, 3);
+        Hex(ChinaBcd(ChinaNow.AddMinutes(minutes))).CopyTo(d, 3);
         Hex(lat).CopyTo(d, 9);
         Hex(lon).CopyTo(d, 13);
         d[18] = speed; d[19] = 45; d[20] = 9; d[21] = 0x3D; d[27] = 255; d[28] = 130; d[29] = 0x1F; d[30] = 0x40; d[31] = 0x28;
@@ -133,7 +136,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         device.Send(Ctk(id, "2084", GpsMixed(0)));
         int deviceId = DeviceId(imei);
         Db.WaitRows(Reports, 1, 15000, ("d", deviceId));
-        device.Send(Ctk(id, "2084", GpsMixed(0, "00000000", "0000000000")));
+        device.Send(Ctk(id, "2084", GpsMixed(0, "00000000", "0000000000", minutes: 1)));
         Db.WaitRows(Reports, 2, 15000, ("d", deviceId));
         // 3089: status, journey, China time, latitude, longitude; each one queues a time sync and sends it framed.
         foreach (byte status in new byte[] { 1, 0 })
@@ -143,7 +146,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         }
         // 3088 (77 bytes): journey, ignition on and off (China BCD), journey time, fuel, mileage, ..., idle seconds at 70.
         var trip = new byte[77];
-        Hex("010524100000" + "010524104500").CopyTo(trip, 2);
+        Hex("010524100000" + "020524110000").CopyTo(trip, 2);
         Hex("00003039").CopyTo(trip, 20);
         Hex("0E10").CopyTo(trip, 70);
         device.Send(Ctk(id, "3088", trip));
@@ -155,8 +158,60 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         Assert.Equal(new object[] { "14.59951", "120.98447" }, new[] { rows[2]["Latitude"], rows[2]["Longitude"] });
         Assert.Single(Db.Rows(@"SELECT id FROM ""ObdDiagnostics"" WHERE device_id = @d", ("d", deviceId)));
         var tripRow = Db.Rows(@"SELECT t.* FROM ""TripReport"" t WHERE t.""Report_ID"" = @r", ("r", rows[4]["ID"])).Single();
-        Assert.Equal(("02:00", "02:45", "01:00", 12345f, "14.59951"),
-            ((string)tripRow["Start_Time"], (string)tripRow["End_Time"], (string)tripRow["Idle_Time"], (float)tripRow["Trip_Distance"], (string)tripRow["Start_Latitude"]));
+        Assert.Equal(("02:00", "03:00", "01:01:00", "01:00", 12345f, "14.59951"), ((string)tripRow["Start_Time"], (string)tripRow["End_Time"],
+            (string)tripRow["Trip_Time"], (string)tripRow["Idle_Time"], (float)tripRow["Trip_Distance"], (string)tripRow["Start_Latitude"]));
+    }
+
+    [Fact]
+    public void ObdCtk_KnownDevice_GetsOneTimeSync_NotOneAFrame()
+    {
+        var id = NewCtkId();
+        id[0] = 0x29; // escaped in the reply too
+        string imei = Convert.ToHexString(id);
+        using var device = new Device(_gw.Port("ObdCTK"));
+
+        device.Send(Ctk(id, "2084", GpsMixed(0)));
+        AssertTimeSync(device, id);
+        int deviceId = DeviceId(imei);
+        for (int n = 2; n <= 3; n++)
+        {
+            device.Send(Ctk(id, "2084", GpsMixed(0)));
+            Db.WaitRows(Reports, n, 15000, ("d", deviceId));
+        }
+
+        Assert.Single(Db.WaitRows(@"SELECT 1 FROM ""OutboundSMS"" WHERE ""Destination"" = @i AND ""Status"" = 4 AND ""DateSent"" IS NOT NULL", 1, 15000, ("i", imei)));
+        Assert.Single(Db.Rows(@"SELECT 1 FROM ""OutboundSMS"" WHERE ""Destination"" = @i", ("i", imei)));
+    }
+
+    [Fact]
+    public void ObdCtk_TripClosedInline_StoredOnce_StoppedReportPublished()
+    {
+        var id = NewCtkId();
+        string imei = Convert.ToHexString(id);
+        using var mq = new MqTap();
+        using var device = new Device(_gw.Port("ObdCTK"));
+        Func<(string RoutingKey, string Body), bool> mine = m => m.Body.Contains("\"model\":\"LocationReport\"") && m.Body.Contains($"\"IMEI\":\"{imei}\"");
+
+        // Moving 10 and 5 minutes ago, one minute of latitude apart: the trip opens and runs 5 minutes over 1.8 km.
+        device.Send(Ctk(id, "2084", GpsMixed(60, minutes: -10)));
+        mq.WaitFor(mine);
+        device.Send(Ctk(id, "2084", GpsMixed(60, "14369707", minutes: -5)));
+        mq.WaitFor(mine, 2);
+        int deviceId = DeviceId(imei);
+        // The last moving report came in 20 minutes ago, played by ageing its receive time in the cache.
+        using var redis = StackExchange.Redis.ConnectionMultiplexer.Connect("127.0.0.1:6379");
+        var last = JObject.Parse(redis.GetDatabase().StringGet("last_moving_location_" + deviceId));
+        last["DateTime_Received"] = DateTime.UtcNow.AddMinutes(-20);
+        redis.GetDatabase().StringSet("last_moving_location_" + deviceId, last.ToString(Newtonsoft.Json.Formatting.None));
+
+        // Stopped closes the trip; stopped again finds no trip open.
+        device.Send(Ctk(id, "2084", GpsMixed(0, "14369707")));
+        Db.WaitRows(Reports, 4, 15000, ("d", deviceId));
+        device.Send(Ctk(id, "2084", GpsMixed(0, "14369707")));
+
+        var published = mq.WaitFor(mine, 5).Select(m => (int)JObject.Parse(m.Body)["data"]["Type"]);
+        Assert.Equal(new[] { 12, 12, 11, 1, 11 }, published);
+        Assert.Equal(new[] { 12, 12, 11, 1, 11 }, Db.Rows(Reports, ("d", deviceId)).Select(r => (int)r["Type"]));
     }
 
     [Fact]
