@@ -410,8 +410,7 @@ namespace QuariVan
                             continue;
                         }
                         generateZoneLocationReportTransaction(device, lr, z, EZoneType.In);
-                        lr = generateZoneReport(device, lr, EZoneType.In, logger);
-                        listReport.Add(lr);
+                        listReport.Add(generateZoneReport(device, lr, EZoneType.In, logger));
                     }
                     else if ((isInside.Value == false) &&
                         (z.EType == default(EZoneType) || z.EType == EZoneType.Out))
@@ -419,8 +418,7 @@ namespace QuariVan
                         if (lastZlrt == null || lastZlrt.EType != EZoneType.Out)
                         {
                             generateZoneLocationReportTransaction(device, lr, z, EZoneType.Out);
-                            lr = generateZoneReport(device, lr, EZoneType.Out, logger);
-                            listReport.Add(lr);
+                            listReport.Add(generateZoneReport(device, lr, EZoneType.Out, logger));
                         }
                     }
                 }
