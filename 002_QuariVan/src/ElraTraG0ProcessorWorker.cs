@@ -93,17 +93,12 @@ namespace QuariVan
             LogHelper.GetLoggerForDevice(device.ID.ToString()).Info(item.DataString);
 
             List<LocationReport> locationReports = saveToDatabase(device, processed);
-            // The loop enumerates a copy because check may append trip reports to locationReports.
-            // Adding to a List while enumerating it throws InvalidOperationException.
-            foreach (var lr in new List<LocationReport>(locationReports))
+            // check publishes the trip reports it makes, so they are not added to locationReports.
+            foreach (var lr in locationReports)
             {
                 // commonMappings always sets Generated_Utc, so .Value is set for the reports saved
                 // here.
-                var extra = _tripReportCheckService.check(device, lr, lr.Generated_Utc.Value);
-                if (extra != null)
-                {
-                    locationReports.Add(extra);
-                }
+                _tripReportCheckService.check(device, lr, lr.Generated_Utc.Value);
             }
 
             // The battery report is added after the trip checks, so it never goes through check.

@@ -137,8 +137,6 @@ namespace QuariVan
             }
 
             List<LocationReport> lrs = saveMessage(received.Client.Device, processed, received);
-            // Taken before checkTrip appends a trip report, so it reflects only reports from
-            // saveMessage.
             bool hasNormalLocationReport = lrs.Count > 0;
             checkTrip(lrs, received, processed);
 
@@ -163,19 +161,12 @@ namespace QuariVan
 
         private void checkTrip(List<LocationReport> lrs, G900LSReceivedData received, G900LSProcessedData processed)
         {
-            // Only the result for the last report is kept. saveMessage yields at most one report,
-            // so nothing is dropped here.
-            LocationReport? tripReport = null;
+            // check publishes the trip report it makes, so it is not added to lrs.
             foreach (LocationReport lr in lrs)
             {
                 // Generated_Utc is set on every report built in this file, so the null-forgiving
                 // operator holds.
-                tripReport = _tripReportCheckService.check(received.Client.Device, lr, lr.Generated_Utc!.Value);
-            }
-            // Added after the loop, because adding to lrs inside the foreach would throw.
-            if (tripReport != null)
-            {
-                lrs.Add(tripReport);
+                _tripReportCheckService.check(received.Client.Device, lr, lr.Generated_Utc!.Value);
             }
         }
 

@@ -132,15 +132,10 @@ namespace QuariVan
                         break; // packetHeartBeatReportMessage
                     }
             }
-            // Iterates a copy because trip reports are appended to lrs inside the loop;
-            // enumerating lrs itself would throw on modification. Only position reports go through
-            // the trip check, and their Generated_Utc is always set.
-            foreach (LocationReport lr in new List<LocationReport>(lrs))
-            {
-                LocationReport? locationReport = _tripReportCheckService.check(device, lr, lr.Generated_Utc!.Value);
-                if (locationReport != null)
-                    lrs.Add(locationReport);
-            }
+            // check publishes the trip reports it makes, so they are not added to lrs. Only position
+            // reports go through the trip check, and their Generated_Utc is always set.
+            foreach (LocationReport lr in lrs)
+                _tripReportCheckService.check(device, lr, lr.Generated_Utc!.Value);
 
             // The battery report is considered only for 0x13 heartbeats, and only when the level
             // has changed.
@@ -151,8 +146,7 @@ namespace QuariVan
                     lrs.Add(ir);
             }
 
-            // List order is position, trip, battery, alarm, and reports are published in that
-            // order.
+            // List order is position, battery, alarm, and reports are published in that order.
             if (received.ProtocolNumber == 0x26 || received.ProtocolNumber == 0xA4)
             {
                 LocationReport? lrAlarm = saveAlarm(device, processed);

@@ -1,4 +1,5 @@
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static QuariVan.Tests.Frames;
 
@@ -169,9 +170,10 @@ public class JimiTests
     }
 
     [Fact]
-    public void Jimi_Worker_IgnitionMovingStoppedParked_AlarmCodes_BatteryOncePerLevel()
+    public void Jimi_Worker_IgnitionMovingStoppedParked_TripPublishedOnce_AlarmCodes_BatteryOncePerLevel()
     {
         using var gateway = Gateway.Start(new[] { "Jimi" });
+        using var tap = new MqTap();
         using var device = new Device(gateway.Port("Jimi"));
         string imei = NewImei();
         device.Send(Frame(0x01, Cat(Bcd(imei), new byte[] { 0x36, 0x08, 0x32, 0x00 }), 1));
@@ -183,6 +185,9 @@ public class JimiTests
         var positions = new[] { (0x22, 0, false), (0x22, 9, true), (0x12, 60, true), (0xA0, 0, true), (0x22, 0, false) };
         for (int k = 0; k < positions.Length; k++)
             SendStored(device, Frame(positions[k].Item1, Position(k, positions[k].Item2, positions[k].Item3), 2 + k), id, k + 1);
+        // The ignition off closes the trip: one row, one message.
+        Assert.Single(Db.WaitRows(@"SELECT 1 FROM ""LocationReport"" WHERE ""Device_ID"" = @d AND ""Type"" = 1", 1, 15000, ("d", id)));
+        Assert.Single(tap.WaitFor(m => m.Body.Contains($"\"IMEI\":\"{imei}\"") && (int)JObject.Parse(m.Body)["data"]["Type"] == 1, 2, 3000));
         // Alarm code 0 falls back to the terminal bits (0x20: SOS); an unlisted code stores nothing but is acked.
         foreach (var (serial, info, code) in new[] { (7, (byte)0x64, (byte)0x00), (8, (byte)0x44, (byte)0x29), (9, (byte)0x44, (byte)0x77) })
         {
