@@ -164,8 +164,9 @@ namespace QuariVan
             int bytesRead;
 
             // Running handlers inline would hold up reading while they work, so hand
-            // each message off to a task and keep reading.
-            var pending = new System.Collections.Generic.List<Task>();
+            // each message off to a task and keep reading; each task is chained on the previous
+            // one, so one connection's handlers run one after another in arrival order.
+            Task pending = Task.CompletedTask;
 
             try
             {
@@ -179,16 +180,12 @@ namespace QuariVan
 
                     if (_gprsClientReceivedData != null)
                     {
-                        // drop completed handlers so the list stays bounded
-                        pending.RemoveAll(t => t.IsCompleted);
-
-                        pending.Add(Task.Run(() =>
+                        pending = pending.ContinueWith(_ =>
                         {
                             try
                             {
                                 // Each chunk is whatever one Read returned, so a device message
-                                // may arrive split or merged, and chunks from one connection can
-                                // be handled concurrently and out of order.
+                                // may arrive split or merged.
                                 var tmdata = new TMClientReceivedData(client, data);
                                 _gprsClientReceivedData(this, tmdata);
                             }
@@ -196,7 +193,7 @@ namespace QuariVan
                             {
                                 logger.Error($"Exception: {ex.ToString()}");
                             }
-                        }));
+                        }, TaskScheduler.Default);
                     }
                 }
             }
@@ -221,8 +218,9 @@ namespace QuariVan
             }
             finally
             {
-                // Raised before waiting for pending handlers, so some may still be running when
-                // subscribers see the disconnect.
+                waitForHandlers(pending);
+
+                // Raised once this connection's handlers are done.
                 if (_gprsClientDisconnected != null)
                 {
                     try
@@ -235,32 +233,30 @@ namespace QuariVan
                     }
                 }
 
-                closeWhenHandlersDone(client, pending);
+                try
+                {
+                    // Connection may be null, hence the conditional call.
+                    client.Connection?.Close();
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn($"Close failed: {ex.Message}");
+                }
             }
         }
 
-        // Waits for the handlers still in flight for this connection before closing the stream.
-        private static void closeWhenHandlersDone(ITMClient client, System.Collections.Generic.List<Task> pending)
+        // Waits for the handlers still in flight for this connection.
+        private static void waitForHandlers(Task pending)
         {
             try
             {
-                // After PendingHandlersWait (30 s) the close goes ahead even if handlers are still
-                // running; the false result is ignored.
-                Task.WaitAll(pending.ToArray(), PendingHandlersWait);
+                // After PendingHandlersWait (30 s) the disconnect and close go ahead even if
+                // handlers are still running; the false result is ignored.
+                pending.Wait(PendingHandlersWait);
             }
             catch (Exception)
             {
                 // a failed handler does not stop the close; it surfaces in its own log entry
-            }
-
-            try
-            {
-                // Connection may be null, hence the conditional call.
-                client.Connection?.Close();
-            }
-            catch (Exception ex)
-            {
-                logger.Warn($"Close failed: {ex.Message}");
             }
         }
 
