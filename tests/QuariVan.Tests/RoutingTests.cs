@@ -131,6 +131,18 @@ public class RoutingTests : IClassFixture<RoutingDb>
     }
 
     [Fact]
+    public void ConnectionStatus_DeviceThatSendsAndClosesAtOnce_GetsItsDisconnected()
+    {
+        string imei = NewImei();
+        using var tap = new MqTap(routingKey: "fleet.connection");
+        using var gateway = Gateway.Start(new[] { "ElraTraG0" });
+        using (var device = new Device(gateway.Port("ElraTraG0")))
+            device.Send(V1(imei));
+        tap.WaitFor(m => m.Body.Contains(imei) && m.Body.Contains("disconnected"));
+        Assert.Equal(new[] { "connected", "disconnected" }, Events(tap, imei).Select(e => e.Event));
+    }
+
+    [Fact]
     public void IngressRouting_QueuesEachFrameToTheTargetsOfItsModes()
     {
         string a = "a" + _token, b = "b" + _token, c = "c" + _token, d = "d" + _token;
