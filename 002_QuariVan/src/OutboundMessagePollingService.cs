@@ -68,6 +68,14 @@ namespace QuariVan
 
             try
             {
+                // Another service (a push) may have sent the row since the pool was loaded; the
+                // pooled copy is then dropped.
+                if (_outboundMessageRepository.getPending(outboundSMS.Msg_ID) == null)
+                {
+                    lock (_messagePoolLock) { _messagePool.RemoveAll(o => o.Msg_ID == outboundSMS.Msg_ID); }
+                    return;
+                }
+
                 // On a failed send the message stays in the pool and the repository, and is tried
                 // on the next call.
                 if (command.send(outboundSMS))

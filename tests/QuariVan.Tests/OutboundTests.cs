@@ -46,6 +46,21 @@ public class OutboundTests
     static int Pending(string imei, string text) => (int)Db.Scalar(@"INSERT INTO ""OutboundSMS"" (""Destination"", ""MessageText"", ""Priority"", ""Status"", ""RetryNo"", ""DateCreated"")
         VALUES (@d, @m, 0, 0, 0, @t) RETURNING ""Msg_ID""", ("d", imei), ("m", text), ("t", DateTime.UtcNow));
 
+    // Notifications on its own exchange (a test's own queue for Nemo), polling pools reloaded every three seconds.
+    static Gateway Start(string exchange, params string[] families) => Gateway.Start(families, new()
+    {
+        ["mq_outbound_enabled"] = true, ["mq_outbound_hostname"] = "127.0.0.1", ["mq_outbound_user"] = "guest", ["mq_outbound_pass"] = "guest",
+        ["mq_outbound_exchangename"] = exchange, ["OutboundPollIntervalSeconds"] = 3, ["mq_outbound_queue_nemo"] = exchange + ".nemo",
+    });
+
+    // Waits for the next `count` reloads of the polling pools, so what follows has about three seconds before the one after.
+    static void AfterReload(Gateway gateway, int count = 1)
+    {
+        int Reloads() => gateway.Output.Split("outboundMessagesTimerCallback end").Length;
+        int before = Reloads();
+        for (int i = 0; i < 40 && Reloads() < before + count; i++) Thread.Sleep(100);
+    }
+
     static bool Sent(int msgId) => Db.WaitRows(@"SELECT 1 FROM ""OutboundSMS"" WHERE ""Msg_ID"" = @m AND ""Status"" = 4 AND ""DateSent"" IS NOT NULL", 1, 5000, ("m", msgId)).Count == 1;
 
     [Fact]
@@ -57,18 +72,7 @@ public class OutboundTests
         void Notify(int msgId) => channel.BasicPublish(exchange, "", null, Encoding.UTF8.GetBytes($"{{\"model\":\"OutboundMessagePending\",\"outboundMessageId\":{msgId}}}"));
         try
         {
-            using var gateway = Gateway.Start(new[] { "FCTTM" }, new()
-            {
-                ["mq_outbound_enabled"] = true, ["mq_outbound_hostname"] = "127.0.0.1", ["mq_outbound_user"] = "guest", ["mq_outbound_pass"] = "guest",
-                ["mq_outbound_exchangename"] = exchange, ["OutboundPollIntervalSeconds"] = 3,
-            });
-            // Waits for the next reload of the polling pool, so what follows has about three seconds before the one after.
-            void AfterReload()
-            {
-                int Reloads() => gateway.Output.Split("outboundMessagesTimerCallback end").Length;
-                int before = Reloads();
-                for (int i = 0; i < 40 && Reloads() == before; i++) Thread.Sleep(100);
-            }
+            using var gateway = Start(exchange, "FCTTM");
             using var tap = new MqTap();
             using var device = new Device(gateway.Port("FCTTM"));
             int high = Random.Shared.Next(100_000, 1_000_000), low = Random.Shared.Next(100_000_000, 1_000_000_000);
@@ -78,7 +82,7 @@ public class OutboundTests
             // Loaded into the pool by a reload, then notified: pushed down the registered connection with no frame to wait for,
             // marked sent and published.
             int msgId = Pending($"{high:D6}{low:D9}", "STATUS");
-            AfterReload();
+            AfterReload(gateway);
             Notify(msgId);
             Assert.Equal(Command("STATUS"), device.Receive(Command("STATUS").Length, 2000));
             Assert.True(Sent(msgId));
@@ -92,7 +96,7 @@ public class OutboundTests
             // A device without an open connection, notified between two reloads: the command waits in the pool and follows
             // the ack of that device's first frame.
             int high2 = Random.Shared.Next(100_000, 1_000_000);
-            AfterReload();
+            AfterReload(gateway);
             int queued = Pending($"{high2:D6}{low:D9}", "RESET");
             Notify(queued);
             Thread.Sleep(300);
@@ -100,6 +104,37 @@ public class OutboundTests
             later.Send(Frame(1, high2, low));
             Assert.Equal(Ack(1).Concat(Command("RESET")), later.Receive(6 + Command("RESET").Length, 2000));
             Assert.True(Sent(queued));
+        }
+        finally
+        {
+            channel.ExchangeDelete(exchange);
+        }
+    }
+
+    [Fact]
+    public void Notification_WithFcttmAndNemoInOneProcess_PushesTheCommandOnce()
+    {
+        string exchange = "quarivan.outbound." + Guid.NewGuid().ToString("N")[..8];
+        using var rabbit = new ConnectionFactory { HostName = "127.0.0.1", UserName = "guest", Password = "guest" }.CreateConnection();
+        using var channel = rabbit.CreateModel();
+        try
+        {
+            using var gateway = Start(exchange, "FCTTM", "Nemo");
+            using var device = new Device(gateway.Port("FCTTM"));
+            int high = Random.Shared.Next(100_000, 1_000_000), low = Random.Shared.Next(100_000_000, 1_000_000_000);
+            device.Send(Frame(1, high, low));
+            Assert.Equal(Ack(1), device.Receive(6));
+
+            // Both pools hold the command; Nemo's service alone is notified and pushes it down the FCTTM connection.
+            int msgId = Pending($"{high:D6}{low:D9}", "STATUS");
+            AfterReload(gateway, 2);
+            channel.BasicPublish("", exchange + ".nemo", null, Encoding.UTF8.GetBytes($"{{\"model\":\"OutboundMessagePending\",\"outboundMessageId\":{msgId}}}"));
+            Assert.Equal(Command("STATUS"), device.Receive(Command("STATUS").Length, 2000));
+            Assert.True(Sent(msgId));
+
+            // The FCTTM pool's copy is not sent after the next frame's ack.
+            device.Send(Frame(2, high, low));
+            Assert.Equal(Ack(2), device.Receive(100, 1500));
         }
         finally
         {
