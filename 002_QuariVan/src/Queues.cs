@@ -671,6 +671,11 @@ namespace QuariVan
         /// the same message at the same time.
         /// </summary>
         private readonly HashSet<int> _claimed = new HashSet<int>();
+        /// <summary>
+        /// Msg_IDs sent within EXPIRE_AFTER, with the time sent: the bridge may relay one again
+        /// before its result is written back, and Receive ignores it.
+        /// </summary>
+        private readonly Dictionary<int, DateTime> _completed = new Dictionary<int, DateTime>();
         private static readonly TimeSpan EXPIRE_AFTER = TimeSpan.FromMinutes(3);
 
         public RemoteOutboundPool(string target, IDeviceConnectionRegistry connectionRegistry, Func<RoutedOutboundResult, bool> publishResult)
@@ -697,6 +702,13 @@ namespace QuariVan
             if (message == null || string.IsNullOrEmpty((string?)message.Destination))
             {
                 return;
+            }
+            lock (_lock)
+            {
+                if (_completed.TryGetValue(message.Msg_ID, out DateTime sentUtc) && sentUtc >= DateTime.UtcNow - EXPIRE_AFTER)
+                {
+                    return;
+                }
             }
             if (tryPush(message))
             {
@@ -822,6 +834,12 @@ namespace QuariVan
                 // The entry is removed before the result is published, so a failed publish does
                 // not put it back into the pool.
                 _pending.Remove(message.Msg_ID);
+                DateTime expiredBefore = DateTime.UtcNow - EXPIRE_AFTER;
+                foreach (int msgId in _completed.Where(kv => kv.Value < expiredBefore).Select(kv => kv.Key).ToList())
+                {
+                    _completed.Remove(msgId);
+                }
+                _completed[message.Msg_ID] = DateTime.UtcNow;
             }
             _logger.Info($"Routed outbound command sent for target {_target}: {message.Msg_ID}, {message.Destination}, {message.MessageText}");
             if (!_publishResult(new RoutedOutboundResult

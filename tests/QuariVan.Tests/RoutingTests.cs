@@ -246,6 +246,40 @@ public class RoutingTests : IClassFixture<RoutingDb>
         });
     }
 
+    [Fact]
+    public void RoutingBridge_RelayedCommand_IsSentOnceAcrossAReconnect()
+    {
+        string a = "a" + _token, c = "c" + _token, imei = NewImei();
+        _db.AddDevice(imei, true);
+        Sql(_db.Name, "INSERT INTO \"OutboundSMS\"(\"Destination\",\"MessageText\",\"Priority\",\"Status\",\"DateCreated\") VALUES (@d, 'TIMER,55', 1, 0, @t)",
+            ("d", imei), ("t", DateTime.UtcNow));
+        using var tap = new MqTap(routingKey: "fleet.connection");
+        WithQueues(new[] { a, c }, _ =>
+        {
+            using var bridge = Gateway.Start(Array.Empty<string>(), Routing(new() { ["DbName"] = _db.Name }, c, true, (a, "Fallback", null), (c, "DeviceExists", DbTarget())));
+            Assert.True(Until(() => bridge.Output.Contains($"Routing bridge started for target {c}")), bridge.Output);
+            using var ingress = Gateway.Start(new[] { "ElraTraG0" }, Routing(new() { ["mq_enabled"] = false }, a, false, (a, "Fallback", null), (c, "DeviceExists", DbTarget())));
+            Assert.True(Until(() => ingress.Output.Contains($"device(s) for target {c}")), ingress.Output);
+
+            // The command relayed on connect is staged on the ingress pod when the device drops.
+            using (var first = new Device(ingress.Port("ElraTraG0")))
+            {
+                first.Send(V1(imei));
+                Assert.NotEmpty(tap.WaitFor(m => m.Body.Contains(imei)));
+                Thread.Sleep(1000);
+            }
+            // Sent after the reconnected device's first frame; the relay of the new connection does not send it again.
+            using var device = new Device(ingress.Port("ElraTraG0"));
+            string received = "";
+            for (int i = 0; i < 8; i++)
+            {
+                device.Send(i == 0 ? V1(imei) : $"*HQ,{imei},HTBT#");
+                received += device.ReceiveText(1000, 500);
+            }
+            Assert.Single(received.Split($"*HQ,{imei},TIMER,55#").Skip(1));
+        });
+    }
+
     /// <summary>The TM API stand-in, built once beside the tests.</summary>
     static string TmApiDll()
     {
