@@ -508,7 +508,8 @@ namespace QuariVan
             //Security check
             if (!checkSecurity(context))
             {
-                // A failed secret check returns without writing or closing the response.
+                context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                context.Response.Close();
                 return;
             }
 

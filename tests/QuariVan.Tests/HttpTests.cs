@@ -102,10 +102,10 @@ public class HttpTests : IClassFixture<HttpGatewayFixture>
         Assert.Equal(7, index.Count);
         Assert.Equal("1.2.1", (string)index[0]["version"]);
 
-        // A refused request gets no response at all.
+        // A request with no secret or a wrong one is answered 401.
         string url = $"{_gateway.HttpUrl}devlog?device_id={id}&date={Today}";
-        await Assert.ThrowsAnyAsync<TaskCanceledException>(() => Get(url, 2000));
-        await Assert.ThrowsAnyAsync<TaskCanceledException>(() => Get(url + "&secret=wrong", 2000));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Get(url, 2000)).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Get(url + "&secret=wrong", 2000)).Status);
     }
 
     // C2 branches: /log-sources lists LogSources; a device log found only inside a .zip source; the daily log by
