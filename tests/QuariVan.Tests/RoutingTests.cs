@@ -131,6 +131,18 @@ public class RoutingTests : IClassFixture<RoutingDb>
     }
 
     [Fact]
+    public void ConnectionStatus_DeviceThatSendsAndClosesAtOnce_GetsItsDisconnected()
+    {
+        string imei = NewImei();
+        using var tap = new MqTap(routingKey: "fleet.connection");
+        using var gateway = Gateway.Start(new[] { "ElraTraG0" });
+        using (var device = new Device(gateway.Port("ElraTraG0")))
+            device.Send(V1(imei));
+        tap.WaitFor(m => m.Body.Contains(imei) && m.Body.Contains("disconnected"));
+        Assert.Equal(new[] { "connected", "disconnected" }, Events(tap, imei).Select(e => e.Event));
+    }
+
+    [Fact]
     public void IngressRouting_QueuesEachFrameToTheTargetsOfItsModes()
     {
         string a = "a" + _token, b = "b" + _token, c = "c" + _token, d = "d" + _token;
@@ -231,6 +243,40 @@ public class RoutingTests : IClassFixture<RoutingDb>
             bridge.Stop();    // and the bridge's own disconnect-all finds nothing left to announce
             Thread.Sleep(500);
             Assert.Equal(new[] { ("connected", deviceId), ("disconnected", deviceId) }, Events(tap, imei));
+        });
+    }
+
+    [Fact]
+    public void RoutingBridge_RelayedCommand_IsSentOnceAcrossAReconnect()
+    {
+        string a = "a" + _token, c = "c" + _token, imei = NewImei();
+        _db.AddDevice(imei, true);
+        Sql(_db.Name, "INSERT INTO \"OutboundSMS\"(\"Destination\",\"MessageText\",\"Priority\",\"Status\",\"DateCreated\") VALUES (@d, 'TIMER,55', 1, 0, @t)",
+            ("d", imei), ("t", DateTime.UtcNow));
+        using var tap = new MqTap(routingKey: "fleet.connection");
+        WithQueues(new[] { a, c }, _ =>
+        {
+            using var bridge = Gateway.Start(Array.Empty<string>(), Routing(new() { ["DbName"] = _db.Name }, c, true, (a, "Fallback", null), (c, "DeviceExists", DbTarget())));
+            Assert.True(Until(() => bridge.Output.Contains($"Routing bridge started for target {c}")), bridge.Output);
+            using var ingress = Gateway.Start(new[] { "ElraTraG0" }, Routing(new() { ["mq_enabled"] = false }, a, false, (a, "Fallback", null), (c, "DeviceExists", DbTarget())));
+            Assert.True(Until(() => ingress.Output.Contains($"device(s) for target {c}")), ingress.Output);
+
+            // The command relayed on connect is staged on the ingress pod when the device drops.
+            using (var first = new Device(ingress.Port("ElraTraG0")))
+            {
+                first.Send(V1(imei));
+                Assert.NotEmpty(tap.WaitFor(m => m.Body.Contains(imei)));
+                Thread.Sleep(1000);
+            }
+            // Sent after the reconnected device's first frame; the relay of the new connection does not send it again.
+            using var device = new Device(ingress.Port("ElraTraG0"));
+            string received = "";
+            for (int i = 0; i < 8; i++)
+            {
+                device.Send(i == 0 ? V1(imei) : $"*HQ,{imei},HTBT#");
+                received += device.ReceiveText(1000, 500);
+            }
+            Assert.Single(received.Split($"*HQ,{imei},TIMER,55#").Skip(1));
         });
     }
 
