@@ -93,8 +93,9 @@ public class G501ReceivedData : TMClientReceivedData
     private const int BODY_START = START_LENGTH + HEADER_LENGTH;
 
     // The frame with its escape pairs undone; the start and end bytes are never escaped, so the
-    // offsets below hold for header, body and checksum alike.
-    private byte[] Frame => UnescapePayload(_data);
+    // offsets below hold for header, body and checksum alike. Unescaped once, on first use.
+    private byte[] _frame;
+    private byte[] Frame => _frame ??= UnescapePayload(_data);
 
     public byte[] Header
     {
