@@ -108,10 +108,10 @@ namespace QuariVan
                 _locationReportRepository.save(report);
                 var reports = new List<LocationReport> { report };
 
-                // Reports flagged by checkAdvanceTimestamp are still saved and published, but they
-                // skip the trip check.
+                // Reports flagged by checkAdvanceTimestamp, and reports without a packet time, are
+                // still saved and published, but they skip the trip check.
                 bool deleted = report.DeleteFlag ?? false;
-                if (!deleted)
+                if (!deleted && report.Generated_Utc.HasValue)
                 {
                     checkTripReport(device, report);
                 }

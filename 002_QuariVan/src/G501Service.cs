@@ -137,7 +137,9 @@ namespace QuariVan
                 lrs.Add(lr);
                 // The trip check here uses local server time (DateTime.Now), not the UTC time
                 // stored on the report.
-                _tripReportCheckService.check(device, lr, DateTime.Now);
+                LocationReport tripReport = _tripReportCheckService.check(device, lr, DateTime.Now);
+                if (tripReport != null)
+                    lrs.Add(tripReport);
             }
             return lrs;
         }

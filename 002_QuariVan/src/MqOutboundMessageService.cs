@@ -73,6 +73,11 @@ namespace QuariVan
 			}
 			try
 			{
+				// Another push service may have sent the row since it was read; it is then handled.
+				if (_outboundMessageRepository.getPending(message.Msg_ID) == null)
+				{
+					return true;
+				}
 				if (!connection.Send(message))
 				{
 					// A false Send falls back to the pool; the claim is still released in finally.

@@ -413,6 +413,7 @@ namespace QuariVan
                 else
                 {
                     _logger.Info(String.Format("Invalid Parameters for Trip Report Generation: start {0}, end {1}", startLr.ID, lastLr.ID));
+                    newlyGeneratedLr = null;
                 }
 
                 // Since the vehicle restarted/unparked - we can delete all these, will start from scratch in the next LR:

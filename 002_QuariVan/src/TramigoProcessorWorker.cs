@@ -1251,6 +1251,8 @@ namespace QuariVan
                 else
                 {
                     _ignitionPeriodService.check(device, lr);
+                    // The service puts its IgnOnPeriod into lr.ExtendedReportCore, which er replaces below.
+                    er = lr.ExtendedReportCore ?? er;
                 }
             }
             else if (lr.Type == (int)EReportType.IgnitionOn)

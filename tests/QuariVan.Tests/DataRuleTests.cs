@@ -185,9 +185,7 @@ public class DataRuleTests : IClassFixture<DataRuleTests.Fixture>
         var cache = redis.GetDatabase();
         string key = "last_moving_location_" + deviceId;
         for (int i = 0; i < 50 && !cache.StringGet(key).ToString().Contains(t0.AddMinutes(10).ToString("yyyy-MM-ddTHH:mm:00")); i++) Thread.Sleep(100);
-        var last = JObject.Parse(cache.StringGet(key));
-        last["DateTime_Received"] = DateTime.UtcNow.AddMinutes(-10);
-        cache.StringSet(key, last.ToString(Newtonsoft.Json.Formatting.None));
+        TripCache.AgeLastMoving(deviceId, 10);
 
         rows = Stored(deviceId, count + 2, 75000);
         Assert.Equal(new[] { 2, 1 }, rows.Skip(count).Select(r => (int)r["Type"]));

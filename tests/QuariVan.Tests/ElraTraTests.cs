@@ -184,7 +184,7 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
     }
 
     [Fact]
-    public void ObdCtk_TripClosedInline_StoredOnce_StoppedReportPublished()
+    public void ObdCtk_TripClosedInline_StoredOnce_StoppedReportPublished_ShortTripDropped()
     {
         var id = NewCtkId();
         string imei = Convert.ToHexString(id);
@@ -198,11 +198,8 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         device.Send(Ctk(id, "2084", GpsMixed(60, "14369707", minutes: -5)));
         mq.WaitFor(mine, 2);
         int deviceId = DeviceId(imei);
-        // The last moving report came in 20 minutes ago, played by ageing its receive time in the cache.
-        using var redis = StackExchange.Redis.ConnectionMultiplexer.Connect("127.0.0.1:6379");
-        var last = JObject.Parse(redis.GetDatabase().StringGet("last_moving_location_" + deviceId));
-        last["DateTime_Received"] = DateTime.UtcNow.AddMinutes(-20);
-        redis.GetDatabase().StringSet("last_moving_location_" + deviceId, last.ToString(Newtonsoft.Json.Formatting.None));
+        // The last moving report came in 20 minutes ago.
+        TripCache.AgeLastMoving(deviceId, 20);
 
         // Stopped closes the trip; stopped again finds no trip open.
         device.Send(Ctk(id, "2084", GpsMixed(0, "14369707")));
@@ -212,6 +209,15 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         var published = mq.WaitFor(mine, 5).Select(m => (int)JObject.Parse(m.Body)["data"]["Type"]);
         Assert.Equal(new[] { 12, 12, 11, 1, 11 }, published);
         Assert.Equal(new[] { 12, 12, 11, 1, 11 }, Db.Rows(Reports, ("d", deviceId)).Select(r => (int)r["Type"]));
+
+        // A trip of no time that stops 9 m further fails the filter: neither stored nor published.
+        device.Send(Ctk(id, "2084", GpsMixed(60, "14369707")));
+        mq.WaitFor(mine, 6);
+        TripCache.AgeLastMoving(deviceId, 20);
+        device.Send(Ctk(id, "2084", GpsMixed(0, "14369756")));
+        device.Send(Ctk(id, "2084", GpsMixed(0, "14369756")));
+        Assert.Equal(new[] { 12, 12, 11, 1, 11, 12, 11, 11 }, mq.WaitFor(mine, 8).Select(m => (int)JObject.Parse(m.Body)["data"]["Type"]));
+        Assert.Single(Db.Rows(Reports, ("d", deviceId)).Where(r => (int)r["Type"] == 1));
     }
 
     [Fact]

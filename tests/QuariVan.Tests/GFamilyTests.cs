@@ -6,13 +6,13 @@ namespace QuariVan.Tests;
 
 /// <summary>
 /// G1 G501, G2 G500M and G3 G900LS through the running program, one gateway for the class; frames built to the layouts the
-/// received-data classes read, replies computed here from those layouts.
+/// received-data classes read, replies computed here from those layouts. The L1 cache is off so a test can age a cached report in Redis.
 /// </summary>
 public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
 {
     public sealed class Fixture : IDisposable
     {
-        public Gateway Gateway { get; } = Gateway.Start(new[] { "G501", "G500M", "G900LS" }, new() { ["OutboundPollIntervalSeconds"] = 1 });
+        public Gateway Gateway { get; } = Gateway.Start(new[] { "G501", "G500M", "G900LS" }, new() { ["OutboundPollIntervalSeconds"] = 1, ["L1CacheEnabled"] = false });
         public void Dispose() => Gateway.Dispose();
     }
 
@@ -57,8 +57,8 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
 
     // Position body (28): alarm, status (1 ACC, 2 fix, 4 south, 8 west), latitude / longitude in 1e-6 degrees, altitude,
     // speed (x 100 = stored speed), direction, time BCD ddMMyyHHmmss.
-    static byte[] Position(int status, int speed, int latitude = 14599512) =>
-        Cat(U32(0), U32(status), U32(latitude), U32(120984222), U16(16), U16(speed), U16(90), Hex(DateTime.UtcNow.ToString("ddMMyyHHmmss")));
+    static byte[] Position(int status, int speed, int latitude = 14599512, int minutes = 0) =>
+        Cat(U32(0), U32(status), U32(latitude), U32(120984222), U16(16), U16(speed), U16(90), Hex(DateTime.UtcNow.AddMinutes(minutes).ToString("ddMMyyHHmmss")));
 
     [Fact]
     public void G501_LoginAndPosition_RepliedStoredAndPublished()
@@ -111,6 +111,30 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
         device.Send(G501("0200", mobile, 3, Position(0x02, 0, 0xDE7E58)));
         AssertReply(device, Universal("8001", mobile, 3));
         Assert.Equal("14.581336", (string)Db.WaitRows(Reports, 1, 15000, ("d", DeviceId(imei))).Single()["Latitude"]);
+    }
+
+    [Fact]
+    public void G501_TripClosedByAStoppedPosition_StoredAndPublished()
+    {
+        string imei = Digits(12);
+        var mobile = Hex(imei);
+        using var mq = new MqTap();
+        using var device = new Device(_gw.Port("G501"));
+
+        // Moving over 9 minutes, then quiet for 10 since the last one came in; a stopped position closes the trip.
+        for (int k = 0; k < 4; k++)
+        {
+            device.Send(G501("0200", mobile, k + 1, Position(0x03, 50, 14599512 + 1000 * k, 3 * k - 9)));
+            AssertReply(device, Universal("8001", mobile, k + 1));
+        }
+        TripCache.AgeLastMoving(DeviceId(imei), 10);
+        device.Send(G501("0200", mobile, 5, Position(0x03, 0, 14602512)));
+        AssertReply(device, Universal("8001", mobile, 5));
+
+        var trip = Db.WaitRows(@"SELECT t.""Trip_Time"" FROM ""TripReport"" t JOIN ""LocationReport"" l ON l.""ID"" = t.""Report_ID"" WHERE l.""Device_ID"" = @d",
+            1, 15000, ("d", DeviceId(imei)));
+        Assert.Equal("00:09", trip.Single()["Trip_Time"]);
+        Assert.Single(mq.WaitFor(m => m.Body.Contains($"\"IMEI\":\"{imei}\"") && (int?)JObject.Parse(m.Body)["data"]?["Type"] == 1));
     }
 
     // ---- G2 G500M: start 78 78 | protocol | length | serial | body; acks echo start, protocol, 00 02, serial ----

@@ -254,6 +254,19 @@ public static class Db
     }
 }
 
+/// <summary>Quiet minutes for a trip check, played by ageing the receive time of the device's cached last moving report.</summary>
+public static class TripCache
+{
+    public static void AgeLastMoving(int deviceId, int minutes)
+    {
+        using var redis = StackExchange.Redis.ConnectionMultiplexer.Connect("127.0.0.1:6379");
+        string key = "last_moving_location_" + deviceId;
+        var last = Newtonsoft.Json.Linq.JObject.Parse(redis.GetDatabase().StringGet(key));
+        last["DateTime_Received"] = DateTime.UtcNow.AddMinutes(-minutes);
+        redis.GetDatabase().StringSet(key, last.ToString(Formatting.None));
+    }
+}
+
 /// <summary>A private queue bound to an exchange, collecting every message published there.</summary>
 public sealed class MqTap : IDisposable
 {

@@ -245,9 +245,12 @@ public class JimiTests
         SendStored(device, Frame(0x22, Cat(Position(0, 0, true), new byte[] { 0x00, 0x00 }), 3), id, 2);
         device.Send(Frame(0x26, Alarm(1, 0x46, 0x01), 4));
         Assert.Equal(Ack(0x26, 4), device.Receive(11, 1500));
+        // An alarm with an all-zero date (no GPS time) skips the trip check, and is still stored, published and acked.
+        device.Send(Frame(0x26, Cat(new byte[6], Alarm(2, 0x46, 0x01)[6..]), 5));
+        Assert.Equal(Ack(0x26, 5), device.Receive(11, 1500));
 
-        Assert.Equal(new[] { "0 Status Status: Battery: Medium (4/6)", "5", "9 SOS" }, Reports(id, 3));
-        Assert.True(tap.WaitFor(m => m.RoutingKey == "fleet.location" && m.Body.Contains($"\"IMEI\":\"{imei}\""), 3).Count >= 3);
+        Assert.Equal(new[] { "0 Status Status: Battery: Medium (4/6)", "5", "9 SOS", "9 SOS" }, Reports(id, 4));
+        Assert.True(tap.WaitFor(m => m.RoutingKey == "fleet.location" && m.Body.Contains($"\"IMEI\":\"{imei}\""), 4).Count >= 4);
 
         int msg = Pending(imei, "WHERE#");
         var (sent, serial) = AwaitCommand(device, "WHERE#");
