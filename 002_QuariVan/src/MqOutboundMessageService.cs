@@ -73,8 +73,7 @@ namespace QuariVan
 			}
 			try
 			{
-				// Another push service may have sent the row since it was read; it is then handled.
-				if (_outboundMessageRepository.getPending(message.Msg_ID) == null)
+				if (dropIfNoLongerPending(message.Msg_ID))
 				{
 					return true;
 				}

@@ -68,11 +68,8 @@ namespace QuariVan
 
             try
             {
-                // Another service (a push) may have sent the row since the pool was loaded; the
-                // pooled copy is then dropped.
-                if (_outboundMessageRepository.getPending(outboundSMS.Msg_ID) == null)
+                if (dropIfNoLongerPending(outboundSMS.Msg_ID))
                 {
-                    lock (_messagePoolLock) { _messagePool.RemoveAll(o => o.Msg_ID == outboundSMS.Msg_ID); }
                     return;
                 }
 
@@ -95,6 +92,20 @@ namespace QuariVan
         {
             // Without a guard, every claim succeeds.
             return _dispatchGuard == null || _dispatchGuard.TryClaim(msgId);
+        }
+
+        /// <summary>
+        /// Read again after a claim: another service (a push, or a pool) may have sent the row since
+        /// it was read. A row no longer pending is handled, and its pooled copy is dropped.
+        /// </summary>
+        protected bool dropIfNoLongerPending(int msgId)
+        {
+            if (_outboundMessageRepository.getPending(msgId) != null)
+            {
+                return false;
+            }
+            lock (_messagePoolLock) { _messagePool.RemoveAll(o => o.Msg_ID == msgId); }
+            return true;
         }
 
         protected void release(int msgId)
