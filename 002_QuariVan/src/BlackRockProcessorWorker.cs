@@ -563,7 +563,8 @@ namespace QuariVan
 
             var cached = _localCache.Get<LocationReport>(key);
             // Missing values leave the times unset for the caller's fallback.
-            if (!cached.DateTime_Received.HasValue || !cached.DateTime_Actual.HasValue || !lr.DateTime_Received.HasValue)
+            if (!cached.DateTime_Received.HasValue || !cached.DateTime_Actual.HasValue || !cached.Generated_Utc.HasValue
+                || !lr.DateTime_Received.HasValue)
             {
                 return;
             }

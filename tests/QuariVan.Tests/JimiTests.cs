@@ -252,6 +252,21 @@ public class JimiTests
         Assert.Equal(new[] { "0 Status Status: Battery: Medium (4/6)", "5", "9 SOS", "9 SOS" }, Reports(id, 4));
         Assert.True(tap.WaitFor(m => m.RoutingKey == "fleet.location" && m.Body.Contains($"\"IMEI\":\"{imei}\""), 4).Count >= 4);
 
+        // A unit whose first position has an all-zero date keeps it as the reference; its position-less LBS alarm
+        // (0x19: two bytes, LBS length, LBS, power failure) takes the receive time and is stored, published and acked.
+        using (var unit = new Device(gateway.Port("BlackRock")))
+        {
+            string other = NewImei();
+            unit.Send(Frame(0x01, Bcd(other), 1));
+            Assert.Equal(Ack(0x01, 1), unit.Receive(10));
+            int otherId = DeviceId(other, 50);
+            SendStored(unit, Frame(0x22, Cat(new byte[6], Position(0, 0, true)[6..], new byte[] { 0x00, 0x00 }), 2), otherId, 1);
+            unit.Send(Frame(0x19, Cat(new byte[] { 0, 0, 8 }, Lbs, new byte[] { 0x02 }), 3));
+            Assert.Equal(Ack(0x19, 3), unit.Receive(10));
+            Assert.Equal("66 PowerCut", Reports(otherId, 2)[1]);
+            Assert.NotEmpty(tap.WaitFor(m => m.RoutingKey == "fleet.location" && m.Body.Contains($"\"IMEI\":\"{other}\"") && m.Body.Contains("PowerCut")));
+        }
+
         int msg = Pending(imei, "WHERE#");
         var (sent, serial) = AwaitCommand(device, "WHERE#");
         Assert.Equal(Command("WHERE#", serial), sent);
