@@ -266,10 +266,10 @@ namespace QuariVan
             var alarm = alarmReport(processed);
 
             // hasAccChanged writes the new ignition state to the cache, so it is skipped for
-            // harsh, vibration and alarm reports. Otherwise the transition would be consumed by a
+            // harsh, vibration, power cut and alarm reports. Otherwise the transition would be consumed by a
             // report that does not show it, and a later plain packet could no longer report it.
             bool accChanged = false;
-            if (!isHarshDriving && !isVibration && !alarm.HasValue)
+            if (!isHarshDriving && !isVibration && !alarm.HasValue && processed.IsPowerCut != true)
             {
                 accChanged = hasAccChanged(device, processed);
             }
