@@ -234,7 +234,7 @@ public class C32Processor : TMProcessor
         contentObject.IsSos = (terminalInformationContent & 0b0010_0000) == 0b0010_0000;
         contentObject.IsLowBatteryAlarm = (terminalInformationContent & 0b0001_1000) == 0b0001_1000;
         contentObject.IsPowerCutAlarm = (terminalInformationContent & 0b0001_1000) == 0b0001_0000;
-        contentObject.IsShockAlarm = (terminalInformationContent & 0b0000_1000) > 0;
+        contentObject.IsShockAlarm = (terminalInformationContent & 0b0011_1000) == 0b0000_1000;
         contentObject.IsNormal = (terminalInformationContent & 0b0011_1000) == 0b0000_0000;
         contentObject.IsChargeOn = (terminalInformationContent & 0b0000_0100) > 0;
         contentObject.IsAccHigh = (terminalInformationContent & 0b0000_0010) > 0;
