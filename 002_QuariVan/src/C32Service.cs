@@ -193,7 +193,7 @@ namespace QuariVan
 
             mr.Direction = Helper.degreeToDirection((int)angle);
 
-            lr.IsOldPositionFlag = processed.Get<bool>("HasGpsPosition");
+            lr.IsOldPositionFlag = !processed.Get<bool>("HasGpsPosition");
 
             lr.MainReportCore = mr;
 
