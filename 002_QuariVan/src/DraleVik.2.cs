@@ -90,6 +90,8 @@ namespace QuariVan
 
             }
             catch (InvalidCastException) { }
+            catch (FormatException) { }
+            catch (OverflowException) { }
 
 
             return default(T);
