@@ -128,6 +128,17 @@ namespace QuariVan
                 return null;
             }
 
+            if (!(ContentObject is System.Dynamic.ExpandoObject))
+            {
+                var names = new List<string>();
+                foreach (var info in ((object)ContentObject).GetType().GetProperties())
+                {
+                    names.Add(info.Name);
+                }
+
+                return names;
+            }
+
             var dict = ContentObject as IDictionary<string, object>;
 
             return new List<string>(dict.Keys);
