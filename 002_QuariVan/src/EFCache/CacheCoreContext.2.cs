@@ -41,16 +41,19 @@ namespace QuariVan.EFCache
             // other than "npgsql" selects SQL Server.
             if (Config["DbProvider"].ToLower() == "npgsql")
             {
-                // Npgsql takes no Integrated Security setting here, so dbUseIntegrated and DbPort
-                // are only used on the SQL Server path or not at all.
+                // Npgsql takes no Integrated Security setting here, so dbUseIntegrated is only
+                // used on the SQL Server path.
                 string connFormat = @"Server={0};Database={1};User ID={2};Password={3}";
                 connectionString = string.Format(connFormat, dbServerName, dbName, dbUsername, dbPassword);
+                if (!string.IsNullOrEmpty(dbPort))
+                    connectionString += ";Port=" + dbPort;
                 optionsBuilder.UseNpgsql(connectionString);
             }
             else
             {
                 string connFormat = @"Server={0};Database={1};User ID={2};Password={3};Integrated Security={4}";
-                connectionString = string.Format(connFormat, dbServerName, dbName, dbUsername, dbPassword, dbUseIntegrated);
+                var sqlServer = string.IsNullOrEmpty(dbPort) ? dbServerName : dbServerName + "," + dbPort;
+                connectionString = string.Format(connFormat, sqlServer, dbName, dbUsername, dbPassword, dbUseIntegrated);
                 optionsBuilder.UseSqlServer(connectionString);
             }
 
