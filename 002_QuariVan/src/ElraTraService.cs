@@ -100,7 +100,8 @@ namespace QuariVan
 
             if (!args.IsValidChecksum())
             {
-                throw new Exception("Invalid checksum");
+                logger.Warn("Invalid checksum");
+                return;
             }
 
             ElraTraProcessedData processed = ElraTraProcessor.ProcessData(args);

@@ -246,8 +246,8 @@ public class ElraTraTests : IClassFixture<ElraTraTests.Fixture>
         Assert.Empty(Db.Rows(@"SELECT ""ID"" FROM ""Device"" WHERE ""IMEI"" = @i", ("i", Convert.ToHexString(bad))));
         Assert.Empty(Db.Rows(Reports, ("d", deviceId)));
 
-        // 1086: the 8 content bytes, as hex, become the device IMEI.
-        device.Send(Ctk(id, "1086", Hex("0861234567890123")));
+        // 1086: the 8 content bytes, as hex, become the device IMEI; a bad frame before it in the same read does not stop it.
+        device.Send(Ctk(bad, "2084", GpsMixed(60), badChecksum: true).Concat(Ctk(id, "1086", Hex("0861234567890123"))).ToArray());
         Assert.Single(Db.WaitRows(@"SELECT 1 FROM ""Device"" WHERE ""ID"" = @d AND ""IMEI"" = '0861234567890123'", 1, 15000, ("d", deviceId)));
     }
 
