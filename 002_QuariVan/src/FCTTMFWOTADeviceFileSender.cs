@@ -117,25 +117,37 @@ namespace QuariVan
                     break;
                 }
 
-                byte[] packet = _pelvotraFwFile.GetPacketAtIndex(_index);
+                int current;
+                lock (_indexLock)
+                {
+                    current = _index;
+                }
+                byte[] packet = _pelvotraFwFile.GetPacketAtIndex(current);
                 _status = DeviceFwOtaStatus.OnGoing;
 
                 // After an outside reset the loop waits 16 s before sending the requested packet.
-                if (_nextIndex != _index)
+                if (_nextIndex != current)
                 {
-                    _logger.Info($"{peer} | {_deviceIdentifier} : INDEX RESET from {_nextIndex} to {_index}");
+                    _logger.Info($"{peer} | {_deviceIdentifier} : INDEX RESET from {_nextIndex} to {current}");
                     _lastActivityTimestamp = DateTime.UtcNow;
                     Thread.Sleep(16000);
+                    if (_index != current)
+                    {
+                        continue;
+                    }
                 }
 
-                _logger.Info($"{peer} | {_deviceIdentifier} : SENDING PACKET {_index}");
+                _logger.Info($"{peer} | {_deviceIdentifier} : SENDING PACKET {current}");
                 _tmClient.Send(packet);
                 _lastActivityTimestamp = DateTime.UtcNow;
                 lock (_indexLock)
                 {
-                    _index = _index + 1;
+                    if (_index == current)
+                    {
+                        _index = current + 1;
+                    }
+                    _nextIndex = current + 1;
                 }
-                _nextIndex = _index;
 
                 // Packets are spaced 4 s apart, so a file of 100 packets takes at least 400 s.
                 Thread.Sleep(4000);
