@@ -19,7 +19,7 @@ namespace QuariVan
 
         public static FileInfo GetFirstFileInfo(string path)
         {
-            return GetFirstFileInfo(path, null);
+            return GetFirstFileInfo(path, "*");
         }
 
         public static FileInfo GetFirstFileInfo(string path, string search)
