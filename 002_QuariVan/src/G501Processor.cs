@@ -250,16 +250,18 @@ namespace QuariVan
                 var destinationMileage = new byte[4];
                 Buffer.BlockCopy(extendedReportData, 2, destinationMileage, 0, 4);
                 c.MileageData = destinationMileage;
-                // These 4 bytes are not reversed, so they are read in host order. The value is
-                // then divided by 100 as an integer, which drops the remainder before rounding.
-                // For example, 12345 gives 123.
-                c.MileageMeters = Math.Round((double)(BitConverter.ToUInt32(destinationMileage) / 100U), 2);
+                Array.Reverse(destinationMileage);
+                // These 4 bytes are big-endian and are reversed before reading. The value is
+                // then divided by 100 and rounded to two decimals.
+                // For example, 12345 gives 123.45.
+                c.MileageMeters = Math.Round(BitConverter.ToUInt32(destinationMileage) / 100.0, 2);
             }
             else if (extendedReportData[0] == 2)
             {
                 var destinationFuelLevel = new byte[2];
                 Buffer.BlockCopy(extendedReportData, 2, destinationFuelLevel, 0, 2);
                 c.FuelLevelData = destinationFuelLevel;
+                Array.Reverse(destinationFuelLevel);
                 // The raw value is multiplied by 10. For example, raw 25 gives 250.
                 c.FuelLevelLiters = (int)BitConverter.ToUInt16(destinationFuelLevel) * 10;
             }
@@ -337,7 +339,8 @@ namespace QuariVan
                     var destinationObdSpeed = new byte[2];
                     Buffer.BlockCopy(obdReportData, 3, destinationObdSpeed, 0, 2);
                     c.ObdSpeedData = destinationObdSpeed;
-                    // This value is not reversed. The integer division by 100 happens before
+                    Array.Reverse(destinationObdSpeed);
+                    // This value is reversed like the others. The integer division by 100 happens before
                     // rounding, so the result is always a whole number.
                     c.ObdSpeedMetersPerHour = Math.Round((double)(BitConverter.ToUInt16(destinationObdSpeed) / 100), 2);
                     break;
