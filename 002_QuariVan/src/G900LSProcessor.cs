@@ -57,7 +57,7 @@ namespace QuariVan {
       G900LSReceivedData receivedData, G900LSProcessedData processedData) {
       var body = receivedData.Body;
       dynamic contentObject = processedData.ContentObject;
-      // Indexes up to 4 are read below, so at least 5 bytes are required.
+      // Indexes up to 3 are always read below, so at least 5 bytes are required.
       if (body.Length < 5) {
         return;
       }
@@ -70,8 +70,10 @@ namespace QuariVan {
       contentObject.VoltageLevel = voltageLevel;
       var gsmSignalStrength = body[3];
       contentObject.GsmSignalStrength = gsmSignalStrength;
-      var langExtPortStatus = BitConverter.ToUInt16(body, 3);
-      contentObject.LanguageExtendedPortStatus = langExtPortStatus;
+      if (body.Length >= 6) {
+        var langExtPortStatus = BitConverter.ToUInt16(body, 4);
+        contentObject.LanguageExtendedPortStatus = langExtPortStatus;
+      }
     }
 
     private void processGpsLocationPacket(
