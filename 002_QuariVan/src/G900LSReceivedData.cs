@@ -161,8 +161,18 @@ namespace QuariVan
         {
             int? ret = null;
 
-            // The search starts at the header, so a 0x0D 0x0A inside the payload ends the frame
-            // early.
+            // The length byte after the header counts protocol number, content, serial and CRC,
+            // so the terminator is expected right after them.
+            int lengthIndex = offset + 2;
+            if (lengthIndex < data.Length)
+            {
+                int expected = lengthIndex + 1 + data[lengthIndex];
+                if (expected + 1 < data.Length && data[expected] == 0x0D && data[expected + 1] == 0x0A)
+                    return expected;
+            }
+
+            // When the length does not lead to a terminator, the first 0x0D 0x0A after the header
+            // is taken.
             for (int i = offset; i + 1 < data.Length; i++)
             {
                 byte b = data[i];

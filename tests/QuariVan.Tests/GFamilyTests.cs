@@ -262,6 +262,9 @@ public class GFamilyTests : IClassFixture<GFamilyTests.Fixture>
             device.Send(G900(0x13, 10 + i, new byte[] { 0, (byte)status[i].Item1, (byte)status[i].Item2, 4, 0 }));
             Assert.Equal(G900Ack(0x13, 10 + i), Convert.ToHexString(device.Receive(10)));
         }
+        // A serial of 0D 0A does not end the frame: the length byte places the stop marker.
+        device.Send(G900(0x13, 0x0D0A, new byte[] { 0, 0x02, 3, 4, 0 }));
+        Assert.Equal(G900Ack(0x13, 0x0D0A), Convert.ToHexString(device.Receive(10)));
         var rows = Db.WaitRows(Reports, 5, 15000, ("d", deviceId));
         Assert.Equal((11, "Stopped", true, "-14.599512", "-120.984222"),
             ((int)rows[0]["Type"], (string)rows[0]["HeaderString"], (bool)rows[0]["IsOldPositionFlag"], (string)rows[0]["Latitude"], (string)rows[0]["Longitude"]));
