@@ -326,8 +326,8 @@ namespace QuariVan
         }
 
         /// <summary>
-        /// The override stops at the first publish failure, logs it and stops the trip checker
-        /// through Dispose. Reports already saved stay in the database.
+        /// The override stops at the first publish failure and logs it. Reports already saved stay
+        /// in the database.
         /// </summary>
         protected override void publishLocationReports(Device device, List<LocationReport> lrs)
         {
@@ -345,7 +345,6 @@ namespace QuariVan
             catch (Exception ex)
             {
                 _logger.Info($"Publish message failed: {ex.Message}");
-                Dispose();
             }
         }
 

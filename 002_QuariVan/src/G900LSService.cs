@@ -376,7 +376,6 @@ namespace QuariVan
             catch (Exception e)
             {
                 this._logger.Info(string.Format("Publish message failed: {0}", e.Message));
-                Dispose();
             }
         }
 

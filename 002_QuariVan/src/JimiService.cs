@@ -467,8 +467,6 @@ namespace QuariVan
             } catch (Exception ex)
             {
                 _logger.Info(string.Format("Publish message failed: {0}", ex.Message));
-                // A publish failure stops the trip-report checker.
-                Dispose();
             }
         }
         
