@@ -652,7 +652,7 @@ namespace QuariVan
             var span = new ReadOnlySpan<byte>(encoding.GetBytes(str));
             var slice = span.Slice(0);
             var decoder = encoding.GetDecoder();
-            Span<char> output = stackalloc char[1];
+            Span<char> output = stackalloc char[2];
             int totalBytesUsed = 0;
 
             // Skips leading bytes until the decoder yields a valid character or finishes. Only
