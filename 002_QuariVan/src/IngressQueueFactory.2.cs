@@ -221,7 +221,7 @@ namespace QuariVan
             var factory = new ConnectionFactory
             {
                 HostName = hostName,
-                Port = Convert.ToInt32(port),
+                Port = port == null ? AmqpTcpEndpoint.UseDefaultPort : Convert.ToInt32(port),
                 UserName = user,
                 Password = pass,
                 VirtualHost = vhost,

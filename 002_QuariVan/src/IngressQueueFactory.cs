@@ -288,7 +288,7 @@ namespace QuariVan
             var factory = new ConnectionFactory
             {
                 HostName = hostname,
-                Port = Convert.ToInt32(port),
+                Port = port == null ? AmqpTcpEndpoint.UseDefaultPort : Convert.ToInt32(port),
                 UserName = user,
                 Password = pass,
                 VirtualHost = vhost,
