@@ -102,7 +102,7 @@ namespace QuariVan {
             dynamic o = processedData.ContentObject;
 
             // Terminal information content bits
-            byte bits = body[1];
+            byte bits = body[0];
             o.TerminalInformationContent = bits;
 
             // Bit Value: 0x80
@@ -116,11 +116,11 @@ namespace QuariVan {
 
 
             // Voltage level (1byte)
-            byte voltageLevel = body[2];
+            byte voltageLevel = body[1];
             o.VoltageLevel = voltageLevel;
 
             // GSM signal strength (1byte)
-            byte gsmSignalStrength = body[3];
+            byte gsmSignalStrength = body[2];
             o.GsmSignalStrength = gsmSignalStrength;
 
             // Language / extended port status
