@@ -73,8 +73,8 @@ namespace QuariVan {
             // 0x320, which is 800 and prints as "08:00".
             uint timeZoneUint = (uint)(writtenTimeZoneLanguage >> 4);
             int timeZone = writtenTimeZoneLanguage >> 4;
-            // The sign flag is tested with mask 4, and a set flag makes the zone negative.
-            byte bTimeZone = (byte)(writtenTimeZoneLanguage & 4);
+            // The sign flag is bit 3 (mask 8), and a set flag makes the zone negative.
+            byte bTimeZone = (byte)(writtenTimeZoneLanguage & 8);
 
             if (bTimeZone > 0) {
                 timeZone *= -1;
@@ -124,7 +124,7 @@ namespace QuariVan {
             o.GsmSignalStrength = gsmSignalStrength;
 
             // Language / extended port status
-            ushort langEstatus = BitConverter.ToUInt16(body, 3);
+            ushort langEstatus = (ushort)((body[3] << 8) | body[4]);
             o.LanguageExtendedPortStatus = langEstatus;
         }
 

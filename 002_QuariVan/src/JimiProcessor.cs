@@ -80,7 +80,7 @@ namespace QuariVan
             // 0x320 = 800, shown as "GMT +08:00", and TimeZone keeps 800, not 8.
             uint codeTimeZone        = (uint)(shortZoneLanguage >> 4);
             int timeZone = (shortZoneLanguage >> 4);
-            byte SoE               = (byte)(shortZoneLanguage & 4);
+            byte SoE               = (byte)(shortZoneLanguage & 8);
 
             if (SoE > 0) { timeZone *= -1; }
 
@@ -138,7 +138,7 @@ namespace QuariVan
             content.GsmSignalStrength = gsmSignalStrength;
 
             // Language extended port status
-            ushort languageExtendedPort = BitConverter.ToUInt16(body, 3);
+            ushort languageExtendedPort = (ushort)((body[3] << 8) | body[4]);
             content.LanguageExtendedPortStatus = languageExtendedPort;
         }
         
