@@ -263,7 +263,14 @@ namespace QuariVan
                 if (!startIndex.HasValue)
                     break;
 
-                var endIndex = getMessageEndIndex(data, startIndex.Value);
+                // The length byte counts protocol number, body, sequence number and CRC, so the
+                // stop marker is expected right after them rather than at the first 0x0D 0x0A.
+                var lengthIndex = startIndex.Value + 2;
+
+                if (lengthIndex >= data.Length)
+                    break;
+
+                var endIndex = getMessageEndIndex(data, lengthIndex + 1 + data[lengthIndex]);
 
                 if (!endIndex.HasValue)
                     break;

@@ -156,6 +156,9 @@ public class JimiTests
 
         device.Send(Frame(0x13, Status(0x44, 4), 2));
         Assert.Equal(Ack(0x13, 2), device.Receive(10));
+        // A serial of 0D 0A is not taken for the stop marker: the length byte places it.
+        device.Send(Frame(0x13, Status(0x44, 4), 0x0D0A));
+        Assert.Equal(Ack(0x13, 0x0D0A), device.Receive(10));
         // GPS 0x22 is not acked; the SOS alarm 0x26 and the power-cut alarm 0xA4 are both answered as 0x26.
         SendStored(device, Frame(0x22, Position(0, 60, false), 3), id, 2);
         device.Send(Frame(0x26, Alarm(1, 0x44, 0x01), 4));
