@@ -83,9 +83,12 @@ namespace QuariVan
                         if (retryOnUpdateException)
                         {
                             save(lr, false);
+                            return;
                         }
                     }
                 }
+
+                throw;
             }
         }
 
