@@ -308,9 +308,18 @@ namespace QuariVan
 			IConnection oldConnection = _mqConnection;
 
 			IConnection newConnection = GetMqConnection(_config);
-			// If channel creation or the queue bind throws, the new connection is left undisposed
+			// If channel creation or the queue bind throws, the new connection is disposed
 			// and the fields keep their old values.
-			IModel newChannel = CreateMqChannel(newConnection, _config);
+			IModel newChannel;
+			try
+			{
+				newChannel = CreateMqChannel(newConnection, _config);
+			}
+			catch
+			{
+				try { newConnection.Dispose(); } catch { }
+				throw;
+			}
 
 			_mqConnection = newConnection;
 			_mqChannel = newChannel;
