@@ -207,26 +207,32 @@ namespace QuariVan
 
         protected void pendingMessageSentCallback(OutboundSMS outboundSMS, OutboundMessageCommand command)
         {
+            bool inPool;
+
             lock (_messagePoolLock)
             {
                 int indx = _messagePool.FindIndex(
                     o => o.Msg_ID == outboundSMS.Msg_ID
                 );
 
-                // A missing entry means another path already handled this message, so it is not
-                // marked or published twice.
-                if (indx == -1)
-                {
-                    // Already marked sent and removed from the pool; do not
-                    // update or publish again (DR-232256).
-                    return;
-                }
+                // A missing entry means another path already handled this message or a sync
+                // cleared the pool; it is still marked sent but not published twice.
+                inPool = indx != -1;
 
-                _messagePool.RemoveAt(indx);
+                if (inPool)
+                {
+                    _messagePool.RemoveAt(indx);
+                }
             }
 
             // Database update and publish happen outside the lock.
             _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
+
+            if (!inPool)
+            {
+                // Already removed from the pool; do not publish again (DR-232256).
+                return;
+            }
 
             _logger.Info($"Outbound Command Sent: {outboundSMS.Msg_ID}, {command.Destination.ID}, {outboundSMS.MessageText}");
 
