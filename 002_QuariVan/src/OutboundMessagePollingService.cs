@@ -141,7 +141,14 @@ namespace QuariVan
         protected void outboundMessagesTimerCallback(object state)
         {
             _logger.Info("outboundMessagesTimerCallback start " + DateTime.Now.ToString("dd MMMM yyyy HH:mm:ss"));
-            syncOutboundMessages();
+            try
+            {
+                syncOutboundMessages();
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, "outboundMessagesTimerCallback failed");
+            }
             _logger.Info("outboundMessagesTimerCallback end " + DateTime.Now.ToString("dd MMMM yyyy HH:mm:ss"));
         }
 
@@ -210,7 +217,11 @@ namespace QuariVan
         protected OutboundSMS getPendingMessageFromMessagePool(Device device)
         {
             // Works on a copy so the LINQ query does not run over the shared list.
-            List<OutboundSMS> localPool = new List<OutboundSMS>(_messagePool);
+            List<OutboundSMS> localPool;
+            lock (_messagePoolLock)
+            {
+                localPool = new List<OutboundSMS>(_messagePool);
+            }
             // A missing device type is formatted as Tramigo.
             EDeviceType deviceType = (EDeviceType)(device.DeviceType != null ? device.DeviceType : (int)EDeviceType.Tramigo);
             string imei = Helper.getFormattedImei(device.IMEI, deviceType);
@@ -224,13 +235,12 @@ namespace QuariVan
             lock (_messagePoolLock)
             {
                 int index = _messagePool.FindIndex(o => o.Msg_ID == outboundSMS.Msg_ID);
-                if (index == -1)
+                if (index != -1)
                 {
-                    // If a reload removed the entry meanwhile, this call neither updates the row
-                    // nor publishes it.
-                    return;
+                    // If a reload removed the entry meanwhile, the row is still updated and
+                    // published.
+                    _messagePool.RemoveAt(index);
                 }
-                _messagePool.RemoveAt(index);
             }
 
             _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
