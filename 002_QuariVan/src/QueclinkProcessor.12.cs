@@ -1,5 +1,6 @@
 using System;
 using System.Dynamic;
+using System.Globalization;
 namespace QuariVan
 {
     public partial class QueclinkProcessor : TMProcessor
@@ -56,10 +57,10 @@ namespace QuariVan
             if (match.Groups["GPSAccuracy"].Success)
                 obj.GPSAccuracy = ((Int32.TryParse(match.Groups["GPSAccuracy"].ToString(), out tempInt)) ? Convert.ToInt32(match.Groups["GPSAccuracy"].ToString()) : 0);
 
-            // Single.TryParse and Convert.ToSingle use the current culture. On a machine whose
-            // decimal separator is a comma, a value such as "12.5" will not parse the same way.
+            // Single.TryParse and Convert.ToSingle use the invariant culture, so a value such as
+            // "12.5" parses the same way on any machine.
             if (match.Groups["Speed"].Success)
-                obj.SpeedKph = (Single.TryParse(match.Groups["Speed"].ToString(), out tempFloat) ? Convert.ToSingle(match.Groups["Speed"].ToString()) : 0);
+                obj.SpeedKph = (Single.TryParse(match.Groups["Speed"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempFloat) ? Convert.ToSingle(match.Groups["Speed"].ToString(), CultureInfo.InvariantCulture) : 0);
 
             if (match.Groups["Azimuth"].Success)
             {
@@ -71,13 +72,13 @@ namespace QuariVan
             }
 
             if (match.Groups["Altitude"].Success)
-                obj.Altitude = (Single.TryParse(match.Groups["Altitude"].ToString(), out tempFloat) ? Convert.ToSingle(match.Groups["Altitude"].ToString()) : 0);
+                obj.Altitude = (Single.TryParse(match.Groups["Altitude"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempFloat) ? Convert.ToSingle(match.Groups["Altitude"].ToString(), CultureInfo.InvariantCulture) : 0);
 
             if (match.Groups["Longitude"].Success)
-                obj.Longitude = (Single.TryParse(match.Groups["Longitude"].ToString(), out tempFloat) ? Convert.ToSingle(match.Groups["Longitude"].ToString()) : 0);
+                obj.Longitude = (Single.TryParse(match.Groups["Longitude"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempFloat) ? Convert.ToSingle(match.Groups["Longitude"].ToString(), CultureInfo.InvariantCulture) : 0);
 
             if (match.Groups["Latitude"].Success)
-                obj.Latitude = (Single.TryParse(match.Groups["Latitude"].ToString(), out tempFloat) ? Convert.ToSingle(match.Groups["Latitude"].ToString()) : 0);
+                obj.Latitude = (Single.TryParse(match.Groups["Latitude"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempFloat) ? Convert.ToSingle(match.Groups["Latitude"].ToString(), CultureInfo.InvariantCulture) : 0);
 
             if (match.Groups["GPSUTCTime"].Success)
             {

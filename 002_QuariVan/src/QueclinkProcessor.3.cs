@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using NLog;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
@@ -16,15 +17,15 @@ namespace QuariVan
         private static void processCommonFields(Match m, dynamic c)
         {
             c.GNSSAccuracy = int.TryParse(m.Groups["GNSSAccuracy"].ToString(), out int gnssAccuracyValue) ? Convert.ToInt32(m.Groups["GNSSAccuracy"].ToString()) : 0;
-            c.SpeedKph = float.TryParse(m.Groups["Speed"].ToString(), out float speedValue) ? Convert.ToSingle(m.Groups["Speed"].ToString()) : 0;
+            c.SpeedKph = float.TryParse(m.Groups["Speed"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float speedValue) ? Convert.ToSingle(m.Groups["Speed"].ToString(), CultureInfo.InvariantCulture) : 0;
             var azimuth = m.Groups["Azimuth"].ToString();
             // Unlike the numeric fields around it, this step is guarded only against empty text,
             // so a non-empty azimuth that is not an integer throws from Convert.ToInt32.
             c.Direction = string.IsNullOrEmpty(azimuth) ? 0 : Convert.ToInt32(azimuth);
             c.DirectionWord = Helper.degreeToDirection(c.Direction);
-            c.Altitude = float.TryParse(m.Groups["Altitude"].ToString(), out speedValue) ? Convert.ToSingle(m.Groups["Altitude"].ToString()) : 0;
-            c.Longitude = float.TryParse(m.Groups["Longitude"].ToString(), out speedValue) ? Convert.ToSingle(m.Groups["Longitude"].ToString()) : 0;
-            c.Latitude = float.TryParse(m.Groups["Latitude"].ToString(), out speedValue) ? Convert.ToSingle(m.Groups["Latitude"].ToString()) : 0;
+            c.Altitude = float.TryParse(m.Groups["Altitude"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out speedValue) ? Convert.ToSingle(m.Groups["Altitude"].ToString(), CultureInfo.InvariantCulture) : 0;
+            c.Longitude = float.TryParse(m.Groups["Longitude"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out speedValue) ? Convert.ToSingle(m.Groups["Longitude"].ToString(), CultureInfo.InvariantCulture) : 0;
+            c.Latitude = float.TryParse(m.Groups["Latitude"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out speedValue) ? Convert.ToSingle(m.Groups["Latitude"].ToString(), CultureInfo.InvariantCulture) : 0;
             c.UtcDateTimeStr = m.Groups["GNSSUTCTime"].ToString();
             // The time object is set only when the text passes validation; otherwise the record
             // keeps whatever UtcDateTimeObject it already held.
