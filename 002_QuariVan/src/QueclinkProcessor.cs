@@ -135,7 +135,7 @@ public partial class QueclinkProcessor : TMProcessor
 
 	public const string PATTERN_GTALM = @"^\+(RESP|BUFF):GTALM,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<TotalPackets>[^,]*?),(?<CurrentPacket>[^,]*?),(?<Configurations>[^,]*?),(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
 
-	public const string PATTERN_GTALS = @"^\+(RESP|BUFF):GTALS,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<SubATCommand>[^,]*?),(?<Mode>[^,]*?),(?<DiscardNoFix>[^,]*?),(?<Reserved1>[^,]*?),(?<PeriodEnable>[^,]*?),(?<StartTime>[^,]*?),(?<EndTime>[^,]*?),(?<Reserved2>[^,]*?),(?<SendInterval>[^,]*?),(?<Distance>[^,]*?),(?<Mileage>[^,]*?),(?<Reserved3>[^,]*?),(?<CornerReport>[^,]*?),(?<IGFReportInterval>[^,]*?),(?<Reserved4>[^,]*?),(?<Reserved5>[^,]*?),(?<Reserved6>[^,]*?),(?<Reserved7>[^,]*?)(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
+	public const string PATTERN_GTALS = @"^\+(RESP|BUFF):GTALS,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<SubATCommand>[^,]*?),(?<Mode>[^,]*?),(?<DiscardNoFix>[^,]*?),(?<Reserved1>[^,]*?),(?<PeriodEnable>[^,]*?),(?<StartTime>[^,]*?),(?<EndTime>[^,]*?),(?<Reserved2>[^,]*?),(?<SendInterval>[^,]*?),(?<Distance>[^,]*?),(?<Mileage>[^,]*?),(?<Reserved3>[^,]*?),(?<CornerReport>[^,]*?),(?<IGFReportInterval>[^,]*?),(?<Reserved4>[^,]*?),(?<Reserved5>[^,]*?),(?<Reserved6>[^,]*?),(?<Reserved7>[^,]*?),(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
 
 	public const string PATTERN_GTCID = @"^\+(RESP|BUFF):GTCID,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<ICCID>[^,]*?),(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
 
@@ -157,7 +157,7 @@ public partial class QueclinkProcessor : TMProcessor
 	/// Several groups here use .* and can span commas. When the line has extra fields, the earliest
 	/// greedy group absorbs them, so the field boundaries follow backtracking rather than position.
 	/// </summary>
-	public const string PATTERN_GTATI = @"^\+(RESP|BUFF):GTATI,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<DeviceType>[^,]*?),(?<ATIMask>.*),(?<FirmwareVersion>.*),(?<MCUFirmwareVersion>[^,]*?),(?<OBDFirmwareVersion>[^,]*?),(?<ModemFirmwareVersion>.*),(?<HardwareVersion>.*),(?<ModemHardwareVersion>[^,]*?),(?<SensorID>[^,]*?)(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
+	public const string PATTERN_GTATI = @"^\+(RESP|BUFF):GTATI,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<DeviceType>[^,]*?),(?<ATIMask>.*),(?<FirmwareVersion>.*),(?<MCUFirmwareVersion>[^,]*?),(?<OBDFirmwareVersion>[^,]*?),(?<ModemFirmwareVersion>.*),(?<HardwareVersion>.*),(?<ModemHardwareVersion>[^,]*?),(?<SensorID>[^,]*?),(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
 
 	public const string PATTERN_GTPNA = @"^\+(RESP|BUFF):GTPNA,(?<ProtocolVersion>[^,]*?),(?<UniqueID>[^,]*?),((?<VIN>[^,]{0}|[^,]{16,17}?),)?(?<DeviceName>[^,]*?),(?<SendTime>[^,]*?),(?<CountNumber>[^,]*?)\$$";
 
