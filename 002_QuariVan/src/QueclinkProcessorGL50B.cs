@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace QuariVan
@@ -323,35 +324,33 @@ namespace QuariVan
 
             // Speed: 速度
             {
-                // The check and the conversion both parse with the current culture, so they accept
-                // the same text. Empty or unparsable speed becomes 0, which looks the same as
-                // standing still.
-                c.SpeedKph = float.TryParse(m.Groups["Speed"].ToString(), out var tmpSpeed)
-                ? Convert.ToSingle(m.Groups["Speed"].ToString()) : 0;
+                // Parsed with the invariant culture, so '.' is always the decimal point. Empty or
+                // unparsable speed becomes 0, which looks the same as standing still.
+                c.SpeedKph = float.TryParse(m.Groups["Speed"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var tmpSpeed)
+                ? tmpSpeed : 0;
             }
 
             // Azimuth: 方位
             {
                 string azimuth = m.Groups["Azimuth"].ToString();
-                // Only an empty value maps to 0. Any other text has to be a whole number, or
-                // Convert.ToInt32 throws FormatException, which nothing here catches.
-                c.Direction = string.IsNullOrEmpty(azimuth) ? 0 : Convert.ToInt32(azimuth);   // 方向（0-359，0度表示正北，顺时针计算）
+                // Empty or unparsable text maps to 0. A decimal value is truncated to whole degrees.
+                c.Direction = float.TryParse(azimuth, NumberStyles.Float, CultureInfo.InvariantCulture, out var tmpAzimuth) ? (int)tmpAzimuth : 0;   // 方向（0-359，0度表示正北，顺时针计算）
                 c.DirectionWord = Helper.degreeToDirection(c.Direction);   // 方向（文字描述）
             }
 
             // Altitude: 海拔
             {
-                c.Altitude = float.TryParse(m.Groups["Altitude"].ToString(), out var tmpAltitude) ? Convert.ToSingle(m.Groups["Altitude"].ToString()) : 0;
+                c.Altitude = float.TryParse(m.Groups["Altitude"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var tmpAltitude) ? tmpAltitude : 0;
             }
 
             // Longitude: 经度
             {
-                c.Longitude = float.TryParse(m.Groups["Longitude"].ToString(), out var tmpLongitude) ? Convert.ToSingle(m.Groups["Longitude"].ToString()) : 0;
+                c.Longitude = float.TryParse(m.Groups["Longitude"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var tmpLongitude) ? tmpLongitude : 0;
             }
 
             // Latitude: 纬度
             {
-                c.Latitude = float.TryParse(m.Groups["Latitude"].ToString(), out var tmpLat) ? Convert.ToSingle(m.Groups["Latitude"].ToString()) : 0;
+                c.Latitude = float.TryParse(m.Groups["Latitude"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var tmpLat) ? tmpLat : 0;
             }
 
             // GNSSUTCTime: GNSS发生时间
