@@ -127,12 +127,14 @@ namespace QuariVan {
         /// Entries are never removed.
         /// </summary>
         private Object getLock(String remoteEndPointString) {
-            Object o;
-            if (!_clientLocks.TryGetValue(remoteEndPointString, out o)) {
-                o = new Object();
-                _clientLocks.Add(remoteEndPointString, o);
+            lock (_clientLocks) {
+                Object o;
+                if (!_clientLocks.TryGetValue(remoteEndPointString, out o)) {
+                    o = new Object();
+                    _clientLocks.Add(remoteEndPointString, o);
+                }
+                return o;
             }
-            return o;
         }
 
         private void GprsClientReceivedData(object sender, TMClientReceivedData args) {
