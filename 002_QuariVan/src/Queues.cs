@@ -323,8 +323,8 @@ namespace QuariVan
 
         /// <summary>
         /// Brings the consumer pool up to date with the current connection.
-        /// A pool on the same connection is left alone; a pool whose connection
-        /// was replaced is discarded and rebuilt on the current connection after
+        /// A pool on the same connection with all channels open is left alone; a pool whose
+        /// connection was replaced or whose channel closed is discarded and rebuilt on the current connection after
         /// its topology is declared. Returns true when consumers are running.
         /// waitForLock is false for the heal timer so it skips, rather than
         /// blocks on _consumerLock.
@@ -354,11 +354,11 @@ namespace QuariVan
                 // The pool is either kept as a whole or rebuilt as a whole.
                 if (_consumerChannels.Count > 0)
                 {
-                    if (ReferenceEquals(_consumerConnection, connection))
+                    if (ReferenceEquals(_consumerConnection, connection) && _consumerChannels.All(c => c.IsOpen))
                     {
                         return true;
                     }
-                    _logger.Warn($"{_queueKey} ingress: the connection carrying {_consumerChannels.Count} consumer(s) was replaced; " +
+                    _logger.Warn($"{_queueKey} ingress: the connection carrying {_consumerChannels.Count} consumer(s) was replaced or a consumer channel closed; " +
                         "those channels cannot recover, rebuilding them on the current connection.");
                     discardConsumerChannels();
                 }
