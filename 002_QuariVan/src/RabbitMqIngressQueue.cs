@@ -372,8 +372,9 @@ namespace QuariVan
 
         /// <summary>
         /// (Re)starts the consumer set on the current connection. A no-op while the current connection
-        /// matches the consumers' recorded one; consumers carried over a replaced connection are
-        /// discarded and rebuilt there. A connection broken between checks is left to the next tick.
+        /// matches the consumers' recorded one and every consumer channel is open; consumers carried over
+        /// a replaced connection, or with a closed channel, are discarded and rebuilt there. A connection
+        /// broken between checks is left to the next tick.
         /// Never throws.
         /// </summary>
         private bool tryStartConsumers()
@@ -400,10 +401,10 @@ namespace QuariVan
                 if (_consumerChannels.Count > 0)
                 {
                     // Consumers already running on the live connection: nothing to do.
-                    if (ReferenceEquals(_consumerConnection, connection))
+                    if (ReferenceEquals(_consumerConnection, connection) && _consumerChannels.TrueForAll(c => c.IsOpen))
                         return true;
 
-                    _logger.Warn(_queueKey + " ingress: the connection carrying " + _consumerChannels.Count + " consumer(s) was replaced; those channels " +
+                    _logger.Warn(_queueKey + " ingress: the connection carrying " + _consumerChannels.Count + " consumer(s) was replaced or a consumer channel closed; those channels " +
                         "cannot recover, rebuilding them on the current connection.");
                     discardConsumerChannels();
                 }
