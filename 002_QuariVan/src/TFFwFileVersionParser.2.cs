@@ -11,7 +11,7 @@ public class TFFwFileVersionParser:ITFFwFileVersionParser
 {
     // TF_Product_41_14_1046.fw
     // TF_Product_14_1046.fw
-    private const string PATTERN_FILENAME =@".*(?<Major>\d+?)_(?<Minor>\d+?)_(?<Build>\d+?)\.fw";
+    private const string PATTERN_FILENAME =@"(?:.*(?<Major>\d+?)_|.*?)(?<Minor>\d+?)_(?<Build>\d+?)\.fw";
     private IFileIoService _fileIoService;
 
     public TFFwFileVersionParser(IFileIoService fileIoService)
