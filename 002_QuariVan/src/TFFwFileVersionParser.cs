@@ -13,7 +13,7 @@ namespace QuariVan
     /// </summary>
     public class TFFwFileVersionParser : ITFFwFileVersionParser
     {
-        const string PATTERN_FILENAME = @".*(?<Major>\d+?)_(?<Minor>\d+?)_(?<Build>\d+?)\.fw";
+        const string PATTERN_FILENAME = @".*?(?<Major>\d+?)_(?<Minor>\d+?)_(?<Build>\d+?)\.fw";
 
         private IFileIoService _fileIoService;
 
