@@ -97,7 +97,7 @@ namespace QuariVan
 				return;
 			// Speeds below 100 count as idle; the whole gap since the previous report is then
 			// added as idle time.
-			if (mr.Speed < 100)
+			if (mr.Speed < 100 && lr.DateTime_Actual != null && last0.DateTime_Actual != null)
 			{
 				double diff = (lr.DateTime_Actual!.Value - last0.DateTime_Actual!.Value).TotalSeconds;
 				// Gaps longer than a week are skipped rather than counted as idle, e.g. a vehicle
