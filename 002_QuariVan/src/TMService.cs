@@ -149,7 +149,7 @@ namespace QuariVan
                 return;
 
             // Check if LR indicates tracker is idle (known speed below threshold)
-            if (lastLrMainRecord.Speed < 100) // 100? - arbitrary speed value, assumed to indicate device is moving
+            if (lastLrMainRecord.Speed < 100 && lr.DateTime_Actual.HasValue && lastLr.DateTime_Actual.HasValue) // 100? - arbitrary speed value, assumed to indicate device is moving
             {
                 double diffInSeconds = (lr.DateTime_Actual.Value - lastLr.DateTime_Actual.Value).TotalSeconds;
 
