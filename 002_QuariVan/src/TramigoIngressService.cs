@@ -404,9 +404,9 @@ namespace QuariVan
         private void broadcastFwOtaProgress(object sender, TMClientReceivedData args, int currentPacket, int totalPackets)
         {
             var client = args.Client as TramigoClient;
-            string id = client.LastTramigoProcessedData.SenderID;
+            string id = client.LastTramigoProcessedData.SenderID.getFormattedImei(EDeviceType.TRAMIGO);
 
-            // This looks the device up by the raw SenderID from the last processed header.
+            // This looks the device up by the formatted SenderID from the last processed header.
             var device = _deviceRepository.getOrAddDevice(id, EDeviceType.TRAMIGO);
 
             publishConnected(args.Client, device);
