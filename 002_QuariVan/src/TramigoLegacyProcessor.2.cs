@@ -251,7 +251,7 @@ namespace QuariVan
                 return EReportType.IdleStart;
 
             if (Regex.IsMatch(code, IDLE_PERIODIC_HEADER))
-                return EReportType.IdleAlarm;
+                return EReportType.IdlePeriodic;
 
             if (Regex.IsMatch(code, IDLE_END_HEADER))
                 return EReportType.IdleEnd;
