@@ -115,16 +115,9 @@ namespace QuariVan
                 !String.IsNullOrEmpty(m.Groups["StartDistUnit"].Value) && 
                 !String.IsNullOrEmpty(m.Groups["StartBearing"].Value))
             {
-                // The start and end distances reuse the trip distance unit; StartDistUnit and
-                // EndDistUnit are only checked for presence, never read.
-                if (milesUnit)
-                {
-                    po.Start_Distance = float.Parse(m.Groups["StartDist"].Value) * 1609.3;
-                }
-                else
-                {
-                    po.Start_Distance = float.Parse(m.Groups["StartDist"].Value) * 1000f;
-                }
+                // The start and end distances use their own captured units (StartDistUnit and
+                // EndDistUnit), converted to metres like the trip distance.
+                po.Start_Distance = float.Parse(m.Groups["StartDist"].Value) * distUnitFactor(m.Groups["StartDistUnit"].Value);
                 po.Start_Bearing = m.Groups["StartBearing"].Value;
             }
 
@@ -141,16 +134,9 @@ namespace QuariVan
                 !String.IsNullOrEmpty(m.Groups["EndDistUnit"].Value) &&
                 !String.IsNullOrEmpty(m.Groups["EndBrng"].Value))
             {
-                if(milesUnit)
-                {
-                    // End distance is parsed as double while the start uses float, so equal inputs
-                    // can differ slightly after conversion.
-                    po.End_Distance = double.Parse(m.Groups["EndDist"].Value) * 1609.3;
-                }
-                else
-                {
-                    po.End_Distance = double.Parse(m.Groups["EndDist"].Value) * 1000d; 
-                }
+                // End distance is parsed as double while the start uses float, so equal inputs
+                // can differ slightly after conversion.
+                po.End_Distance = double.Parse(m.Groups["EndDist"].Value) * distUnitFactor(m.Groups["EndDistUnit"].Value);
                 po.End_Bearing = m.Groups["EndBrng"].Value;
             }
 
@@ -162,6 +148,12 @@ namespace QuariVan
 
             // The dynamic object is attached last, so consumers never see a partly filled report.
             dest.ContentObject = po;
+        }
+
+        private static double distUnitFactor(string unit)
+        {
+            // Any unit not matching miles is taken as kilometres.
+            return _rgxMiles.IsMatch(unit) ? 1609.3 : 1000d;
         }
     }
 }
