@@ -542,7 +542,7 @@ namespace QuariVan {
                 report_pattern: new Regex(PATTERN_BASE_MAIN_REPORT),
                 eventID: TRANSPORT_PRO_72_EVENTS.EVENT_MOVEMENT_NONE,
                 convertFunction: TramigoLegacyProcessor.ProcessDiginputEvent,
-                analog_pattern: analoglist_pattern
+                analog_pattern: main_pattern
                 ),
             new HeaderMap(
                 header_pattern: new Regex($"(?i).*({LOW_POWER_HEADER}).*"),
