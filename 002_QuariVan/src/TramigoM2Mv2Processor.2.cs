@@ -92,9 +92,8 @@ namespace QuariVan
             double lat = Math.Round((BitConverter.ToInt32(bytes,1) * 0.00001), 6);
             double lon = Math.Round((BitConverter.ToInt32(bytes, 5) * 0.00001), 6);
             int speed = (int)BitConverter.ToInt16(bytes, 9);
-            // Heading is read at the offset given by MSG_TSTMP_OFFSET; speed sits at byte 9, so
-            // any change there affects both fields.
-            int heading = (int)BitConverter.ToInt16(bytes, TramigoM2Mv2Processor.MSG_TSTMP_OFFSET);
+            // Heading is the two-byte field right after speed, which sits at byte 9.
+            int heading = (int)BitConverter.ToInt16(bytes, 11);
             // fill output for Location Report -- will be used to update Asset Location
             dest.ContentObject.Latitude = lat.ToString();
             dest.ContentObject.Longitude = lon.ToString();
