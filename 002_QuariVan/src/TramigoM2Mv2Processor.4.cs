@@ -99,8 +99,7 @@ public partial class TramigoM2Mv2Processor : TramigoProcessor
                 byte[] vvi2 = { fullAccessoryid[4], fullAccessoryid[5], fullAccessoryid[6], fullAccessoryid[7] };
                 var first = BitConverter.ToUInt16(vv2, 0);
                 var second = BitConverter.ToUInt16(vvi2, 0);
-                // first is multiplied as an int before the result is widened to ulong.
-                var third = first * 1000000000 + second;
+                var third = (ulong)first * 1000000000 + second;
                 ulong fourth = (ulong)third;
 
                 dest.ContentObject.IoState = ioState;
