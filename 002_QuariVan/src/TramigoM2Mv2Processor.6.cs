@@ -16,7 +16,7 @@ public partial class TramigoM2Mv2Processor : TramigoProcessor
         destContent.ZoneNameLength = zoneNameLength;
         // The clamp keeps the count within the packet, so a negative or oversized length can't
         // throw.
-        string zoneName = BitConverter.ToString(bytes, 4, Math.Clamp(zoneNameLength, 0, bytes.Length - 4));
+        string zoneName = Encoding.UTF8.GetString(bytes, 4, Math.Clamp(zoneNameLength, 0, bytes.Length - 4));
         destContent.ZoneName = zoneName;
         destContent.HeaderString = zoneName;
     }
