@@ -767,7 +767,7 @@ namespace QuariVan
         {
             if (processed.HasProperty<int>("IoInputNo"))
             {
-                er.AddData("IoInputNo", processed.Get<byte>("IoInputNo").ToString());
+                er.AddData("IoInputNo", processed.Get<int>("IoInputNo").ToString());
             }
 
             if (processed.HasProperty<byte>("IoInput1"))
