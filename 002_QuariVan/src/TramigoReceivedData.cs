@@ -128,7 +128,7 @@ namespace QuariVan
                 output.Add(splitArgs);
                 index += completeM2MPacket.Length;
                 splitCount++;
-            } while (splitCount < MAX_SPLIT_RETRY && index < bytes.Length);
+            } while (index < bytes.Length);
 
             return output;
         }
