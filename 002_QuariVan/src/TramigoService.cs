@@ -370,7 +370,8 @@ namespace QuariVan
         private void broadcastFwOtaProgress(object sender, TMClientReceivedData args, int currentPacket, int totalPackets)
         {
             string senderId = (args.Client as TramigoClient).LastTramigoProcessedData.SenderID;
-            Device device = _deviceRepository.getOrAddDevice(senderId, EDeviceType.TRAMIGO);
+            string imei = Helper.getFormattedImei(senderId, EDeviceType.TRAMIGO);
+            Device device = _deviceRepository.getOrAddDevice(imei, EDeviceType.TRAMIGO);
             publishConnected(args.Client, device);
             _mq.PublishEventProgress(device.ID, currentPacket, totalPackets, "FW OTA", "FW OTA", null);
         }
@@ -411,7 +412,7 @@ namespace QuariVan
             catch (Exception e)
             {
                 _logger.Info($"Publish message failed: {e.Message}");
-                Dispose();
+                throw;
             }
         }
 
@@ -979,7 +980,7 @@ namespace QuariVan
         {
             if (processed.HasProperty<int>("IoInputNo"))
             {
-                er.AddData("IoInputNo", processed.Get<byte>("IoInputNo").ToString());
+                er.AddData("IoInputNo", processed.Get<int>("IoInputNo").ToString());
             }
             if (processed.HasProperty<byte>("IoInput1"))
             {
