@@ -99,8 +99,8 @@ public class TramigoYModemProcessor : TramigoProcessor
 
         dynamic cObject = resolveLastDataDynamicContent(lastData);
         // Contains searches the whole buffer, not just its start. ACK is tested before NAK and
-        // UCK, so a buffer holding both ACK and NAK counts as ACK.
-        if (data.Contains(FW_ACK))
+        // UCK, so a buffer holding both ACK and NAK counts as ACK only when the ACK comes first.
+        if (data.Contains(FW_ACK) && (Array.IndexOf(data, FW_NAK) == -1 || Array.IndexOf(data, FW_ACK) < Array.IndexOf(data, FW_NAK)))
         {
             cObject.IsFwAck = true;
             cObject.IsFwNak = false;
@@ -131,10 +131,12 @@ public class TramigoYModemProcessor : TramigoProcessor
         var iFeedback = Array.FindIndex(data, d => d == FW_NAK);
         if (iFeedback == -1 || iFeedback + 1 >= data.Length) throw new Exception("Missing request packet");
         
-        int bFeedbackContent = data[iFeedback + 1];
+        int bFeedbackContent = (lastPacket & ~byte.MaxValue) | data[iFeedback + 1];
         
-        // The last packet counter gets the next block to send
-        if (lastPacket > byte.MaxValue)
+        // The last packet counter supplies the high bits; the nearest match to it is taken
+        if (bFeedbackContent - lastPacket > (byte.MaxValue + 1) / 2 && bFeedbackContent > byte.MaxValue)
+            bFeedbackContent -= byte.MaxValue + 1;
+        else if (lastPacket - bFeedbackContent > (byte.MaxValue + 1) / 2)
             bFeedbackContent += byte.MaxValue + 1;
         return bFeedbackContent;
     }
