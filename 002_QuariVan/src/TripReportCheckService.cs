@@ -451,7 +451,7 @@ namespace QuariVan
 
             // Reports with a speed under 100 add the whole gap since the previous report as idle
             // time; a null speed adds nothing.
-            if(mr.Speed != null && mr.Speed < 100)
+            if(mr.Speed != null && mr.Speed < 100 && lr.DateTime_Actual != null)
             {
                 double idleTimeSecondsDoubleNew = (lr.DateTime_Actual.Value - lrCache.DateTime_Actual.Value).TotalSeconds;
                 if (idleTimeSecondsDoubleNew > MAX_IDLE_GAP_SECONDS)
