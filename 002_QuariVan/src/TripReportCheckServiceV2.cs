@@ -449,7 +449,7 @@ namespace QuariVan
                 return;
             }
 
-            if (lastLocation.Generated_Utc >= lr.Generated_Utc)
+            if (!lastLocation.Generated_Utc.HasValue || !lr.Generated_Utc.HasValue || lastLocation.Generated_Utc >= lr.Generated_Utc)
             {
                 return;
             }
