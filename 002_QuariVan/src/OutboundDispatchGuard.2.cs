@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace QuariVan
 {
     /// <summary>
-    /// Process-wide registry of outbound message IDs currently in dispatch (DR-232256 race guard).
+    /// Process-wide registry of outbound message IDs currently in dispatch (race guard).
     /// Claim before send and release after; blocks duplicate delivery when the query path and
     /// notification-subscriber path overlap on the same message.
     /// </summary>

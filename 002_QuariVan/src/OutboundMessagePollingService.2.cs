@@ -60,7 +60,7 @@ namespace QuariVan
             // prevented.
             if (!tryClaim(outboundSMS.Msg_ID))
             {
-                return; // concurrent process() won the race; do not send duplicate (DR-232256)
+                return; // concurrent process() won the race; do not send duplicate
             }
 
             try
@@ -230,7 +230,7 @@ namespace QuariVan
 
             if (!inPool)
             {
-                // Already removed from the pool; do not publish again (DR-232256).
+                // Already removed from the pool; do not publish again.
                 return;
             }
 
