@@ -100,7 +100,6 @@ public partial class TramigoM2Mv2Processor : TramigoProcessor
                 var first = BitConverter.ToUInt16(vv2, 0);
                 var second = BitConverter.ToUInt16(vvi2, 0);
                 var third = (ulong)first * 1000000000 + second;
-                ulong fourth = (ulong)third;
 
                 dest.ContentObject.IoState = ioState;
                 dest.ContentObject.McuTemperature = mcuTemperature;
@@ -109,7 +108,7 @@ public partial class TramigoM2Mv2Processor : TramigoProcessor
                 dest.ContentObject.BleFwVersion = tag2;
                 // This overwrites the hex id set above with the seven bytes starting at offset 20.
                 dest.ContentObject.AccessoryIdHex = Helper.BytesToHex(bleName);
-                dest.ContentObject.AccessoryId = fourth;
+                dest.ContentObject.AccessoryId = third;
 
                 // The raw hex of each field is kept alongside the decoded value.
                 dest.ContentObject.McuTemperatureBytes = Helper.BytesToHex(mcuTemp);
