@@ -1,6 +1,0 @@
-namespace QuariVan
-{
-    public partial class ElraTraProcessor : TMProcessor
-    {
-    }
-}
