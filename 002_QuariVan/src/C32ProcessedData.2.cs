@@ -5,7 +5,7 @@ using System.Text;
 
 namespace QuariVan
 {
-    public class C32ProcessedData : DraleVik
+    public class C32ProcessedData : ProcessedData
     {
         #region packet header
         public int PacketLength = 0;

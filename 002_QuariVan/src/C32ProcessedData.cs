@@ -1,7 +1,7 @@
 
 namespace QuariVan
 {
-    public class C32ProcessedData : DraleVik
+    public class C32ProcessedData : ProcessedData
     {
         public int PacketLength;
         public byte ProtocolNumber;

@@ -12,7 +12,7 @@ public class C32Processor : TMProcessor
         _logger = loggerFactory.getLogger(this);
     }
 
-    public override DraleVik Process(TMClientReceivedData receivedData)
+    public override ProcessedData Process(TMClientReceivedData receivedData)
     {
         var processed = new C32ProcessedData();
         var data = (C32ReceivedData)receivedData;

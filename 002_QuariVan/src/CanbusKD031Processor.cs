@@ -7,7 +7,7 @@ namespace QuariVan
 {
     public class CanbusKD031Processor
     {
-        public DraleVik Process(byte[] data, TramigoProcessedData processed)
+        public ProcessedData Process(byte[] data, TramigoProcessedData processed)
         {
             return ProcessData(data, processed);
         }

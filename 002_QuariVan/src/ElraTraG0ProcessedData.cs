@@ -1,6 +1,6 @@
 namespace QuariVan;
 
-public class ElraTraG0ProcessedData : DraleVik
+public class ElraTraG0ProcessedData : ProcessedData
 {
     public string SupplierName;
     public string IMEI;

@@ -14,7 +14,7 @@ using NodaTime;
 
 namespace QuariVan
 {
-    public class ElraTraProcessedData : DraleVik
+    public class ElraTraProcessedData : ProcessedData
     {
         public ElraTraProcessedData()
         {

@@ -14,7 +14,7 @@ namespace QuariVan
 
         public const string CHINA_TIMEZONE = "Asia/Hong_Kong";
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return ProcessData(data.Data);
         }

@@ -14,7 +14,7 @@ namespace QuariVan
         /// Builds the accessory record from fixed offsets: type at byte 0, then three 4-byte words
         /// at offsets 1, 5 and 9, a 2-byte time delta at 13, and the payload from 15.
         /// </summary>
-        private void processAccessoryMessage(byte[] message, FCTDraleVik dest)
+        private void processAccessoryMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic result = new System.Dynamic.ExpandoObject();
 

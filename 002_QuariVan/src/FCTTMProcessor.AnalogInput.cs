@@ -17,7 +17,7 @@ namespace QuariVan
         /// latitude word, 9-12 the longitude word; the message needs at least 13 bytes or BlockCopy
         /// throws.
         /// </summary>
-        private void processAnalogInputMessage(byte[] message, FCTDraleVik dest)
+        private void processAnalogInputMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic data = new ExpandoObject();
 

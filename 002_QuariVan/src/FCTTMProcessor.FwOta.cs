@@ -7,7 +7,7 @@ namespace QuariVan
 {
     public partial class FCTTMProcessor : TMProcessor
     {
-        private bool checkIsExtendedDataFwOta(byte[] message, FCTDraleVik dest,
+        private bool checkIsExtendedDataFwOta(byte[] message, FCTProcessedData dest,
             byte[] extendedMessage)
         {
             // Only a 5-byte payload is this report. Returning false without touching dest lets the
@@ -112,7 +112,7 @@ namespace QuariVan
         }
 
 
-        void processConsoleMessage(byte[] message, FCTDraleVik dest)
+        void processConsoleMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic result = new System.Dynamic.ExpandoObject();
 
@@ -139,7 +139,7 @@ namespace QuariVan
             dest.ContentObject = result;
         }
 
-        void processHarshDriveMessage(byte[] message, FCTDraleVik dest)
+        void processHarshDriveMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic result = new System.Dynamic.ExpandoObject();
 

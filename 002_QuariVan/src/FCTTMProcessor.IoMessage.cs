@@ -11,7 +11,7 @@ namespace QuariVan
 {
     public partial class FCTTMProcessor : TMProcessor {
 
-        private void processIoMessage(byte[] message, FCTDraleVik dest)
+        private void processIoMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic data = new System.Dynamic.ExpandoObject();
 

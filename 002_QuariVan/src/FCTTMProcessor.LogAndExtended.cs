@@ -7,7 +7,7 @@ namespace QuariVan
     public partial class FCTTMProcessor : TMProcessor
     {
         // Processes the log message and adds it to the destination object.
-        private void processLogMessage(byte[] message, FCTDraleVik dest)
+        private void processLogMessage(byte[] message, FCTProcessedData dest)
         {
             // Type (1) + timestamp (4) + latitude (4) + longitude (4) + log data (4)
             if (message == null || message.Length < 17)
@@ -75,7 +75,7 @@ namespace QuariVan
         }
 
         // Processes extended message and adds extended data to the destination object.
-        private void processExtendedMessage(byte[] message, FCTDraleVik dest)
+        private void processExtendedMessage(byte[] message, FCTProcessedData dest)
         {
             if (message == null || message.Length < 2)
             {
@@ -111,7 +111,7 @@ namespace QuariVan
         }
 
 
-        private bool checkIsExtendedDataTracking(byte[] extendedDataBytes, FCTDraleVik dest)
+        private bool checkIsExtendedDataTracking(byte[] extendedDataBytes, FCTProcessedData dest)
         {
             // m is 1 bytes contains trackingmessage Type or "Preset" Id
             if (extendedDataBytes.Length < 2)

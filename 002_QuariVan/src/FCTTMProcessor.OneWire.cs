@@ -15,7 +15,7 @@ namespace QuariVan
         /// </summary>
         /// <param name="message"></param>
         /// <param name="dest"></param>
-        private void processOwMessage(byte[] message, FCTDraleVik dest)
+        private void processOwMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic content = new System.Dynamic.ExpandoObject();
             byte messageType = getType(message, 0);

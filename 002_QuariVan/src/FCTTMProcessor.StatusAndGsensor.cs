@@ -11,7 +11,7 @@ namespace QuariVan
         /// Status report: byte 0 type, bytes 1-4 timestamp, 5-8 latitude, 9-12 longitude, 13
         /// battery; message must hold at least 14 bytes.
         /// </summary>
-        private void processStatusMessage(byte[] message, FCTDraleVik dest)
+        private void processStatusMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic messageObject = new System.Dynamic.ExpandoObject();
             byte messageType = this.getType(message, 0);
@@ -83,7 +83,7 @@ namespace QuariVan
         /// Motion report shares the status layout up to longitude; battery and signal fields are
         /// absent.
         /// </summary>
-        private void processGsensorMessage(byte[] message, FCTDraleVik dest)
+        private void processGsensorMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic messageObject = new System.Dynamic.ExpandoObject();
             byte messageType = this.getType(message, 0);

@@ -14,16 +14,16 @@ namespace QuariVan
         public FCTTMProcessor(NLog.ILogger logger) {
             _logger = logger;
         }
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
-            FCTDraleVik dest = new FCTDraleVik();
+            FCTProcessedData dest = new FCTProcessedData();
             FCTTMReceivedData rd = new FCTTMReceivedData(data);
             byte[] body = rd.Body;
             int pos = 0;
-            var messages = new List<FCTDraleVik>();
+            var messages = new List<FCTProcessedData>();
             while(hasNextMessage(body, pos))
             {
-                var newMessage = new FCTDraleVik();
+                var newMessage = new FCTProcessedData();
                 byte type = getType(body, pos);
                 byte[] message = null;
                 try {
@@ -106,7 +106,7 @@ namespace QuariVan
             return anyMessage(data, "FW-OTA", (type, message) =>
             {
                 if (type != 7) return false;
-                FCTDraleVik extended = new FCTDraleVik();
+                FCTProcessedData extended = new FCTProcessedData();
                 processExtendedMessage(message, extended);
                 return extended.HasProperty<bool>("IsFwOta") && extended.Get<byte>("MsgType") == 0;
             });
@@ -260,7 +260,7 @@ namespace QuariVan
             return message;
         }
 
-        private void processLocationMessage(byte[] message, FCTDraleVik dest)
+        private void processLocationMessage(byte[] message, FCTProcessedData dest)
         {
             dynamic b = new ExpandoObject();
             byte loc_type = getType(message, 0);

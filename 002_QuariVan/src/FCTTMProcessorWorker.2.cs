@@ -98,7 +98,7 @@ namespace QuariVan
                 return;
             }
 
-            FCTDraleVik[] messages = processedData.Get<FCTDraleVik[]>("Messages");
+            FCTProcessedData[] messages = processedData.Get<FCTProcessedData[]>("Messages");
 
             checkDeviceProtocolProperty(device);
 
@@ -124,12 +124,12 @@ namespace QuariVan
         #endregion
 
         #region services
-        public List<LocationReport> saveMessages(Device device, FCTDraleVik[] messages, FCTTMReceivedData received) {
+        public List<LocationReport> saveMessages(Device device, FCTProcessedData[] messages, FCTTMReceivedData received) {
             List<LocationReport> reports = new List<LocationReport>();
 
             // Reports keep the order of the messages in the packet. Each trip report is appended
             // straight after the batch that produced it.
-            foreach (FCTDraleVik message in messages) {
+            foreach (FCTProcessedData message in messages) {
                 List<LocationReport> r = saveMessage(device, message, received);
                 // saveMessage has already removed null entries, so an empty list means the message
                 // type was not handled or no report was made.
@@ -183,7 +183,7 @@ namespace QuariVan
         /// Every message creates at most two reports. Types with no case here produce an empty
         /// list, and nothing is saved for them.
         /// </summary>
-        public List<LocationReport> saveMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        public List<LocationReport> saveMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             byte type = message.Get<byte>("Type");
             List<LocationReport> reports = new List<LocationReport>();
             LocationReport lr = null;
@@ -264,7 +264,7 @@ namespace QuariVan
         ///   slower, trip start location held by TripReportCheckService -> trip in progress
         ///   slower, no trip in progress -> idle state report
         /// </summary>
-        private LocationReport saveLocationMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveLocationMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             // This covers types 0x02, 0x06, 0x0a and 0x0b.
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
@@ -295,7 +295,7 @@ namespace QuariVan
         #endregion
 
         #region saveIoMessage
-        private LocationReport saveIoMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveIoMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
 
@@ -402,7 +402,7 @@ namespace QuariVan
         #endregion
 
         #region savePowerCut
-        private LocationReport savePowerCut(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport savePowerCut(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             // An alert is raised only when the pin goes from connected to disconnected (false).
             // The reverse transition, the first reading and an unchanged pin all return null and
             // produce no report.
@@ -472,7 +472,7 @@ namespace QuariVan
         #endregion
 
         #region saveStatusMessage
-        private LocationReport saveStatusMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveStatusMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
 
@@ -552,7 +552,7 @@ namespace QuariVan
         #endregion
 
         #region saveAnalogInputMessage
-        private LocationReport saveAnalogInputMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveAnalogInputMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
 
@@ -603,7 +603,7 @@ namespace QuariVan
         #endregion
 
         #region saveAccessoryMessage
-        private LocationReport saveAccessoryMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveAccessoryMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
 
@@ -650,7 +650,7 @@ namespace QuariVan
         #endregion
 
         #region saveOwMessage
-        private LocationReport saveOwMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveOwMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
             lr.DateTime_Received = DateTime.UtcNow;
@@ -695,7 +695,7 @@ namespace QuariVan
         #endregion
 
         #region saveHarshDriveMessage
-        private LocationReport saveHarshDriveMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveHarshDriveMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
             lr.DateTime_Received = DateTime.UtcNow;
@@ -733,7 +733,7 @@ namespace QuariVan
         /// G-sensor event report. The event is then re-interpreted by
         /// isSensorEvent() according to the device's configured ignition source.
         /// </summary>
-        private LocationReport saveGsensorMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveGsensorMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
             lr.DateTime_Received = DateTime.UtcNow;
@@ -784,7 +784,7 @@ namespace QuariVan
         #endregion
 
         #region saveExtendedMessage
-        private LocationReport saveExtendedMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveExtendedMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             // A firmware-OTA extended message gets its own report shape, and only this path tries
             // to start an OTA.
             if (message.HasProperty<bool>("IsFwOta")) {
@@ -832,7 +832,7 @@ namespace QuariVan
             return lr;
         }
 
-        private LocationReport saveExtendedMessageFwOta(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveExtendedMessageFwOta(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
             DateTime gen = DateTime.UtcNow;
@@ -871,7 +871,7 @@ namespace QuariVan
         #endregion
 
         #region saveLogMessage
-        private LocationReport saveLogMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveLogMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
             lr.DateTime_Received = DateTime.UtcNow;
@@ -905,7 +905,7 @@ namespace QuariVan
         #endregion
 
         #region saveConsoleMessage
-        private LocationReport saveConsoleMessage(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport saveConsoleMessage(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             LocationReport lr = new LocationReport();
             lr.Device_ID = device.ID;
             DateTime gen = DateTime.UtcNow;
@@ -945,7 +945,7 @@ namespace QuariVan
         /// This fills lr in place and returns the same instance. The delete flag and the date
         /// handling are both applied here, so callers do not need to repeat them.
         /// </summary>
-        private LocationReport mapLocationReport(LocationReport lr, Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private LocationReport mapLocationReport(LocationReport lr, Device device, FCTProcessedData message, FCTTMReceivedData received) {
             uint TimeYear = message.Get<uint>("Year");
             int TimeSeconds = message.Get<int>("Seconds");
             DateTime generatedDate = Helper.YearSecondsToDateTimeUtc((int)TimeYear, TimeSeconds);
@@ -1025,7 +1025,7 @@ namespace QuariVan
             return lr;
         }
 
-        private bool? getChangedIoValue(FCTDraleVik message) {
+        private bool? getChangedIoValue(FCTProcessedData message) {
             // ChangedIo is the 1-based index of the IO that changed; its new
             // state is read from "IoPin{N}". Missing key -> null.
             byte inputPinChange = message.Get<byte>("ChangedIo");
@@ -1195,7 +1195,7 @@ namespace QuariVan
         /// <param name="device">Device entity</param>
         /// <param name="message">Parsed message</param>
         /// <returns>true/false/null - true: Power Connected, false: Power Disconnected, null: No change on Power Supply level</returns>
-        private bool? checkPowerCutChanged(Device device, FCTDraleVik message, FCTTMReceivedData received) {
+        private bool? checkPowerCutChanged(Device device, FCTProcessedData message, FCTTMReceivedData received) {
             // If the message has no IoPin9 value, the cached state is left untouched.
             if (!message.HasProperty<bool>(PIN_POWER_DISCONNECTED_EVENT)) {
                 return null;

@@ -135,14 +135,14 @@ namespace QuariVan
         /// </summary>
         private void run(QuariVan.EF.Device device, FCTTMReceivedData received, string remoteEndPoint, string dataString, Action afterSave)
         {
-            var message = (FCTDraleVik) new FCTTMProcessor(_logger).Process(received);
+            var message = (FCTProcessedData) new FCTTMProcessor(_logger).Process(received);
             if (message == null)
             {
                 _logger.Warn($"FCTTM worker: failed to parse message from {remoteEndPoint}");
                 return;
             }
 
-            var data = message.Get<FCTDraleVik[]>("Messages");
+            var data = message.Get<FCTProcessedData[]>("Messages");
             checkDeviceProtocolProperty(device);
             _tripReportCheckService?.AddDeviceId(device.ID);
 
@@ -170,7 +170,7 @@ namespace QuariVan
         /// status, analog, accessory, extended and console builders do not set MainReportCore
         /// themselves.
         /// </summary>
-        internal List<LocationReport> saveMessages(QuariVan.EF.Device device, FCTDraleVik[] messages, FCTTMReceivedData received)
+        internal List<LocationReport> saveMessages(QuariVan.EF.Device device, FCTProcessedData[] messages, FCTTMReceivedData received)
         {
             var savedReports = new List<LocationReport>();
             foreach (var message in messages)
@@ -225,7 +225,7 @@ namespace QuariVan
         /// removed. The list therefore holds only saved reports, in the order they were built,
         /// which is also the trip-check and publish order.
         /// </summary>
-        public List<LocationReport> saveMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        public List<LocationReport> saveMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             byte msgType = message.Get<byte>("Type");
             var reports = new List<LocationReport>();
@@ -287,7 +287,7 @@ namespace QuariVan
             return reports;
         }
 
-          private LocationReport saveLocationMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+          private LocationReport saveLocationMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
           {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -317,7 +317,7 @@ namespace QuariVan
             return report;
           }
 
-        private LocationReport saveIoMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveIoMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -430,7 +430,7 @@ namespace QuariVan
             isIgnitionInput(lr);
         }
 
-        private LocationReport savePowerCut(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport savePowerCut(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var changedIoState = checkPowerCutChanged(device, message, received);
             bool changedIoStateOn = changedIoState.HasValue;
@@ -507,7 +507,7 @@ namespace QuariVan
             lr.MainReportCore.Longitude = null;
         }
 
-        private LocationReport saveStatusMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveStatusMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -576,7 +576,7 @@ namespace QuariVan
         }
 
 
-        private LocationReport saveAnalogInputMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveAnalogInputMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -613,7 +613,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveAccessoryMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveAccessoryMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -649,7 +649,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveOwMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveOwMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -704,7 +704,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveHarshDriveMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveHarshDriveMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -753,7 +753,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveGsensorMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveGsensorMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -797,7 +797,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveExtendedMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveExtendedMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             // On the OTA path the report is saved first and, for a request to begin downloading
             // (message type 0), the session is started afterwards. TM710 is passed only when the
@@ -845,7 +845,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveExtendedMessageFwOta(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveExtendedMessageFwOta(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -884,7 +884,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveLogMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveLogMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -915,7 +915,7 @@ namespace QuariVan
             return report;
         }
 
-        private LocationReport saveConsoleMessage(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport saveConsoleMessage(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             var report = new LocationReport();
             report.Device_ID = device.ID;
@@ -958,7 +958,7 @@ namespace QuariVan
         /// position or an invalid date flags the report for deletion. The timestamp is already
         /// adjusted when this returns, so a caller's second adjustment finds nothing left to clamp.
         /// </summary>
-        private LocationReport mapLocationReport(LocationReport lr, QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private LocationReport mapLocationReport(LocationReport lr, QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             // Map Universal Properties to Report
 
@@ -1044,7 +1044,7 @@ namespace QuariVan
         /// pin. It returns null when the message has no such key, and saveIoMessage then produces
         /// no report.
         /// </summary>
-        private bool? getChangedIoValue(FCTDraleVik message)
+        private bool? getChangedIoValue(FCTProcessedData message)
         {
             var changedIo = message.Get<byte>("ChangedIo");
             string ioPinKey = "IoPin" + changedIo.ToString();
@@ -1215,7 +1215,7 @@ namespace QuariVan
         /// equals the cached value. Otherwise it stores and returns the new value. The state lives
         /// only in _localCache, so an emptied cache treats the next reading as a first one again.
         /// </summary>
-        private bool? checkPowerCutChanged(QuariVan.EF.Device device, FCTDraleVik message, FCTTMReceivedData received)
+        private bool? checkPowerCutChanged(QuariVan.EF.Device device, FCTProcessedData message, FCTTMReceivedData received)
         {
             if (!message.HasProperty<bool>(PIN_POWER_DISCONNECTED_EVENT))
             {

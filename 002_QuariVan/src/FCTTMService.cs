@@ -269,8 +269,8 @@ namespace QuariVan
         protected virtual void dispatch(EF.Device device, FCTTMReceivedData received, TMClientReceivedData args, bool isFwOta)
         {
             // One received packet can hold several messages; all are saved before the single ack.
-            var processed = (FCTDraleVik)_processor.Process(args);
-            var messages = processed.Get<FCTDraleVik[]>("Messages");
+            var processed = (FCTProcessedData)_processor.Process(args);
+            var messages = processed.Get<FCTProcessedData[]>("Messages");
             _worker.checkDeviceProtocolProperty(device);
             _tripReportCheckService.AddDeviceId(device.ID);
             var reports = _worker.saveMessages(device, messages, received);

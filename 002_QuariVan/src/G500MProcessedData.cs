@@ -3,9 +3,9 @@ using System.Numerics;
 namespace QuariVan
 {
     /// <summary>
-    /// Adds no members; all of its data comes from DraleVik.
+    /// Adds no members; all of its data comes from ProcessedData.
     /// </summary>
-    public class G500MProcessedData : DraleVik
+    public class G500MProcessedData : ProcessedData
     {
 
         public G500MProcessedData() : base()

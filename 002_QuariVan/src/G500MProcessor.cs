@@ -20,7 +20,7 @@ namespace QuariVan
         /// </summary>
         private const int MIN_GPS_BODY_LENGTH   = 4 + 4 + 4 + 1 + 2 + 9 + 1;
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             var destination = new G500MProcessedData();
 

@@ -15,7 +15,7 @@ namespace QuariVan
         /// Returns null whenever decoding throws, so callers must treat null as "message could not
         /// be decoded", not as an empty result.
         /// </summary>
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             try
             {

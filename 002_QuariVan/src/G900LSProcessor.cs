@@ -15,7 +15,7 @@ namespace QuariVan {
       _logger = loggerFactory.getLogger(this);
     }
 
-    public override DraleVik Process(TMClientReceivedData data) {
+    public override ProcessedData Process(TMClientReceivedData data) {
       var receivedData = new G900LSReceivedData(data);
       var processedData = new G900LSProcessedData();
       processedData.ContentObject = new ExpandoObject();

@@ -2,9 +2,9 @@ namespace QuariVan
 {
     /// <summary>
     /// Typed views of the content fields the Jimi processors set; callers read them by name
-    /// through the DraleVik base.
+    /// through the ProcessedData base.
     /// </summary>
-    public class JimiProcessedData : DraleVik
+    public class JimiProcessedData : ProcessedData
     {
         public byte Alarm => Get<byte>(nameof(Alarm));
         public DateTime LocalDateTime => Get<DateTime>(nameof(LocalDateTime));

@@ -13,7 +13,7 @@ namespace QuariVan {
             _logger = loggerFactory.getLogger(this);
         }
 
-        public override DraleVik.DraleVik Process(TMReceivedData.TMClientReceivedData data) {
+        public override ProcessedData.ProcessedData Process(TMReceivedData.TMClientReceivedData data) {
             JimiReceivedData receivedData = new JimiReceivedData(data);
             JimiProcessedData processedData = new JimiProcessedData();
             // Each handler fills this object dynamically. A handler that returns early leaves it

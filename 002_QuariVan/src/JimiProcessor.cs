@@ -17,7 +17,7 @@ namespace QuariVan
             this._logger = loggerFactory.getLogger(this);
         }
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             JimiReceivedData receivedData = new(data);
             JimiProcessedData processedData = new();

@@ -3,7 +3,7 @@ namespace QuariVan
     /// <summary>
     /// Parsed Queclink report.
     /// </summary>
-    public class QueclinkProcessedData : DraleVik
+    public class QueclinkProcessedData : ProcessedData
     {
         public string ProtocolName;
         public string ProtocolVersion;

@@ -10,7 +10,7 @@ namespace QuariVan
         /// Only QueclinkReceivedData is handled; any other received-data type yields null rather
         /// than an exception, so callers must treat null as "not for this processor".
         /// </summary>
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             if (data is QueclinkReceivedData)
             {

@@ -93,7 +93,7 @@ namespace QuariVan
 
         #endregion
 
-        public override DraleVik? Process(TMClientReceivedData data)
+        public override ProcessedData? Process(TMClientReceivedData data)
         {
             // Other data types yield null, the same result as a report whose header does not
             // parse.

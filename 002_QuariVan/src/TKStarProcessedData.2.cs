@@ -3,7 +3,7 @@ namespace QuariVan;
 /// <summary>
 /// Header fields taken from a TK Star frame as text, as the payload pattern captures them.
 /// </summary>
-public class TKStarProcessedData:DraleVik
+public class TKStarProcessedData:ProcessedData
 {
     public string? FW;
     public string? DeviceId;

@@ -3,7 +3,7 @@ using QuariVan.EF;
 
 namespace QuariVan
 {
-    public class TKStarProcessedData : DraleVik
+    public class TKStarProcessedData : ProcessedData
     {
         /// <summary>
         /// Named after the FW, DeviceID and Length groups of TKStarProcessor.PAYLOAD_PATTERN.

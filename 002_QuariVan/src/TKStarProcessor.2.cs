@@ -37,7 +37,7 @@ public class TKStarProcessor:TMProcessor
     /// <summary>
     /// Always returns null, so callers must handle a null result.
     /// </summary>
-    public override DraleVik Process(TMClientReceivedData data)
+    public override ProcessedData Process(TMClientReceivedData data)
     {
         return null;
 

@@ -45,7 +45,7 @@ namespace QuariVan
         #endregion
         private static NLog.ILogger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return null;
         }

@@ -5,7 +5,7 @@ namespace QuariVan
     /// </summary>
     public abstract class TMProcessor
     {
-        public abstract DraleVik Process(TMClientReceivedData data);
+        public abstract ProcessedData Process(TMClientReceivedData data);
     }
 
 

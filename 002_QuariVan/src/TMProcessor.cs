@@ -3,10 +3,10 @@ using System.Collections.Concurrent;
 namespace QuariVan
 {
     /// <summary>
-    /// Base for per-protocol processors that turn one received chunk into DraleVik.
+    /// Base for per-protocol processors that turn one received chunk into ProcessedData.
     /// </summary>
     public abstract class TMProcessor
     {
-        public abstract DraleVik Process(TMClientReceivedData data);
+        public abstract ProcessedData Process(TMClientReceivedData data);
     }
 }

@@ -11,7 +11,7 @@ namespace QuariVan
         /// <summary>
         /// Delegates to the static entry point so callers without an instance get the same result.
         /// </summary>
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return ProcessData(data);
         }

@@ -69,7 +69,7 @@ namespace QuariVan
 
         // end const values
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return ProcessData(data);
         }

@@ -168,7 +168,7 @@ namespace QuariVan
         private const uint ANALOG_CLEARED = 0x7FFF;
         public const byte CANBUS_FLAG = 0x01;
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return ProcessData(data);
         }

@@ -26,7 +26,7 @@ namespace QuariVan
 
         public const int HEADER_SIZE = 19;
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return ProcessData(data);
         }

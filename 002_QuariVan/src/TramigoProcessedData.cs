@@ -7,7 +7,7 @@ using QuariVan.EF;
 
 namespace QuariVan
 {
-    public class TramigoProcessedData : DraleVik
+    public class TramigoProcessedData : ProcessedData
     {
         public int Protocol;
         public int SequenceNumber;

@@ -46,7 +46,7 @@ namespace QuariVan
             return false;
         }
 
-        public override DraleVik Process(TMClientReceivedData data)
+        public override ProcessedData Process(TMClientReceivedData data)
         {
             return ProcessData(data);
         }

@@ -497,7 +497,7 @@ namespace QuariVan
                 var no = 1;
                 foreach (var unused in unusedCanbusData)
                 {
-                    var obj = new DraleVik();
+                    var obj = new ProcessedData();
                     obj.ContentObject = unused;
                     string name = null;
                     string hex = null;

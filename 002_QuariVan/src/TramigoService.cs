@@ -735,7 +735,7 @@ namespace QuariVan
                 int unusedCanbusDataCounter = 1;
                 foreach (ExpandoObject eo in unusedCanbusData)
                 {
-                    DraleVik unusedData = new DraleVik();
+                    ProcessedData unusedData = new ProcessedData();
                     unusedData.ContentObject = eo;
 
                     string unusedCanbusInfoNameOrId = null;

@@ -69,7 +69,7 @@ public class TramigoYModemProcessor : TramigoProcessor
         return IsFwStart(args) || IsFwUpdate(args) || StartsWithYModemData(args);
     }
 
-    public override DraleVik Process(TMClientReceivedData data)
+    public override ProcessedData Process(TMClientReceivedData data)
     {
         return ProcessData(data);
     }

@@ -6,7 +6,7 @@ namespace QuariVan
     /// Wraps decoded content held either as an ExpandoObject, read by key, or as an ordinary
     /// object, read through its public properties by reflection.
     /// </summary>
-    public partial class DraleVik
+    public partial class ProcessedData
     {
         public dynamic ContentObject;
 

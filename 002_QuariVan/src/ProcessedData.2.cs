@@ -9,7 +9,7 @@ namespace QuariVan
 	/// Wraps a parsed payload whose fields are read by name, either from an ExpandoObject or
 	/// through reflection on a regular object.
 	/// </summary>
-	public class DraleVik
+	public class ProcessedData
 	{
         public dynamic ContentObject;
         public object GetContentField(string property)

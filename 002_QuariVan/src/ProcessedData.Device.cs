@@ -3,7 +3,7 @@ namespace QuariVan
     /// <summary>
     /// Base for processor results; Device is set only by subclasses.
     /// </summary>
-    public partial class DraleVik
+    public partial class ProcessedData
     {
         protected EF.Device _device;
 
