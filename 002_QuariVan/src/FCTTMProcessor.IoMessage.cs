@@ -27,7 +27,7 @@ namespace QuariVan
             uint t = BitConverter.ToUInt32(timestampBytes);
             byte segmentType = (byte)((t >> 2) & 0b1111);
             
-            data.ChangedIo = (byte)segmentType;
+            data.ChangedIo = segmentType;
 
             var io = (IDictionary<string, object>)data;
             // These keys are dropped from the result; removing an absent key does not throw.
