@@ -41,7 +41,7 @@ public class DeviceConnectionRegistry : IDeviceConnectionRegistry
         // index entry before installing the new one.
         DeviceConnection prev;
         // When the old and new connections share a key, the reverse entry is left alone because
-        // line 52 rewrites it with the same IMEI.
+        // the reverse-index write below rewrites it with the same IMEI.
         if (_byImei.TryGetValue(imei, out prev) && prev.ConnectionKey != connection.ConnectionKey)
         {
             string removed;

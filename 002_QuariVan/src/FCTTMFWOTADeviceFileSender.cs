@@ -96,7 +96,7 @@ namespace QuariVan
             lock (_indexLock)
             {
                 // _nextIndex holds the index the loop expects next, so a change made from outside
-                // shows up as a mismatch at line 368.
+                // shows up as a mismatch in the send loop.
                 _nextIndex = _index;
             }
             _status = DeviceFwOtaStatus.Start;
