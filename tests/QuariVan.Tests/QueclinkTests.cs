@@ -62,7 +62,7 @@ public class QueclinkTests : IClassFixture<QueclinkGateway>
         using var device = new Device(_gateway.Port(Family));
         string imei = NewImei();
 
-        // The line from the issue (fresh IMEI): "+SACK:<count>$", and the unknown device is added as a Queclink device.
+        // A GTBSI report (fresh IMEI): "+SACK:<count>$", and the unknown device is added as a Queclink device.
         Assert.Equal(Sack("0E45"), Send(device, $"+RESP:GTBSI,040502,{imei},A0BU,0,2,1,1,0,0,48,0,0.0,-121.724290,37.364494,20191009123954,0302,0410,ab1f,FECE,00,00000ba7,20191009193955,0E45$", 11));
         Assert.Equal(39, Db.Scalar("SELECT \"DeviceType\" FROM \"Device\" WHERE \"IMEI\" = @i", ("i", imei)));
 
