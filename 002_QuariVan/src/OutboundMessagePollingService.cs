@@ -118,6 +118,16 @@ namespace QuariVan
 
         protected void discardPendingMessage(OutboundSMS outboundSMS)
         {
+            // Empty messages are marked sent so the next reload does not fetch them again.
+            markSent(outboundSMS);
+        }
+
+        /// <summary>
+        /// Removes the pooled entry and marks the row sent. If a reload removed the entry meanwhile,
+        /// the row is still marked.
+        /// </summary>
+        private void markSent(OutboundSMS outboundSMS)
+        {
             lock (_messagePoolLock)
             {
                 int index = _messagePool.FindIndex(o => o.Msg_ID == outboundSMS.Msg_ID);
@@ -127,7 +137,6 @@ namespace QuariVan
                 }
             }
 
-            // Empty messages are marked sent so the next reload does not fetch them again.
             _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
         }
 
@@ -232,18 +241,8 @@ namespace QuariVan
 
         protected void pendingMessageSentCallback(OutboundSMS outboundSMS, OutboundMessageCommand command)
         {
-            lock (_messagePoolLock)
-            {
-                int index = _messagePool.FindIndex(o => o.Msg_ID == outboundSMS.Msg_ID);
-                if (index != -1)
-                {
-                    // If a reload removed the entry meanwhile, the row is still updated and
-                    // published.
-                    _messagePool.RemoveAt(index);
-                }
-            }
-
-            _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
+            // Marked and published even when a reload removed the pooled entry meanwhile.
+            markSent(outboundSMS);
 
             _logger.Info($"Outbound Command Sent: {outboundSMS.Msg_ID}, {command.Destination.ID}, {outboundSMS.MessageText}");
             try
