@@ -195,14 +195,12 @@ namespace tm_ca_api_db
             {
                 // Override DB credentials to use the fleet_gateway account
                 dbUser     = "fleet_gateway";
+                // An existing fleet_gateway login was created here with the same password.
+                dbPassword = fleetPassword;
 
                 if (!loginExists)
                 {
                     new SqlCommand(createLogin, dbConn).ExecuteNonQuery();
-                    // When the login already exists the entered password is kept next to the
-                    // fleet_gateway name, so the check at the end passes only if that password
-                    // matches the existing login.
-                    dbPassword = fleetPassword;
                 }
 
                 new SqlCommand(alterLogin, dbConn).ExecuteNonQuery();
