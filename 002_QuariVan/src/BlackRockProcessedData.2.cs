@@ -33,7 +33,7 @@ namespace QuariVan
         public ushort Azimuth { get; set; }
         public ushort? Altitude { get; set; }
         /// <summary>
-        /// Taken from bit 12 of the course word being clear, independent of GpsStatus.
+        /// Taken from bit 12 of the course word being set, independent of GpsStatus.
         /// </summary>
         public bool? HasGpsPosition { get; set; }
         #endregion

@@ -42,7 +42,7 @@ public class BlackRockProcessedData
     /// <summary>Altitude.</summary>
     public ushort? Altitude { get; set; }
 
-    /// <summary>True when the GPS position flag (0x1000) in the course word is clear.</summary>
+    /// <summary>True when the GPS position flag (0x1000) in the course word is set.</summary>
     public bool? HasGpsPosition { get; set; }
 
     /// <summary>GSM signal strength (0–5).</summary>

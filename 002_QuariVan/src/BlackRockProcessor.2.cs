@@ -199,7 +199,7 @@ namespace QuariVan
             ushort speedRaw = BitConverter.ToUInt16(speedBytes, 0);
             bool isGpsFixed = (speedRaw & 0x0400) > 0; // Bit10
             bool isEastLongitude = (speedRaw & 0x0800) > 0; // Bit11
-            bool isPositionValid = (speedRaw & 0x1000) == 0; // Bit12
+            bool isPositionValid = (speedRaw & 0x1000) != 0; // Bit12
             
             // Apply coordinate corrections based on flags
             if (!isGpsFixed)
@@ -292,7 +292,7 @@ namespace QuariVan
             
             bool isGpsFixed = (speedRaw & 0x0400) > 0; // Bit10
             bool isEastLongitude = (speedRaw & 0x0800) > 0; // Bit11
-            bool isPositionValid = (speedRaw & 0x1000) == 0; // Bit12
+            bool isPositionValid = (speedRaw & 0x1000) != 0; // Bit12
             
             // Apply coordinate corrections based on flags
             if (!isGpsFixed)

@@ -228,7 +228,7 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
         result.Longitude = ConvertCoordinate(bytes[offsetTime + 11], bytes[offsetTime + 12], bytes[offsetTime + 13], bytes[offsetTime + 14]);
 
         // Course/status word: 2 bytes big-endian at offsetTime + 16
-        // 0x0400 = north, 0x0800 = west, 0x1000 clear = GPS position
+        // 0x0400 = north, 0x0800 = west, 0x1000 set = GPS position
         byte[] bytesFor__course = new byte[2];
         Array.Copy(bytes, offsetTime + 16, bytesFor__course, 0, 2);
         // Reversing makes BitConverter read the pair as big-endian on little-endian hosts.
@@ -237,7 +237,7 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
 
         bool isNorth = (cs & 0x0400) > 0;
         bool isWest = (cs & 0x0800) > 0;
-        bool hasGpsPosition = (cs & 0x1000) == 0;
+        bool hasGpsPosition = (cs & 0x1000) != 0;
 
         // The coordinates arrive as magnitudes, and only the hemisphere bits give the sign.
         if (!isNorth)
@@ -321,7 +321,7 @@ public class BlackRockProcessor : IProcessor<BlackRockProcessedData>
 
         bool isNorth = (cs & 0x0400) > 0;
         bool isWest = (cs & 0x0800) > 0;
-        bool hasGpsPosition = (cs & 0x1000) == 0;
+        bool hasGpsPosition = (cs & 0x1000) != 0;
 
         if (!isNorth)
         {

@@ -181,7 +181,7 @@ namespace QuariVan
                 DateTime_Received = DateTime.UtcNow,
                 Generated_Utc = processed.Timestamp,
                 DateTime_Actual = Helper.ConvertUtcToLocal(processed.Timestamp ?? DateTime.UtcNow, device.TimeZone!, UTC_TIME_ZONE),
-                IsOldPositionFlag = processed.HasGpsPosition ?? false
+                IsOldPositionFlag = processed.HasGpsPosition == false
             };
 
             checkAdvanceTimestamp(device, lr);

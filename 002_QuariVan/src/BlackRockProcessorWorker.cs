@@ -237,7 +237,7 @@ namespace QuariVan
             // Without a packet timestamp the local time falls back to the receive time, while
             // Generated_Utc stays as parsed.
             lr.DateTime_Actual = Helper.ConvertUtcToLocal(processed.Timestamp ?? DateTime.UtcNow, device.TimeZone, UTC_TIME_ZONE);
-            lr.IsOldPositionFlag = processed.HasGpsPosition ?? false;
+            lr.IsOldPositionFlag = processed.HasGpsPosition == false;
 
             // Must follow the Generated_Utc assignment it checks.
             checkAdvanceTimestamp(device, lr);
