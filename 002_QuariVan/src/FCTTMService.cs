@@ -257,7 +257,16 @@ namespace QuariVan
             if (payloadDiffers)
                 _logger.Warn($"{remoteEndPoint} seq={received.Sequence} imei={device.IMEI} repeated with a different payload - processing it");
 
-            dispatch(device, received, args, isFwOta);
+            try
+            {
+                dispatch(device, received, args, isFwOta);
+            }
+            catch
+            {
+                // A packet whose handling failed is forgotten, so the tracker's resend is processed.
+                _duplicateFilter.Forget(device.IMEI);
+                throw;
+            }
             if (!isFwOta)
             {
                 // Runs only after the ack, so port switching and commands follow the reply for
