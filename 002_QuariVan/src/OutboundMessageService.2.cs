@@ -51,13 +51,10 @@ namespace QuariVan
 
             if (command.send(outboundSMS))
             {
-                // Without an MQ the message is sent but stays Pending in the database, so it will
-                // be sent again.
+                _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
+                _logger.Info($"Outbound Command Sent: {outboundSMS.Msg_ID}, {command.Destination.ID}, {outboundSMS.MessageText}");
                 if (_mq != null)
                 {
-                    _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
-                    _logger.Info($"Outbound Command Sent: {outboundSMS.Msg_ID}, {command.Destination.ID}, {outboundSMS.MessageText}");
-
                     try
                     {
                         _mq.PublishMessage(command.Destination, outboundSMS);

@@ -55,12 +55,10 @@ namespace QuariVan
 
             if (command.send(outboundSMS))
             {
-                // With no queue, a successfully sent message is neither marked sent nor logged,
-                // and stays pending.
+                _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
+                _logger.Info($"Outbound Command Sent: {outboundSMS.Msg_ID}, {command.Destination.ID}, {outboundSMS.MessageText}");
                 if (_mq != null)
                 {
-                    _outboundMessageRepository.update(outboundSMS.Msg_ID, STATUS_SENT, DateTime.UtcNow);
-                    _logger.Info($"Outbound Command Sent: {outboundSMS.Msg_ID}, {command.Destination.ID}, {outboundSMS.MessageText}");
                     try
                     {
                         _mq.PublishMessage(command.Destination, outboundSMS);
