@@ -151,14 +151,14 @@ namespace QuariVan
             {
                 using (FileStream fs = new FileStream(inputFile, FileMode.Open, FileAccess.Read))
                 {
-                    tail = new Byte[PelvotraFWInfo.Constants.LENGTH_FW_TAIL];
-
                     int count;
                     int sum = 0;
                     int fileLength = (int)fs.Length;
 
+                    // A file shorter than the tail keeps the empty array, which is no valid tail.
                     if (fileLength >= PelvotraFWInfo.Constants.LENGTH_FW_TAIL)
                     {
+                        tail = new Byte[PelvotraFWInfo.Constants.LENGTH_FW_TAIL];
                         fs.Seek(fileLength - PelvotraFWInfo.Constants.LENGTH_FW_TAIL, SeekOrigin.Begin);
                         while ((count = fs.Read(tail, sum, PelvotraFWInfo.Constants.LENGTH_FW_TAIL - sum)) > 0)
                         {
