@@ -193,13 +193,12 @@ namespace QuariVan.EFCache
         }
 
         /// <summary>
-        /// keyPattern is not used: this always returns keys starting with "start_location_", and
-        /// uses the parameterless context.
+        /// keyPattern is not used: this always returns keys starting with "start_location_".
         /// </summary>
         public List<string> GetKeys(string keyPattern)
         {
             List<string> ret = new List<string>();
-            using (var cache = new CacheCoreContext())
+            using (var cache = new CacheCoreContext(_filename))
             {
                 ret = cache.LocalCache.Where(c => Microsoft.EntityFrameworkCore.EF.Functions.Like(c.key, "start_location_%")).Select(c => c.key).ToList();
             }
