@@ -373,7 +373,8 @@ public class G501ReceivedData : TMClientReceivedData
     {
         List<byte> unescaped = new List<byte>();
         // Stops one short so data[i + 1] stays in range; the last byte is appended after the loop.
-        for (int i = 0; i < data.Length - 1; i++)
+        int i = 0;
+        for (; i < data.Length - 1; i++)
         {
             if (data[i] == START_BYTE_ESCAPE && data[i + 1] == START_BYTE_SEQ_ESCAPE)
             {
@@ -391,9 +392,11 @@ public class G501ReceivedData : TMClientReceivedData
                 unescaped.Add(data[i]);
             }
         }
-        // Throws on empty input. If the final pair was decoded, the last byte is still appended
-        // here and shows up twice.
-        unescaped.Add(data.Last());
+        // The last byte, unless the final pair was decoded and took it already.
+        if (i == data.Length - 1)
+        {
+            unescaped.Add(data[i]);
+        }
         return unescaped.ToArray();
     }
 
