@@ -35,11 +35,11 @@ namespace QuariVan
 
         public void Start()
         {
-            // Binding and accepting run on their own thread so Start returns at once; GprsStarted
-            // fires before the socket is known to be listening.
+            // Bound here, so a port that is taken fails the start; accepting runs on its own
+            // thread so Start returns at once.
+            server.Start();
             Thread ThreadListener = new Thread(delegate ()
             {
-                server.Start();
                 StartListener();
             });
 

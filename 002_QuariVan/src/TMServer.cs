@@ -45,11 +45,12 @@ namespace QuariVan
 
         public void Start()
         {
+            // Bound here, so a port that is taken fails the start instead of the thread.
+            server.Start();
+
             // start new server thread
             var serverThread = new System.Threading.Thread(() =>
             {
-                server.Start();
-
                 // start listener thread
                 StartListener();
                 return;
@@ -57,8 +58,6 @@ namespace QuariVan
 
             serverThread.Start();
 
-            // Raised as soon as the thread is started, which can be before server.Start has bound
-            // the port.
             if (_gprsStarted != null) {
                 _gprsStarted(this);
             }
