@@ -93,9 +93,9 @@ public partial class TramigoM2Mv2Processor : TramigoProcessor
                 Buffer.BlockCopy(bytes, 20, bleName, 0, 7);
 
                 // Only the first two bytes of each array are read by ToUInt16. first therefore
-                // comes from identifier bytes 0-slot zero and 1, and second from identifier bytes
-                // 4 and 5. The other bytes in these arrays have no effect.
-                byte[] vv2 = { 0, fullAccessoryid[1], fullAccessoryid[2], fullAccessoryid[3] };
+                // comes from identifier bytes 0 and 1, and second from identifier bytes 4 and 5.
+                // The other bytes in these arrays have no effect.
+                byte[] vv2 = { fullAccessoryid[0], fullAccessoryid[1], fullAccessoryid[2], fullAccessoryid[3] };
                 byte[] vvi2 = { fullAccessoryid[4], fullAccessoryid[5], fullAccessoryid[6], fullAccessoryid[7] };
                 var first = BitConverter.ToUInt16(vv2, 0);
                 var second = BitConverter.ToUInt16(vvi2, 0);
