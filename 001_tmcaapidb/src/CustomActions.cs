@@ -195,7 +195,7 @@ namespace tm_ca_api_db
             {
                 // Override DB credentials to use the fleet_gateway account
                 dbUser     = "fleet_gateway";
-                // An existing fleet_gateway login was created here with the same password.
+                // A login that already exists was created by an earlier run with this same password.
                 dbPassword = fleetPassword;
 
                 if (!loginExists)
